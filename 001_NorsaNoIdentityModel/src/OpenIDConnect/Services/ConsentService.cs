@@ -1,0 +1,115 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+
+using NorsaNo.IdentityModel.OpenIDConnect.Configuration;
+using NorsaNo.IdentityModel.OpenIDConnect.Models;
+using NorsaNo.IdentityModel.OpenIDConnect.Extensions;
+
+using MFA.WebControls;
+using MFA.Utilities;
+using MFA.WebControls.Enums;
+
+namespace NorsaNo.IdentityModel.OpenIDConnect.Services
+{
+    public class ConsentService
+    {
+		public List<Consent> CurrentConsents { get; set; }
+
+        public List<Consent> RetrieveConsentsFromProfile(string consentProperty, string userId, ContextUser ctxUser = null)
+        {
+
+            string userConsentProperty = Tools.GetCaseData(consentProperty, userId, "", true, ctxUser);
+
+            // Unzip the list of consent objects from the profile property
+            var consents = Consent.UnzipConsents(userConsentProperty);
+
+            return consents;
+        }
+
+        public void SaveConsentsToProfile(List<Consent> consents, string consentProperty, ContextUser ctxUser)
+        {
+
+			string keyByIdentifier = string.Empty;
+
+            // Zip the consents list
+            if (consents.Count >0)
+			    keyByIdentifier = consents.ZipConsents();
+
+            // Save zipped consents to queried profile property
+            switch (consentProperty) {
+			case "1":
+				ctxUser.FirstName = keyByIdentifier;
+				break;
+			case "2":
+				ctxUser.LastName = keyByIdentifier;
+				break;
+			case "3":
+				ctxUser.Phone1 = keyByIdentifier;
+				break;
+			case "4":
+				ctxUser.Phone2 = keyByIdentifier;
+				break;
+			case "5":
+				ctxUser.Phone3 = keyByIdentifier;
+				break;
+			case "6":
+				ctxUser.Phone4 = keyByIdentifier;
+				break;
+
+			case "7":
+			case "10":
+				ctxUser.Email1 = keyByIdentifier;
+				break;
+			case "8":
+			case "11":
+				ctxUser.Email2 = keyByIdentifier;
+				break;
+			case "27":
+			case "29":
+				ctxUser.Email3 = keyByIdentifier;
+				break;
+			case "28":
+			case "30":
+				ctxUser.Email4 = keyByIdentifier;
+				break;
+
+			case "9":
+				ctxUser.AuxID1 = keyByIdentifier;
+				break;
+			case "12":
+				ctxUser.AuxID2 = keyByIdentifier;
+				break;
+			case "13":
+				ctxUser.AuxID3 = keyByIdentifier;
+				break;
+			case "14":
+				ctxUser.AuxID4 = keyByIdentifier;
+				break;
+			case "15":
+				ctxUser.AuxID5 = keyByIdentifier;
+				break;
+			case "16":
+				ctxUser.AuxID6 = keyByIdentifier;
+				break;
+			case "17":
+				ctxUser.AuxID7 = keyByIdentifier;
+				break;
+			case "18":
+				ctxUser.AuxID8 = keyByIdentifier;
+				break;
+			case "19":
+				ctxUser.AuxID9 = keyByIdentifier;
+				break;
+			case "20":
+				ctxUser.AuxID10 = keyByIdentifier;
+				break;
+			}
+
+            // And save back to the user's profile
+            ctxUser.SetProfilePropertiesFull();
+
+		}
+
+	}
+}

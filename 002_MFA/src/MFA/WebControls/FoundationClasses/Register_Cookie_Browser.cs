@@ -1,0 +1,121 @@
+using System;
+using System.Web;
+using MFA.Utilities;
+using System.Web.Security;
+
+namespace MFA.WebControls.FoundationClasses
+{
+    /// <summary>
+    /// Registers a cookie browser used as a persistent authentication cookie
+    /// </summary>
+    [Serializable]
+    public class Register_Cookie_Browser : State
+    {
+        public Register_Cookie_Browser()
+            : base(MFAEnums.UserState.Register_Cookie_Browser)
+        {
+            _stateName = "Register_Cookie_Browser";
+        }
+
+        public override State Initialize()
+        {
+            try
+            {
+                // A user who already holds a token keeps it without reissue when renewal is off
+                // and the token has not expired. An expired token is always reissued.
+                if (CurrentContext.CurrentUser.HasPersistentToken == true)
+                {
+                    if (global::NorsaNo.Environment.ApplianceEnvironment.Certificate.RenewCert == false &&
+                        CurrentContext.CurrentUser.PersistentTokenExpired == false)
+                        // if renew is toggled off, jump out.
+                        return new Success();
+                }
+
+                DateTime ct = DateTime.Now;
+
+                // Expiration is extremely tentative, it has no bearing on anything, it can be
+                // deleted by the user, Fiddler, stolen and used anywhere at any time
+                DateTime expireDate = ct;
+
+                bool isSet = false;
+                if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.MatchCertLengthToPasswordExpiration )
+                {
+                    // The cookie lifetime follows password expiry only when days > 0. Zero or
+                    // negative days fall back to the configured hour window. For example, 5 days
+                    // gives now + 5 days. With 0 days and a 24-hour window, it gives now + 24
+                    // hours.
+                    int days = CurrentContext.CurrentUser.DaysUntilPasswordExpiration();
+                    if (days > 0)
+                    {
+                        expireDate = ct + TimeSpan.FromDays(days);
+                        isSet = true;
+                    }
+                }
+                if (!isSet)
+                    expireDate = ct + TimeSpan.FromHours(global::NorsaNo.Environment.ApplianceEnvironment.Workflow.CookieTokenWindowHours);
+
+                HttpCookie m_cookieToken = HttpContext.Current.Request.Cookies[Tools.MobileCookieName()];
+                string issuer = MFC.NorsaNo.License.CompanyClass.GetResource("CompanyName");
+                if (m_cookieToken != null)
+                {
+                    Logging.LogMsg(_stateName + ".initalize: token!=null ", Logging.LOGDEBUG, -1, -1, "", null, CurrentContext.CurrentUser.UserID);
+                    FormsAuthenticationTicket t = null;
+
+                    try
+                    {
+                        t = FormsAuthentication.Decrypt(m_cookieToken.Value);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logging.LogMsg(_stateName + ".initalize: catch exception: " + ex.Message, Logging.LOGERROR, 1, 26011, "", null, CurrentContext.CurrentUser.UserID);
+                        Logging.LogExtendedMsg(26011, 3, CurrentContext.CurrentUser.UserID, "Exception: " + ex.Message); 
+                    }
+                    if (t != null)
+                    {
+                        // The existing ticket data is kept and this user ID is appended after a
+                        // comma, so one browser cookie can list several users. For example,
+                        // "alice" becomes "alice,bob".
+                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, t.UserData + "," + CurrentContext.CurrentUser.UserID);
+                    }
+                    else
+                    {
+                        // If the cookie could not be decrypted, it is replaced with a new one
+                        // holding only this user.
+                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
+                        m_cookieToken = new HttpCookie(Tools.MobileCookieName());
+                    }
+
+                    Tools.SetCookie(m_cookieToken, expireDate, FormsAuthentication.Encrypt(t));
+                    Logging.LogExtendedMsg(26010, 3, CurrentContext.CurrentUser.UserID, "upudate the existing token cookie"); 
+
+                }
+                else
+                {
+                    Logging.LogMsg(_stateName + ".initalize: token!=null else ", Logging.LOGDEBUG, -1, -1, "", null, "");
+                    FormsAuthenticationTicket t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
+                    m_cookieToken = new HttpCookie(Tools.MobileCookieName());
+                    Tools.AddCookie(m_cookieToken, expireDate, FormsAuthentication.Encrypt(t));
+                    Logging.LogExtendedMsg(26020, 3, CurrentContext.CurrentUser.UserID, "Add a token cookie"); 
+
+                }
+
+                // The device count goes up only the first time a user gets a token. Renewals do
+                // not change it.
+                if (CurrentContext.CurrentUser.HasPersistentToken == false)
+                {
+                    CurrentContext.CurrentUser.MobileCount++;
+                    CurrentContext.CurrentUser.SetProfileMobileCount();
+                }
+
+                return new Success();
+            }
+            catch (Exception e)
+            {
+                Logging.LogExtendedMsg(26021, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
+                Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 26021, "", null, CurrentContext.CurrentUser.UserID);
+                throw (e);
+            }
+
+        } // Initialize()
+    } // Register_Cookie_Browser
+} // namespace MFA.WebControls.FoundationClasses
