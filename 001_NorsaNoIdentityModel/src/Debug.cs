@@ -1,5 +1,4 @@
 using MFA.Utilities;
-using NorsaNo.Foundation.Interface;
 
 namespace NorsaNo.IdentityModel
 {

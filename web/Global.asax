@@ -1,0 +1,1 @@
+<%@ Application Inherits="NorsaNo.Web.Global" Language="C#" %>
