@@ -262,7 +262,7 @@ namespace NorsaNo.IdentityModel
                 MFA.WebControls.Interfaces.IContextUser ctxUser;
                 // With no user in session the user is loaded by name; otherwise the session user
                 // is used, even if it differs from userId.
-                if (System.Web.HttpContext.Current.Session["currentuser"] == null)
+                if (System.Web.HttpContext.Current.Session["MFACurrentUser"] == null)
                     ctxUser = NorsaNo.Foundation.TransformationEngine.GetUser(userId);
                 else
                     ctxUser = NorsaNo.Foundation.TransformationEngine.GetUser();
@@ -368,7 +368,7 @@ namespace NorsaNo.IdentityModel
             Debug.Show($@"[SASetting].[GetClaimsIdentity]: Username Parsed = {username}");
 
             MFA.WebControls.Interfaces.IContextUser ctxUser;
-            if (System.Web.HttpContext.Current.Session["currentuser"] == null)
+            if (System.Web.HttpContext.Current.Session["MFACurrentUser"] == null)
                 ctxUser = NorsaNo.Foundation.TransformationEngine.GetUser(username);
             else
                 ctxUser = NorsaNo.Foundation.TransformationEngine.GetUser();

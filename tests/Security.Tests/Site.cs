@@ -57,6 +57,22 @@ namespace Security.Tests
             return site;
         }
 
+        /// <summary>
+        /// A new copy of the site with these appSettings (key, value, key, value ...) changed.
+        /// </summary>
+        public static Site WithSettings(params string[] settings)
+        {
+            return Start(config =>
+            {
+                var appSettings = config.Root.Element("appSettings");
+                for (var i = 0; i < settings.Length; i += 2)
+                {
+                    appSettings.Elements("add").Where(a => (string)a.Attribute("key") == settings[i]).Remove();
+                    appSettings.Add(new XElement("add", new XAttribute("key", settings[i]), new XAttribute("value", settings[i + 1])));
+                }
+            });
+        }
+
         public string Root { get; private set; }
 
         /// <summary>
@@ -94,11 +110,44 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Runs a static test body inside the site's application domain.
+        /// Runs a test body inside the site's application domain, in the context of a request for
+        /// the url with a new session (the one of an earlier Run when the session is passed back).
+        /// The body must not capture variables: it crosses into the site's domain.
         /// </summary>
-        public string Run(Func<string> body)
+        public T Run<T>(Func<T> body, string user = null, string url = "http://localhost/NorsaNo.aspx", string sessionId = null)
         {
-            return body();
+            // The body reads what it works on from the domain's data, since it captures nothing.
+            AppDomain.CurrentDomain.SetData("user", user);
+            var output = new StringWriter();
+            var uri = new Uri(url);
+            var context = new HttpContext(new Request("GET", uri, new NameValueCollection { { "User-Agent", "Tests" } }, null, output));
+            var session = sessionId == null ? null : (System.Web.SessionState.HttpSessionStateContainer)HttpRuntime.Cache["test-session-" + sessionId];
+            if (session == null)
+            {
+                session = new System.Web.SessionState.HttpSessionStateContainer(sessionId ?? Guid.NewGuid().ToString("N"), new System.Web.SessionState.SessionStateItemCollection(),
+                    new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false);
+                HttpRuntime.Cache["test-session-" + session.SessionID] = session;
+            }
+            System.Web.SessionState.SessionStateUtility.AddHttpSessionStateToContext(context, session);
+            HttpContext.Current = context;
+            try
+            {
+                return body();
+            }
+            catch (Exception ex)
+            {
+                // Assertion failures are not serializable: their text crosses back instead.
+                throw new Exception(ex.GetType().Name + ": " + ex.Message + System.Environment.NewLine + ex.StackTrace);
+            }
+            finally
+            {
+                HttpContext.Current = null;
+            }
+        }
+
+        public void Run(Action body, string user = null)
+        {
+            Run(() => { body(); return 0; }, user);
         }
 
         private class Request : SimpleWorkerRequest

@@ -280,8 +280,8 @@ namespace MFA.WebControls {
 
         public bool LockUser() {
             var bResult = false;
-            if (Membership.Provider is NorsaNo.Providers.BaseMembershipProvider) {
-                if (((NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).LockUser(_userID)) {
+            if (Membership.Provider is global::NorsaNo.Providers.BaseMembershipProvider) {
+                if (((global::NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).LockUser(_userID)) {
                     bResult = true;
                     this.ClearMultiFactorAttempts();
                     if (MFA.Utilities.Tools.ReadBooleanAppSettings("LockUserSendEmail", false)) {
@@ -329,8 +329,8 @@ namespace MFA.WebControls {
 
         public bool AccountExpires(DateTime expiration) {
             var bResult = false;
-            if (Membership.Provider is NorsaNo.Providers.BaseMembershipProvider) {
-                if (((NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).AccountExpires(_userID, expiration)) {
+            if (Membership.Provider is global::NorsaNo.Providers.BaseMembershipProvider) {
+                if (((global::NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).AccountExpires(_userID, expiration)) {
                     bResult = true;
                 }
             }
@@ -339,8 +339,8 @@ namespace MFA.WebControls {
 
         public bool AddUserToGroup(string groupName) {
             bool bResult = false;
-            if (Membership.Provider is NorsaNo.Providers.BaseMembershipProvider) {
-                if (((NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).AddUserToGroup(_userID, groupName)) {
+            if (Membership.Provider is global::NorsaNo.Providers.BaseMembershipProvider) {
+                if (((global::NorsaNo.Providers.BaseMembershipProvider)Membership.Provider).AddUserToGroup(_userID, groupName)) {
                     bResult = true;
                 }
             }

@@ -22,7 +22,7 @@ namespace NorsaNo.Foundation
         {
             IContextUser user = null;
             if (String.IsNullOrEmpty(userId))
-                user = (IContextUser)HttpContext.Current.Session["currentuser"];
+                user = (IContextUser)HttpContext.Current.Session["MFACurrentUser"];
             else
             {
                 user = new ContextUser();

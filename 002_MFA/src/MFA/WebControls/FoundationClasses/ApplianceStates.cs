@@ -199,8 +199,8 @@ namespace MFA.WebControls.FoundationClasses
             {
                 #region Update Access History
                 // Stamps the outcome on the newest history entry, the last one in the list. It is
-                // skipped for an unknown user, an empty history or a new account.
-                if (!(Current is Incorrect_User) && CurrentContext.CurrentUser.AccessHistories.Count > 0 && CurrentContext.CurrentUser.Status != MFAEnums.AccountState.New)
+                // skipped for an unknown user, an empty history or a user not loaded yet.
+                if (!(Current is Incorrect_User) && CurrentContext.CurrentUser.AccessHistories.Count > 0 && CurrentContext.CurrentUser.Status != global::NorsaNo.Foundation.Enumeration.ContextUserStatus.Undefined)
                 {
                     try
                     {

@@ -2,7 +2,6 @@ namespace MFA.WebControls.FoundationClasses
 {
     using System;
     using MFA.Utilities;
-    using NorsaNo.Environment;
 
     /// <summary>
     /// State with no behaviour of its own beyond its state id and name.

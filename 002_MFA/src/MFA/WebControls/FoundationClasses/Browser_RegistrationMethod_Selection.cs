@@ -4,10 +4,9 @@ namespace MFA.WebControls.FoundationClasses
     using System.Configuration;
     using System.Web;
     using MFA.Utilities;
-    using NorsaNo.Environment;
-    using NorsaNo.Foundation.Enumeration;
-    using NorsaNo.OTPManager;
-    using NorsaNo.TwoFactor;
+    using global::NorsaNo.Environment;
+    using global::NorsaNo.Foundation.Enumeration;
+    using global::NorsaNo.TwoFactor;
 
     /// <summary>
     /// Chooses the next step once the user's token type is known, and handles the second-factor

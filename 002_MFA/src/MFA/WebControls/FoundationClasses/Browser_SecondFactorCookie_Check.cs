@@ -1,6 +1,3 @@
-using MFA.Transaction;
-using MFA.Transaction.DBFactory;
-using MFA.Transaction.Helper;
 using MFA.Utilities;
 using NorsaNo.Environment;
 using NorsaNo.Foundation.Enumeration;

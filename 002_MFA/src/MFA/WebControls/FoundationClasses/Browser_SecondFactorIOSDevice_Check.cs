@@ -3,7 +3,7 @@ namespace MFA.WebControls.FoundationClasses
     using System;
     using System.Web;
     using MFA.Utilities;
-    using NorsaNo.Environment;
+    using global::NorsaNo.Environment;
 
     /// <summary>
     /// Lets a browser pass the second factor when the iOS device ID stored in the session is one of

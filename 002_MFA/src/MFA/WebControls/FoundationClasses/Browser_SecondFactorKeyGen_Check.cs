@@ -27,7 +27,7 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         case MFAEnums.GUIMode.ManageKeysFiles:
                             if (CurrentContext.CurrentUser.FinalState != null
-                                && CurrentContext.CurrentUser.FinalState.State == NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
+                                && CurrentContext.CurrentUser.FinalState.State == global::NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
                             {
                                 newstate = new Browser_RegistrationMethod_Selection();
                             }
@@ -40,7 +40,7 @@ namespace MFA.WebControls.FoundationClasses
                         case MFAEnums.GUIMode.Validate:
                         case MFAEnums.GUIMode.RegisterMobile:
                             if (CurrentContext.CurrentUser.FinalState != null
-                                && CurrentContext.CurrentUser.FinalState.State == NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
+                                && CurrentContext.CurrentUser.FinalState.State == global::NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
                             {
                                 newstate = new Browser_RegistrationMethod_Selection();
                             }

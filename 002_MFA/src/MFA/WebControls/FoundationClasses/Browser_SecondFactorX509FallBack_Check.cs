@@ -37,7 +37,7 @@ namespace MFA.WebControls.FoundationClasses
                         case (int)MFAEnums.VerifyCertStatus.Success:
                             Logging.LogExtendedMsg(23120, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, Tools.ReadAppSettings("msgCertValidationSuccess", ""), Logging.LogProviderMFC);
 
-                            if (CurrentContext.CurrentUser.FinalState != null && CurrentContext.CurrentUser.FinalState.State == NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
+                            if (CurrentContext.CurrentUser.FinalState != null && CurrentContext.CurrentUser.FinalState.State == global::NorsaNo.Foundation.Enumeration.ContextUserFinalState.SiteUserProvides)
                             {
                                 ((StateMachine)o).Next(new Browser_RegistrationMethod_Selection());
                             }

@@ -4,10 +4,10 @@ namespace MFA.WebControls.FoundationClasses
     using System.Web;
     using System.Web.Security;
     using MFA.Utilities;
-    using NorsaNo.Environment;
-    using NorsaNo.Foundation.Enumeration;
-    using NorsaNo.OTP.PushNotification;
-    using NorsaNo.TwoFactor;
+    using global::NorsaNo.Environment;
+    using global::NorsaNo.Foundation.Enumeration;
+    using global::NorsaNo.OTP.PushNotification;
+    using global::NorsaNo.TwoFactor;
 
     /// <summary>
     /// State reached after the browser reports its client-certificate check; with a plugin it

@@ -55,7 +55,7 @@ namespace MFA.WebControls.FoundationClasses
                         // The NorsaNo product type gets the continue variant of the violation,
                         // which moves on to Success on the next result. Other products get the
                         // plain X509 violation.
-                        if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                        if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                         else
                             ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -116,7 +116,7 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         Logging.LogExtendedMsg(27220, 2, CurrentContext.CurrentUser.UserID, "Manually request failed: " + args.Result);
 
-                        if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                        if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                         else
                             ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -128,7 +128,7 @@ namespace MFA.WebControls.FoundationClasses
 
                     // With the plug-in still missing there is no valid result, so args.Result is
                     // passed to the violation state unchecked.
-                    if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                    if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                         ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                     else
                         ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -189,7 +189,7 @@ namespace MFA.WebControls.FoundationClasses
                         // that key is absent, only ": " and the result code are logged.
                         Logging.LogExtendedMsg(27320, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
 
-                        if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                        if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                         else
                             ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -263,7 +263,7 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         Logging.LogExtendedMsg(27420, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
 
-                        if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                        if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                         else
                             ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -273,7 +273,7 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     Logging.LogExtendedMsg(27430, 2, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. Installing X509 certificate failed.");
 
-                    if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
+                    if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                         ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                     else
                         ((StateMachine)o).Next(new SecurityViolation_X509(_id, args.Result));
@@ -407,7 +407,7 @@ namespace MFA.WebControls.FoundationClasses
                 string cookieNamePrefix = Tools.FPCookieNamePrefix(CurrentContext.IsMobileDevice);
 
                 // expire other fingerpriting cookie in case of "allow one device fingerpint cookie only".
-                if (NorsaNo.Environment.ApplianceEnvironment.Fingerprint.AllowOneFPCookieOnly)
+                if (global::NorsaNo.Environment.ApplianceEnvironment.Fingerprint.AllowOneFPCookieOnly)
                 {
                     // This iterates the request cookies and writes the expired copies to the
                     // response. The request collection is not changed during the loop.
@@ -425,8 +425,8 @@ namespace MFA.WebControls.FoundationClasses
                 // The lifetime is read in hours from the mobile or the desktop setting. For
                 // example, a value of 720 gives an expiry 30 days from now.
                 var expireHours = CurrentContext.IsMobileDevice ? 
-                    NorsaNo.Environment.ApplianceEnvironment.Fingerprint.MobileCookieExpireLength : 
-                    NorsaNo.Environment.ApplianceEnvironment.Fingerprint.DesktopCookieExpireLength; 
+                    global::NorsaNo.Environment.ApplianceEnvironment.Fingerprint.MobileCookieExpireLength : 
+                    global::NorsaNo.Environment.ApplianceEnvironment.Fingerprint.DesktopCookieExpireLength; 
 
                 // If the cookie name is empty or there is no current fingerprint, no cookie is
                 // delivered, but the profile is still saved and the state still reaches Success.
@@ -505,7 +505,7 @@ namespace MFA.WebControls.FoundationClasses
                 base.OnTextEntry(o, args);
 
                 // Forced callback overrides both the kiosk status and the token type.
-                if (NorsaNo.Environment.ApplianceEnvironment.Workflow.ForceCallBack)
+                if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ForceCallBack)
                 {
                     //  Always go to call back registration 
                     ((StateMachine)o).Next(new Browser_RegistrationMethod_Selection());

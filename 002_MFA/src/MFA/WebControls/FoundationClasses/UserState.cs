@@ -10,13 +10,9 @@ using System.Configuration;
 using System.Runtime.CompilerServices;
 using System.Web.Security;
 
-using MFA.Factory;
 using MFA.WebControls;
-using MFA.Interfaces;
 using MFA.WebControls.FoundationClasses;
-using MFA.ActionControls;
 using MFA.Utilities;
-using MFA.Utilities.MFASymmetric;
 using NorsaNo.Environment;
 
 using MFA.NorsaNo;
