@@ -109,7 +109,7 @@ namespace NorsaNo.IdentityModel.WSTrust
 				// Optional password throttling
 				if (Tools.ReadBooleanAppSettings("PWThrottleEnabled", false))
 				{
-					MFA.WebControls.ContextUser contextUser = new MFA.WebControls.ContextUser(username, true, false, true);
+					MFA.WebControls.ContextUser contextUser = new MFA.WebControls.ContextUser(username, true, false);
 					if (ThrottleManager.AllowAttempt(contextUser))
 					{
 						passwordValidated = Membership.ValidateUser(username, userNameToken.Password);

@@ -308,7 +308,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
             }
             else
             {
-                ContextUser ctxUser = new ContextUser(RefreshToken.sub, true, false, true);
+                ContextUser ctxUser = new ContextUser(RefreshToken.sub, true, false);
                 Scopes = ScopeValidator.ParseScopes(RefreshToken.scps, ',');
 
                 // Only tokens flagged with chk == 1 are checked against stored consent.

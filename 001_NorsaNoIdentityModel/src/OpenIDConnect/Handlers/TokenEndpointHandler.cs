@@ -325,7 +325,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                     {
                         IsOpenIdFlow = scopeValidator.OidcScopeDetected;
                         Scopes = scopeValidator.ValidatedScopes;
-                        User = new ContextUser(AuthCode.sub, true, false, true);
+                        User = new ContextUser(AuthCode.sub, true, false);
 
                         if ((scopeValidator.OfflineAccessScopeDetected && IsOpenIdFlow || scopeValidator.ResourceScopeDetected && !IsOpenIdFlow) && Client.RefreshTokenFlow)
                         {
@@ -614,7 +614,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         {
                             IsOpenIdFlow = scopeValidator.OidcScopeDetected;
                             Scopes = scopeValidator.ValidatedScopes;
-                            User = new ContextUser(RefreshToken.sub, true, false, true);
+                            User = new ContextUser(RefreshToken.sub, true, false);
 
                             if (RefreshToken.chk == 1)
                             {
