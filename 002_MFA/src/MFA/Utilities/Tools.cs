@@ -269,7 +269,8 @@ namespace MFA.Utilities
         }
 
         /// <summary>
-        /// Sends an e-mail through the SMTP settings of web.config (system.net/mailSettings).
+        /// Sends an e-mail through the SMTP settings of web.config (system.net/mailSettings); a
+        /// relative pickup directory is taken from the application's folder.
         /// </summary>
         public static void SendEmail(List<string> recipients, string sender, string subject, string body, bool isHtml, string displayName)
         {
@@ -285,7 +286,15 @@ namespace MFA.Utilities
                 message.Body = body;
                 message.IsBodyHtml = isHtml;
                 using (var client = new SmtpClient())
+                {
+                    var smtp = (System.Net.Configuration.SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                    if (smtp != null && smtp.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
+                    {
+                        client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                        client.PickupDirectoryLocation = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, smtp.SpecifiedPickupDirectory.PickupDirectoryLocation);
+                    }
                     client.Send(message);
+                }
             }
         }
     }
