@@ -31,6 +31,12 @@ namespace NorsaNo.Web
             base.OnLoad(e);
             if (Session["UniqueID"] == null)
                 Session["UniqueID"] = Guid.NewGuid().ToString("N");
+            // The iOS app sends its device id and name with the sign-in.
+            if (Request["iOSDeviceID"] != null)
+            {
+                Session["iOSDeviceID"] = Request["iOSDeviceID"];
+                Session["iOSFriendlyName"] = Request["iOSFriendlyName"];
+            }
 
             // An authorize request from a browser that is signed in already goes straight on.
             var cookieUser = WebEnvironment.LoginUserIDFromPostAuthCookie;

@@ -233,6 +233,20 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void A_registered_ios_device_is_recognised()
+        {
+            var site = Site.WithSettings("GUIMode", "ManageKeysFiles", "FunctionalTokens", "iOSDeviceID");
+            foreach (var step in new[] { "dev-1:Standard_Check_Password", "dev-1:X509_Check_Password", "dev-2:Standard_Check_Password" })
+            {
+                var browser = new Browser(site);
+                browser.Get(Page);
+                Assert.Equal(step.Split(':')[1], State(Post(browser, "user", "alice", "iOSDeviceID", step.Split(':')[0], "iOSFriendlyName", "Phone")));
+                FinishWithPassword(browser);
+            }
+            Assert.Contains("|dev-2|Phone~", site.Run(() => new ContextUser("alice").iOSDevices));
+        }
+
+        [Fact]
         public void Certificate_checks_route_on_the_posted_result()
         {
             var site = Site.WithSettings("FunctionalTokens", "X509_Files", "GUIMode", "Validate");
