@@ -39,8 +39,8 @@ namespace NorsaNo.IdentityModel
 
         public static string GetUserNameFromToken()
         {
-            return MFA.Utilities.Encryption.GetTokenData(cAppSettingIndex.POSTAUTH_COOKIE_NAME,
-                cAppSettingIndex.NORSANO_SET_SHARED_SECRET, 1);
+            return MFA.Utilities.Encryption.GetTokenData(cAppSettingIndex.POSTAUTH_COOKIE_NAME.ToSettingValue(),
+                cAppSettingIndex.NORSANO_SET_SHARED_SECRET.ToSettingValue(), 1);
         }
 
         public static void InitializeProfile(string username)

@@ -7,9 +7,10 @@ using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
+using System.IdentityModel.Tokens;
 using MFA;
 using NorsaNo.IdentityModel.WSTrust.Bindings;
-using Path = NorsaNo.Endpoints.Path;
+using Path = NorsaNo.IdentityModel.Endpoints.Path;
 using iM = NorsaNo.IdentityModel;
 
 namespace NorsaNo.IdentityModel.WSTrust

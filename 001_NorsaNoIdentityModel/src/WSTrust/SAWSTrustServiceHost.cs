@@ -6,7 +6,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 
-using WSTrustServiceHostFactory = System.ServiceModel.Security.WSTrustServiceHostFactory;
+using WSTrustServiceHostFactory = NorsaNo.IdentityModel.WSTrust.WSTrustServiceHostFactory;
 using NorsaNo.IdentityModel.WSTrust;
 using NorsaNo.IdentityModel.WSTrust.Bindings;
 using System.ServiceModel.Activation;
@@ -52,7 +52,7 @@ namespace NorsaNo.IdentityModel.WSTrust
                 smb.HttpsGetUrl = new Uri(baseAddress);
             }
 
-            int cores = Environment.ProcessorCount;
+            int cores = System.Environment.ProcessorCount;
 
             ServiceThrottlingBehavior throttlingBehavior = new ServiceThrottlingBehavior()
             {

@@ -7,7 +7,7 @@ using System.ServiceModel.Description;
 using System.ServiceModel.Security;
 using MFA.Utilities;
 using NorsaNo.IdentityModel.WSTrust;
-using WSTrustServiceHostFactory = System.ServiceModel.Security.WSTrustServiceHostFactory;
+using WSTrustServiceHostFactory = NorsaNo.IdentityModel.WSTrust.WSTrustServiceHostFactory;
 using NorsaNo.IdentityModel.WSTrust.Bindings;
 
 namespace NorsaNo.IdentityModel.WSTrust

@@ -1,6 +1,5 @@
 using System.ServiceModel;
 using System.ServiceModel.Channels;
-using NorsaNo.IdentityModel.WSTrust.SecurityTokenManagers;
 using System.Net;
 
 namespace NorsaNo.IdentityModel.WSTrust.Bindings
