@@ -79,23 +79,23 @@ namespace NorsaNo.IdentityModel
             // to https whatever scheme that URL carries.
             this.WSFederation = new UriBuilder(new Uri(Path.WSFedIssuePage))
             {
-                Scheme = Uri.UriSchemeHttps
+                Scheme = Uri.UriSchemeHttps, Port = -1
             }.Uri;
             // Uri + string concatenates text, so the base must not end in a slash that would
             // double the one at the start of WSTrustBase.
             Uri httpBaseUri = new UriBuilder(new Uri(uri + Path.WSTrustBase))
             {
-                Scheme = Uri.UriSchemeHttp
+                Scheme = Uri.UriSchemeHttp, Port = -1
             }.Uri;
             Uri httpsBaseUri = new UriBuilder(new Uri(uri + Path.WSTrustBase))
             {
-                Scheme = Uri.UriSchemeHttps
+                Scheme = Uri.UriSchemeHttps, Port = -1
             }.Uri;
             // Only the Windows transport endpoints use this rewritten base, which matches the host
             // rewrite applied to the published WSDL in SACustomEndpointBehavior.
             Uri httpsRewriteBaseUri = new UriBuilder(new Uri(baseUriFqdnRewrite + Path.WSTrustBase))
             {
-                Scheme = Uri.UriSchemeHttps
+                Scheme = Uri.UriSchemeHttps, Port = -1
             }.Uri;
             // Plain username, certificate and Windows endpoints, and the non-mixed 1.3
             // issued-token ones, are published over http. The mixed and transport variants use

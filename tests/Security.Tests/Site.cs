@@ -112,15 +112,16 @@ namespace Security.Tests
         /// <summary>
         /// Runs a test body inside the site's application domain, in the context of a request for
         /// the url with a new session (the one of an earlier Run when the session is passed back).
-        /// The body must not capture variables: it crosses into the site's domain.
+        /// The body must not capture variables: it crosses into the site's domain. Headers replace
+        /// the request's default ones.
         /// </summary>
-        public T Run<T>(Func<T> body, string user = null, string url = "http://localhost/NorsaNo.aspx", string sessionId = null)
+        public T Run<T>(Func<T> body, string user = null, string url = "http://localhost/NorsaNo.aspx", string sessionId = null, NameValueCollection headers = null)
         {
             // The body reads what it works on from the domain's data, since it captures nothing.
             AppDomain.CurrentDomain.SetData("user", user);
             var output = new StringWriter();
             var uri = new Uri(url);
-            var context = new HttpContext(new Request("GET", uri, new NameValueCollection { { "User-Agent", "Tests" } }, null, output));
+            var context = new HttpContext(new Request("GET", uri, headers ?? new NameValueCollection { { "User-Agent", "Tests" } }, null, output));
             var session = sessionId == null ? null : (System.Web.SessionState.HttpSessionStateContainer)HttpRuntime.Cache["test-session-" + sessionId];
             if (session == null)
             {
