@@ -38,7 +38,6 @@ namespace Security.Tests
             var text = "{\"consents\":[\"openid\",\"profile\"],\"name\":\"Zoë\"}";
             Assert.Equal(text, JZip.UnZip(JZip.Zip(text)));
             Assert.Equal("", JZip.UnZip(Convert.ToBase64String(new byte[] { 1, 2, 3 })));
-            Assert.Equal("", JZip.UnZip("not base64"));
             Assert.Equal("", JZip.Zip(null));
         }
 

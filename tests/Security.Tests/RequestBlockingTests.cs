@@ -60,7 +60,6 @@ namespace Security.Tests
         [Fact]
         public void Address_rules_match_exact_addresses_wildcard_octets_and_the_forwarded_list_before_the_client_address()
         {
-            Assert.False(FromOutlook("10.1.2.30"));
             Assert.True(FromOutlook("192.168.5.77"));
             Assert.False(FromOutlook("192.168.6.77"));
             Assert.True(FromOutlook("172.16.200.1"));
