@@ -38,12 +38,21 @@ namespace NorsaNo.Web
                 Session["iOSFriendlyName"] = Request["iOSFriendlyName"];
             }
 
-            // An authorize request from a browser that is signed in already goes straight on.
+            // An authorize or WS-Federation request from a browser that is signed in already goes
+            // straight on.
             var cookieUser = WebEnvironment.LoginUserIDFromPostAuthCookie;
-            if (Request.HttpMethod == "GET" && IsAuthorizeRequest() && !cookieUser.Equals("EMPTY", StringComparison.OrdinalIgnoreCase))
+            if (Request.HttpMethod == "GET" && !cookieUser.Equals("EMPTY", StringComparison.OrdinalIgnoreCase))
             {
-                Continue();
-                return;
+                if (IsAuthorizeRequest())
+                {
+                    Continue();
+                    return;
+                }
+                if (Request.QueryString["wa"] != null)
+                {
+                    NorsaNo.IdentityModel.WSFederation.WSFedService.Start();
+                    return;
+                }
             }
 
             _machine = CurrentContext.Machine;
@@ -231,7 +240,15 @@ namespace NorsaNo.Web
             Response.Cookies.Add(new HttpCookie(ApplianceEnvironment.PostAuthCookieName, FormsAuthentication.Encrypt(ticket)) { HttpOnly = true });
             _signedIn = userId;
             if (IsAuthorizeRequest())
+            {
                 Continue();
+            }
+            else if (Request.QueryString["wa"] != null)
+            {
+                // The WS-Federation request goes on once the browser holds the token.
+                Response.Redirect(Request.RawUrl, false);
+                Context.ApplicationInstance.CompleteRequest();
+            }
         }
 
         /// <summary>

@@ -73,6 +73,19 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void A_WS_Federation_request_goes_on_after_the_sign_in()
+        {
+            var site = Site.WithSettings("GUIMode", "KIOSK_MODE", "KioskMode", "true");
+            var browser = new Browser(site);
+            const string request = Page + "?wa=wsignin1.0&wtrealm=urn%3Aapp";
+            browser.Get(request);
+            var done = browser.Post(request, new NameValueCollection { { "user", "alice" }, { "password", "Alice-Passw0rd" } });
+            Assert.Equal(302, done.Status);
+            Assert.EndsWith("/NorsaNo.aspx?wa=wsignin1.0&wtrealm=urn%3Aapp", done.Header("Location"));
+            Assert.True(browser.Cookies.ContainsKey("sa_postauth"));
+        }
+
+        [Fact]
         public void Voice_email_oath_questions_and_pin_are_second_factors()
         {
             var site = Site.Start();
