@@ -12,6 +12,7 @@ namespace NorsaNo.Web
         protected void Application_Start(object sender, EventArgs e)
         {
             RegisterRoutes(RouteTable.Routes);
+            Jose.JWT.DefaultSettings.RegisterJwe(Jose.JweEncryption.A256GCM, new AesGcmJwe());
         }
 
         public static void RegisterRoutes(RouteCollection routes)

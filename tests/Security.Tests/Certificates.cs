@@ -1,12 +1,14 @@
 using System;
 using System.IO;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace Security.Tests
 {
     /// <summary>
     /// The tests' signing certificate (Data/signing.pfx), put into the machine store where the code
-    /// looks it up by serial.
+    /// looks it up by serial, with its private key where Mono finds it for the store certificate: in
+    /// a key container named after Mono's hash of the certificate (see host/InstallCertificate.cs).
     /// </summary>
     public static class Certificates
     {
@@ -20,6 +22,11 @@ namespace Security.Tests
             if (store.Certificates.Find(X509FindType.FindByThumbprint, pfx.Thumbprint, false).Count == 0)
                 store.Add(new X509Certificate2(pfx.RawData));
             store.Close();
+            var mono = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+            var hash = (byte[])mono.GetProperty("Hash").GetValue(Activator.CreateInstance(mono, pfx.RawData));
+            var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", ""), Flags = CspProviderFlags.UseMachineKeyStore });
+            key.PersistKeyInCsp = true;
+            key.ImportParameters(((RSA)pfx.PrivateKey).ExportParameters(true));
             return pfx;
         }
     }

@@ -146,9 +146,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Configuration
         /// </summary>
         [ConfigurationProperty("scopeRestrictions")]
         [ConfigurationCollection(typeof(NameValueConfigurationElement), AddItemName = "add")]
-        public NameValueConfigurationCollection ScopeRestrictions
+        public NameValueElementCollection ScopeRestrictions
         {
-            get { return base["scopeRestrictions"] as NameValueConfigurationCollection; }
+            get { return base["scopeRestrictions"] as NameValueElementCollection; }
         }
 
         /// <summary>
@@ -156,9 +156,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Configuration
         /// </summary>
         [ConfigurationProperty("redirectUris")]
         [ConfigurationCollection(typeof(NameValueConfigurationElement), AddItemName = "add")]
-        public NameValueConfigurationCollection RedirectUris
+        public NameValueElementCollection RedirectUris
         {
-            get { return base["redirectUris"] as NameValueConfigurationCollection; }
+            get { return base["redirectUris"] as NameValueElementCollection; }
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Linq;
 
 namespace NorsaNo.IdentityModel.OpenIDConnect.Configuration
 {
@@ -50,5 +51,19 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Configuration
         protected override ConfigurationElement CreateNewElement() { return new ClaimElement(); }
 
         protected override object GetElementKey(ConfigurationElement element) { return ((ClaimElement)element).Name; }
+    }
+
+    /// <summary>
+    /// The &lt;add name=... value=...&gt; pairs of a client, keyed by name; AllKeys gives the
+    /// names. It does what NameValueConfigurationCollection does, whose AllKeys throws under Mono
+    /// (it casts the keys' object[] to string[]).
+    /// </summary>
+    public class NameValueElementCollection : ConfigurationElementCollection
+    {
+        public string[] AllKeys { get { return BaseGetAllKeys().Cast<string>().ToArray(); } }
+
+        protected override ConfigurationElement CreateNewElement() { return new NameValueConfigurationElement(string.Empty, string.Empty); }
+
+        protected override object GetElementKey(ConfigurationElement element) { return ((NameValueConfigurationElement)element).Name; }
     }
 }

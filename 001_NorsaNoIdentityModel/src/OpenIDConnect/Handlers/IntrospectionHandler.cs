@@ -338,9 +338,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 if (ctxUser != null)
                 {
                     var consentService = new ConsentService();
-                    // Consents are looked up by the current request user's name, not by the
-                    // token's subject.
-                    var storedConsents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, HttpContext.Current.User.Identity.Name, ctxUser);
+                    var storedConsents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, ctxUser.UserID, ctxUser);
 
                     if (storedConsents != null)
                     {
@@ -370,7 +368,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 if (ctxUser != null)
                 {
                     var consentService = new ConsentService();
-                    var storedConsents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, HttpContext.Current.User.Identity.Name, ctxUser);
+                    var storedConsents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, ctxUser.UserID, ctxUser);
 
                     if (storedConsents != null)
                     {

@@ -684,7 +684,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 if (User != null)
                 {
                     var consentService = new ConsentService();
-                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, HttpContext.Current.User.Identity.Name, User);
+                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, User.UserID, User);
 
                     if (consents != null)
                     {
@@ -722,7 +722,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 if (User != null && Client != null)
                 {
                     var consentService = new ConsentService();
-                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, HttpContext.Current.User.Identity.Name, User);
+                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, User.UserID, User);
 
                     if (consents != null)
                     {
@@ -749,7 +749,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 if (User != null && RefreshToken != null)
                 {
                     var consentService = new ConsentService();
-                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, HttpContext.Current.User.Identity.Name, User);
+                    var consents = consentService.RetrieveConsentsFromProfile(_oIdcService.Realm.ConsentProperty, User.UserID, User);
 
                     if (consents != null)
                     {

@@ -8,7 +8,6 @@ using NorsaNo.IdentityModel.OpenIDConnect.Extensions;
 
 using MFA.WebControls;
 using MFA.Utilities;
-using MFA.WebControls.Enums;
 
 namespace NorsaNo.IdentityModel.OpenIDConnect.Services
 {

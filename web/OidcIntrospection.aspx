@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="NorsaNo.IdentityModel.OpenIDConnect.Endpoints.IntrospectionEndpoint" %>
