@@ -22,9 +22,14 @@ static class InstallCertificate
         store.Close();
 
         var container = BitConverter.ToString(new Mono.Security.X509.X509Certificate(pfx.RawData).Hash).Replace("-", "");
-        var rsa = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore });
-        rsa.PersistKeyInCsp = true;
+        var csp = new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore };
+        // Mono keeps a container's first key (setting PersistKeyInCsp stores the key it has then):
+        // drop an earlier container, and persist only after the import.
+        using (var earlier = new RSACryptoServiceProvider(csp))
+            earlier.PersistKeyInCsp = false;
+        var rsa = new RSACryptoServiceProvider(csp);
         rsa.ImportParameters(key);
+        rsa.PersistKeyInCsp = true;
 
         Console.WriteLine("Installed certificate " + pfx.SerialNumber + " (" + pfx.Subject + ")");
         return 0;

@@ -24,9 +24,16 @@ namespace Security.Tests
             store.Close();
             var mono = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
             var hash = (byte[])mono.GetProperty("Hash").GetValue(Activator.CreateInstance(mono, pfx.RawData));
-            var key = new RSACryptoServiceProvider(new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", ""), Flags = CspProviderFlags.UseMachineKeyStore });
-            key.PersistKeyInCsp = true;
-            key.ImportParameters(((RSA)pfx.PrivateKey).ExportParameters(true));
+            var container = new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", ""), Flags = CspProviderFlags.UseMachineKeyStore };
+            // Mono keeps a container's first key: an earlier one goes, and the key is stored only
+            // once imported.
+            using (var earlier = new RSACryptoServiceProvider(container))
+                earlier.PersistKeyInCsp = false;
+            using (var key = new RSACryptoServiceProvider(container))
+            {
+                key.ImportParameters(((RSA)pfx.PrivateKey).ExportParameters(true));
+                key.PersistKeyInCsp = true;
+            }
             return pfx;
         }
     }

@@ -87,11 +87,11 @@ namespace Security.Tests
         }
 
         /// <summary>
-        /// Alice's tokens by the authorization code flow for these scopes.
+        /// The user's tokens by the authorization code flow for these scopes.
         /// </summary>
-        public static JObject CodeFlow(Site site, string scope)
+        public static JObject CodeFlow(Site site, string scope, string user = "alice")
         {
-            var code = Authorize(SignedIn(site), CodeQuery + scope)["code"];
+            var code = Authorize(SignedIn(site, user), CodeQuery + scope)["code"];
             var response = Token(site, new NameValueCollection { { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", Callback } }, Basic("webapp", WebAppSecret));
             Assert.Equal(200, response.Status);
             return JObject.Parse(response.Body);

@@ -34,5 +34,64 @@ namespace Security.Tests
             Assert.Equal("Alice", (string)id["given_name"]);
             Assert.Equal(Oidc.HalfHash((string)tokens["access_token"]), (string)id["at_hash"]);
         }
+    
+        [Fact]
+        public void Id_tokens_of_the_implicit_and_hybrid_flows_hash_what_comes_with_them()
+        {
+            var browser = Oidc.SignedIn(Oidc.Site);
+
+            var implicitAnswer = Oidc.Authorize(browser, "response_type=id_token%20token&client_id=webapp&redirect_uri=" + Oidc.Callback + "&scope=openid&state=s2&nonce=n2");
+            Assert.Equal("s2", implicitAnswer["state"]);
+            Assert.Equal("Bearer", implicitAnswer["token_type"]);
+            var id = Oidc.Payload(implicitAnswer["id_token"]);
+            Assert.Equal("n2", (string)id["nonce"]);
+            Assert.Equal(Oidc.HalfHash(implicitAnswer["access_token"]), (string)id["at_hash"]);
+            Assert.Null(id["c_hash"]);
+
+            var hybridAnswer = Oidc.Authorize(browser, "response_type=code%20id_token&client_id=webapp&redirect_uri=" + Oidc.Callback + "&scope=openid&nonce=n3");
+            id = Oidc.Payload(hybridAnswer["id_token"]);
+            Assert.Equal(Oidc.HalfHash(hybridAnswer["code"]), (string)id["c_hash"]);
+            Assert.Null(id["at_hash"]);
+            Assert.Null(hybridAnswer["access_token"]);
+        }
+
+        [Fact]
+        public void Form_post_answers_with_a_page_that_posts_the_code_to_the_client()
+        {
+            var response = Oidc.SignedIn(Oidc.Site).Get("http://localhost/OidcAuthorize.aspx?" + Oidc.CodeQuery + "openid&response_mode=form_post");
+
+            Assert.Equal(200, response.Status);
+            Assert.Contains("<form method=\"post\" action=\"" + Oidc.Callback + "\">", response.Body);
+            Assert.Contains("<input type=\"hidden\" name=\"code\" value=\"", response.Body);
+            Assert.Contains("<input type=\"hidden\" name=\"state\" value=\"s1\" />", response.Body);
+        }
+
+        [Theory]
+        [InlineData("response_type=code&client_id=webapp&redirect_uri=http://127.0.0.1:8080/other&scope=openid", "unauthorized_client")]
+        [InlineData("response_type=code&client_id=webapp&redirect_uri=http://sso.example/callback&scope=openid", "invalid_request")]
+        [InlineData("response_type=code&client_id=unknown&redirect_uri=http://127.0.0.1:8080/callback&scope=openid", "invalid_request")]
+        public void Requests_from_an_untrusted_client_or_address_are_shown_not_redirected(string query, string error)
+        {
+            var response = Oidc.SignedIn(Oidc.Site).Get("http://localhost/OidcAuthorize.aspx?" + query);
+
+            Assert.Equal(400, response.Status);
+            Assert.Null(response.Header("Location"));
+            Assert.Contains("<h1>" + error + "</h1>", response.Body);
+        }
+
+        [Theory]
+        [InlineData("response_type=code%20token&state=s9", "invalid_request")]
+        [InlineData("response_type=unknown&state=s9&scope=openid", "unsupported_response_type")]
+        [InlineData("response_type=code&state=s9&scope=openid%20unknown", "invalid_scope")]
+        [InlineData("response_type=code&state=s9&scope=openid&max_age=-1", "invalid_request")]
+        [InlineData("response_type=id_token&state=s9&scope=openid", "invalid_request")]
+        public void Invalid_requests_of_a_trusted_client_go_back_to_it_with_the_error(string query, string error)
+        {
+            var answer = Oidc.Authorize(Oidc.SignedIn(Oidc.Site), query + "&client_id=webapp&redirect_uri=" + Oidc.Callback);
+
+            Assert.Equal(error, answer["error"]);
+            Assert.Equal("s9", answer["state"]);
+            Assert.Null(answer["code"]);
+        }
     }
 }

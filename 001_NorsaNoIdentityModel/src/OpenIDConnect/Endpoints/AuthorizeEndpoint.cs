@@ -56,7 +56,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Endpoints
                 if (!_authorizeHandler.IsValid && _authorizeHandler.ErrorType == AuthErrorType.Unsafe)
                 {
                     Debug.Show(string.Format("[AuthorizeEndpoint].[OnInit]: Request refused without redirect: {0}", _authorizeHandler.ErrorDescription));
-                    Response.StatusCode = Constants.ErrorStatusCodeMapping[_authorizeHandler.Error];
+                    // 400 even for unauthorized_client: forms authentication would turn a 401 into a
+                    // redirect to the sign-in page.
+                    Response.StatusCode = 400;
                     Response.Write(string.Format("<html><body><h1>{0}</h1><p>{1}</p></body></html>", HttpUtility.HtmlEncode(_authorizeHandler.Error), HttpUtility.HtmlEncode(_authorizeHandler.ErrorDescription)));
                     return;
                 }

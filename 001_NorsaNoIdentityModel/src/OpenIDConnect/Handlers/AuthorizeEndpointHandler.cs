@@ -238,9 +238,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                                 break;
                         }
 
-                        // ScopesRaw is null if scope was missing from the request, and Trim would
-                        // then throw.
-                        ScopesRaw = ScopesRaw.Trim();
+                        ScopesRaw = ScopesRaw?.Trim();
                         if (string.IsNullOrWhiteSpace(ScopesRaw))
                         {
                             Debug.Show("[AuthorizeEndpointHandler].[ValidateParameters]: Scopes are empty.");
