@@ -5,7 +5,8 @@ using System.Web.Routing;
 namespace NorsaNo.Web
 {
     /// <summary>
-    /// The application class of Global.asax: registers the routes of the site.
+    /// The application class of Global.asax: registers the routes of the site and the AES-GCM of
+    /// encrypted tokens.
     /// </summary>
     public class Global : HttpApplication
     {

@@ -234,9 +234,8 @@ namespace NorsaNo.Web
         {
             var userId = CurrentContext.CurrentUser.UserID;
             FormsAuthentication.SetAuthCookie(userId, false);
-            var realm = Tools.GetRealmNumber();
             var ticket = new FormsAuthenticationTicket(Convert.ToInt16(ApplianceEnvironment.SharedSecret), userId, DateTime.Now,
-                DateTime.Now.AddMinutes(FormsAuthentication.Timeout.TotalMinutes), false, "NorsaNo" + (realm < 0 ? "" : realm.ToString()) + "," + userId);
+                DateTime.Now.AddMinutes(FormsAuthentication.Timeout.TotalMinutes), false, Tools.RealmName() + "," + userId);
             Response.Cookies.Add(new HttpCookie(ApplianceEnvironment.PostAuthCookieName, FormsAuthentication.Encrypt(ticket)) { HttpOnly = true });
             _signedIn = userId;
             if (IsAuthorizeRequest())

@@ -276,7 +276,7 @@ namespace Security.Tests
                 var pair = cookie.Value.Split(';')[0];
                 var name = pair.Substring(0, pair.IndexOf('='));
                 var value = pair.Substring(pair.IndexOf('=') + 1);
-                if (value.Length == 0 || cookie.Value.Contains("expires=Mon, 11-Oct-1999") || cookie.Value.Contains("1999"))
+                if (value.Length == 0 || cookie.Value.Contains("1999"))
                     Cookies.Remove(name);
                 else
                     Cookies[name] = value;

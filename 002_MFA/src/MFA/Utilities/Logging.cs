@@ -71,8 +71,7 @@ namespace MFA.Utilities
             var file = Tools.ReadAppSettings("LogFile", "");
             if (string.IsNullOrEmpty(file) || level > Tools.ReadIntAppSettings("LogLevel", LOGINFO))
                 return;
-            if (!Path.IsPathRooted(file))
-                file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+            file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             var line = string.Format("{0:yyyy-MM-dd HH:mm:ss.fff}\t{1}\t{2}\t{3}\t{4}{5}", DateTime.UtcNow, level, eventId, userId, message, Environment.NewLine);
             try
             {

@@ -55,7 +55,10 @@ namespace MFA.Utilities
             return ReadIntAppSettings("RealmNumber", -1);
         }
 
-        private static string RealmName()
+        /// <summary>
+        /// The realm's name: "NorsaNo" with the realm number, if any.
+        /// </summary>
+        public static string RealmName()
         {
             var realm = GetRealmNumber();
             return "NorsaNo" + (realm < 0 ? "" : realm.ToString());

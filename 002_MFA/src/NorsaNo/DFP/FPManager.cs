@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
-using System.Web;
+using NorsaNo.Foundation;
 using Newtonsoft.Json;
 using NorsaNo.Foundation.Interface;
 
@@ -160,8 +160,7 @@ namespace NorsaNo.DFP
         public static Dictionary<string, IFingerprint> GetFPs(string userKey)
         {
             var fps = new Dictionary<string, IFingerprint>();
-            var stored = HttpContext.Current.Profile.GetPropertyValue(Property) as object[];
-            foreach (var json in (stored ?? new object[0]).OfType<string>())
+            foreach (var json in ProfileTexts.Read(Property))
             {
                 var fp = JsonConvert.DeserializeObject<Fingerprint>(json);
                 fp.History = Newest(fp.History ?? new Stack<FingerprintHistoryItem>());
@@ -173,16 +172,12 @@ namespace NorsaNo.DFP
 
         public static void SetFPs(string userKey, Dictionary<string, IFingerprint> fps, bool callSave)
         {
-            HttpContext.Current.Profile.SetPropertyValue(Property, fps.Values.Select(fp => (object)JsonConvert.SerializeObject(fp)).ToArray());
-            if (callSave)
-                HttpContext.Current.Profile.Save();
+            ProfileTexts.Write(Property, fps.Values.Select(fp => JsonConvert.SerializeObject(fp)), callSave);
         }
 
         public static void ClearFPs(bool callSave)
         {
-            HttpContext.Current.Profile.SetPropertyValue(Property, new object[0]);
-            if (callSave)
-                HttpContext.Current.Profile.Save();
+            ProfileTexts.Write(Property, new string[0], callSave);
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using System.Web;
 using MFA.Utilities;
-using NorsaNo.Foundation;
 using NorsaNo.Foundation.Interface;
 
 namespace NorsaNo.Environment
@@ -16,29 +14,12 @@ namespace NorsaNo.Environment
         private static string _licenseKey;
 
         /// <summary>
-        /// The company and appliance this installation runs for (CompanyClass resources), kept
-        /// once built.
+        /// The company and appliance this installation runs for (CompanyClass resources), kept in
+        /// the application once built.
         /// </summary>
         public static IApplianceInformation ApplianceInfo
         {
-            get
-            {
-                var info = HttpContext.Current != null ? HttpContext.Current.Application["ApplianceInformation"] as IApplianceInformation : null;
-                if (info == null)
-                {
-                    info = new ApplianceInformation
-                    {
-                        ApplianceGUID = new Guid(MFC.NorsaNo.License.CompanyClass.GetResource("ApplianceGUID")),
-                        ApplianceName = MFC.NorsaNo.License.CompanyClass.GetResource("ApplianceName"),
-                        CompanyGUID = new Guid(MFC.NorsaNo.License.CompanyClass.GetResource("CompanyGUID")),
-                        CompanyName = MFC.NorsaNo.License.CompanyClass.GetResource("CompanyName"),
-                        ApplianceMachineName = System.Environment.MachineName
-                    };
-                    if (HttpContext.Current != null)
-                        HttpContext.Current.Application["ApplianceInformation"] = info;
-                }
-                return info;
-            }
+            get { return MFA.WebControls.CurrentContext.ApplianceInfo; }
         }
 
         /// <summary>

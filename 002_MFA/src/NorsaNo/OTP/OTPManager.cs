@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
+using NorsaNo.Foundation;
 using MFA.Utilities;
 using Newtonsoft.Json;
 using NorsaNo.Foundation.Enumeration;
@@ -78,8 +78,7 @@ namespace NorsaNo.OTP
         public static Dictionary<string, IOATHToken> GetTokens(string userKey)
         {
             var tokens = new Dictionary<string, IOATHToken>();
-            var stored = HttpContext.Current.Profile.GetPropertyValue(Property) as object[];
-            foreach (var data in (stored ?? new object[0]).OfType<string>())
+            foreach (var data in ProfileTexts.Read(Property))
             {
                 var token = JsonConvert.DeserializeObject<OATHToken>(Encryption.ParseSAData(userKey, data));
                 if (string.Equals(token.UserID, userKey, StringComparison.InvariantCultureIgnoreCase))
@@ -105,10 +104,7 @@ namespace NorsaNo.OTP
 
         public static void SetTokens(string userKey, Dictionary<string, IOATHToken> tokens, bool callSave)
         {
-            HttpContext.Current.Profile.SetPropertyValue(Property, tokens.Values
-                .Select(token => (object)Encryption.FormatSAData("", JsonConvert.SerializeObject(token), Encryption.DataVer.v2let)).ToArray());
-            if (callSave)
-                HttpContext.Current.Profile.Save();
+            ProfileTexts.Write(Property, tokens.Values.Select(token => Encryption.FormatSAData("", JsonConvert.SerializeObject(token), Encryption.DataVer.v2let)), callSave);
         }
     }
 }

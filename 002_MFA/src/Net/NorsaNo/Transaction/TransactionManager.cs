@@ -39,8 +39,7 @@ namespace Net.NorsaNo.Transaction
             var file = Tools.ReadAppSettings("TransactionLogFile", "");
             if (string.IsNullOrEmpty(file))
                 return;
-            if (!Path.IsPathRooted(file))
-                file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
+            file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
             lock (_lock)
                 File.AppendAllText(file, JsonConvert.SerializeObject(record) + System.Environment.NewLine);
         }

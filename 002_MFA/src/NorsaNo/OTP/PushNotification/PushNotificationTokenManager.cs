@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web;
+using NorsaNo.Foundation;
 using Newtonsoft.Json;
 using NorsaNo.Foundation.Enumeration;
 using NorsaNo.Foundation.Interface;
@@ -34,8 +34,7 @@ namespace NorsaNo.OTP.PushNotification
         public static Dictionary<string, IPushNotificationToken> GetTokens(string userKey)
         {
             var tokens = new Dictionary<string, IPushNotificationToken>();
-            var stored = HttpContext.Current.Profile.GetPropertyValue(Property) as object[];
-            foreach (var json in (stored ?? new object[0]).OfType<string>())
+            foreach (var json in ProfileTexts.Read(Property))
             {
                 var token = JsonConvert.DeserializeObject<PushNotificationToken>(json);
                 if (string.Equals(token.UserID, userKey, StringComparison.InvariantCultureIgnoreCase))
@@ -56,9 +55,7 @@ namespace NorsaNo.OTP.PushNotification
 
         public static void SetTokens(string userKey, Dictionary<string, IPushNotificationToken> tokens, bool callSave)
         {
-            HttpContext.Current.Profile.SetPropertyValue(Property, tokens.Values.Select(token => (object)JsonConvert.SerializeObject(token)).ToArray());
-            if (callSave)
-                HttpContext.Current.Profile.Save();
+            ProfileTexts.Write(Property, tokens.Values.Select(token => JsonConvert.SerializeObject(token)), callSave);
         }
     }
 }
