@@ -18,7 +18,7 @@ if [ ! -f "$run/signing.pfx" ]; then
   openssl pkcs12 -export -in "$run/signing.crt" -inkey "$run/signing.key" -passout pass:norsano \
     -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$run/signing.pfx"
 fi
-mcs -nologo -r:Mono.Security.dll -out:"$run/InstallCertificate.exe" "$root/host/InstallCertificate.cs"
+mcs -nologo -out:"$run/InstallCertificate.exe" "$root/host/InstallCertificate.cs"
 mono "$run/InstallCertificate.exe" "$run/signing.pfx" norsano
 
 sed -e "s#@ROOT@#$root#g" -e "s#@RUN@#$run#g" "$root/host/nginx.conf" > "$run/nginx.conf"

@@ -1,7 +1,7 @@
 // Installs the realm's signing certificate with its private key into Mono's machine store
 // (LocalMachine\My), replacing any certificate there with the same serial number. Mono hands back
 // the private key of a store certificate only when a key container named after the certificate's
-// hash exists, so the key is persisted in such a container.
+// hash exists, so the key is persisted in such a container. The tests install theirs with it too.
 // Usage: mono InstallCertificate.exe <file.pfx> <password>
 using System;
 using System.Security.Cryptography;
@@ -11,7 +11,14 @@ static class InstallCertificate
 {
     static int Main(string[] args)
     {
-        var pfx = new X509Certificate2(args[0], args[1], X509KeyStorageFlags.Exportable);
+        var pfx = Install(args[0], args[1]);
+        Console.WriteLine("Installed certificate " + pfx.SerialNumber + " (" + pfx.Subject + ")");
+        return 0;
+    }
+
+    public static X509Certificate2 Install(string file, string password)
+    {
+        var pfx = new X509Certificate2(file, password, X509KeyStorageFlags.Exportable);
         var key = ((RSA)pfx.PrivateKey).ExportParameters(true);
 
         var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -21,17 +28,19 @@ static class InstallCertificate
         store.Add(new X509Certificate2(pfx.RawData));
         store.Close();
 
-        var container = BitConverter.ToString(new Mono.Security.X509.X509Certificate(pfx.RawData).Hash).Replace("-", "");
-        var csp = new CspParameters { KeyContainerName = container, Flags = CspProviderFlags.UseMachineKeyStore };
+        // Mono's own hash of the certificate (Mono.Security, which only Mono has).
+        var mono = Type.GetType("Mono.Security.X509.X509Certificate, Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756");
+        var hash = (byte[])mono.GetProperty("Hash").GetValue(Activator.CreateInstance(mono, pfx.RawData));
+        var csp = new CspParameters { KeyContainerName = BitConverter.ToString(hash).Replace("-", ""), Flags = CspProviderFlags.UseMachineKeyStore };
         // Mono keeps a container's first key (setting PersistKeyInCsp stores the key it has then):
         // drop an earlier container, and persist only after the import.
         using (var earlier = new RSACryptoServiceProvider(csp))
             earlier.PersistKeyInCsp = false;
-        var rsa = new RSACryptoServiceProvider(csp);
-        rsa.ImportParameters(key);
-        rsa.PersistKeyInCsp = true;
-
-        Console.WriteLine("Installed certificate " + pfx.SerialNumber + " (" + pfx.Subject + ")");
-        return 0;
+        using (var rsa = new RSACryptoServiceProvider(csp))
+        {
+            rsa.ImportParameters(key);
+            rsa.PersistKeyInCsp = true;
+        }
+        return pfx;
     }
 }
