@@ -50,6 +50,15 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void Saved_consents_keep_the_users_security_questions()
+        {
+            var site = Oidc.Start();
+            Oidc.CodeFlow(site, "openid");
+            Oidc.CodeFlow(site, "openid");
+            SignInTests.SignInWithQuestions(site);
+        }
+
+        [Fact]
         public void Refresh_token_gives_new_tokens_until_it_is_revoked()
         {
             var refreshToken = (string)Oidc.CodeFlow(Oidc.Site, "openid%20offline_access")["refresh_token"];

@@ -85,6 +85,20 @@ namespace Security.Tests
             Assert.True(browser.Cookies.ContainsKey("sa_postauth"));
         }
 
+        /// <summary>
+        /// alice's sign-in with her security questions as the second factor.
+        /// </summary>
+        public static void SignInWithQuestions(Site site)
+        {
+            var browser = AtSelection(site);
+            var questions = Post(browser, "method", "KBA");
+            Assert.Equal("Browser_RegistrationMethod_KBA", State(questions));
+            var answers = Regex.Match(questions.Body, @"<p>([^<]*); ([^<]*); ([^<]*)</p>").Groups.Cast<Group>().Skip(1)
+                .Select(q => q.Value == "First pet?" ? "Rex" : q.Value == "Home town?" ? "Springfield" : "Blue");
+            Assert.Equal("Kiosk_Check_Password", State(Post(browser, "code", string.Join(";", answers))));
+            FinishWithPassword(browser);
+        }
+
         [Fact]
         public void Voice_email_oath_questions_and_pin_are_second_factors()
         {
@@ -108,13 +122,7 @@ namespace Security.Tests
             Assert.Equal("Kiosk_Check_Password", State(Post(browser, "code", totp)));
             FinishWithPassword(browser);
 
-            browser = AtSelection(site);
-            var questions = Post(browser, "method", "KBA");
-            Assert.Equal("Browser_RegistrationMethod_KBA", State(questions));
-            var answers = Regex.Match(questions.Body, @"<p>([^<]*); ([^<]*); ([^<]*)</p>").Groups.Cast<Group>().Skip(1)
-                .Select(q => q.Value == "First pet?" ? "Rex" : q.Value == "Home town?" ? "Springfield" : "Blue");
-            Assert.Equal("Kiosk_Check_Password", State(Post(browser, "code", string.Join(";", answers))));
-            FinishWithPassword(browser);
+            SignInWithQuestions(site);
 
             browser = AtSelection(site);
             Assert.Equal("Browser_RegistrationMethod_PIN", State(Post(browser, "method", "PIN")));
@@ -213,33 +221,46 @@ namespace Security.Tests
             return site.Run(() => new ContextUser("alice").Fingerprints.Count);
         }
 
-        [Fact]
-        public void A_registered_browser_is_recognised_by_its_cookie_and_its_fingerprint()
+        private static void SecondFactor(Site site, Browser browser, string nextState)
         {
-            var site = Site.WithSettings("GUIMode", "SequentialAuth", "FunctionalTokens", "UBC_Files");
-            var browser = new Browser(site);
-            for (var i = 0; i < 2; i++)
-            {
-                Post(browser, "restart", "");
-                Assert.Equal("Cookie_Check_Password", State(Post(browser, "user", "alice")));
-                FinishWithPassword(browser);
-                Assert.True(browser.Cookies.ContainsKey("sa_token.NorsaNo1"));
-                Assert.Equal(1, MobileCount(site));
-            }
+            Post(browser, "method", "fONE_OTP", "target", "+15550100101");
+            Assert.Equal(nextState, State(Post(browser, "code", Code(Outbox(site)))));
+        }
+
+        [Fact]
+        public void A_new_browser_is_registered_after_its_second_factor_and_recognised_by_its_cookie_and_its_fingerprint()
+        {
+            var site = Site.WithSettings("FunctionalTokens", "UBC_Files");
+            var browser = AtSelection(site);
+            SecondFactor(site, browser, "Cookie_Check_Password");
+            FinishWithPassword(browser);
+            Assert.True(browser.Cookies.ContainsKey("sa_token.NorsaNo1"));
+            Assert.Equal(1, MobileCount(site));
+            Post(browser, "restart", "");
+            Assert.Equal("Cookie_Check_Password", State(Post(browser, "user", "alice")));
+            FinishWithPassword(browser);
+
+            site = Site.WithSettings("GUIMode", "KIOSK_MODE", "FunctionalTokens", "UBC_Files");
             browser = new Browser(site);
             browser.Get(Page);
-            Post(browser, "user", "alice");
-            FinishWithPassword(browser);
-            Assert.Equal(2, MobileCount(site));
+            Assert.Equal("Browser_RegistrationMethod_Selection", State(Post(browser, "user", "alice", "password", "Alice-Passw0rd")));
+            SecondFactor(site, browser, "Success");
+            Post(browser, "restart", "");
+            Assert.Equal("Success", State(Post(browser, "user", "alice", "password", "Alice-Passw0rd")));
 
-            site = Site.WithSettings("GUIMode", "SequentialAuth", "FunctionalTokens", "Finger_Print");
+            site = Site.WithSettings("FunctionalTokens", "Finger_Print");
             foreach (var screen in new[] { "1920x1080", "1920x1080", "800x600" })
             {
                 var other = screen == "800x600";
+                var known = FingerprintCount(site) > 0 && !other;
                 browser = new Browser(site);
                 browser.Get(Page);
                 Assert.Equal("Browser_SecondFactorFingerPrint_Check", State(Post(browser, "user", "alice")));
-                Assert.Equal("FingerPrint_Check_Password", State(Post(browser, "plugins", other ? "" : "pdf", "fonts", other ? "Serif" : "Arial", "screen", screen, "timezone", other ? "300" : "-60", "cookieEnabled", "true")));
+                var state = State(Post(browser, "plugins", other ? "" : "pdf", "fonts", other ? "Serif" : "Arial", "screen", screen, "timezone", other ? "300" : "-60", "cookieEnabled", "true"));
+                if (known)
+                    Assert.Equal("FingerPrint_Check_Password", state);
+                else
+                    SecondFactor(site, browser, "FingerPrint_Check_Password");
                 FinishWithPassword(browser);
             }
             Assert.Equal(2, FingerprintCount(site));

@@ -1883,10 +1883,10 @@ namespace MFA.WebControls {
                 HttpContext.Current.Profile.SetPropertyValue("AuxID9", _auxID9);
                 HttpContext.Current.Profile.SetPropertyValue("AuxID10", _auxID10);
                 HttpContext.Current.Profile.SetPropertyValue("kbq1", _kbq1);
-                HttpContext.Current.Profile.SetPropertyValue("kbq2", _kbq2);
+                HttpContext.Current.Profile.SetPropertyValue("kbq2", string.Join(";", this.KbqList));
                 HttpContext.Current.Profile.SetPropertyValue("kbq3", this.HelpDeskKbq);
                 HttpContext.Current.Profile.SetPropertyValue("kba1", _kba1);
-                HttpContext.Current.Profile.SetPropertyValue("kba2", _kba2);
+                HttpContext.Current.Profile.SetPropertyValue("kba2", string.Join(";", this.KbaList));
                 HttpContext.Current.Profile.SetPropertyValue("kba3", this.HelpDeskKba);
                 HttpContext.Current.Profile.SetPropertyValue("pinHash", _pinHash);
                 foreach (var ep in this.ExtProperties) {
