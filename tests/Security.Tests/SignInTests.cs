@@ -249,15 +249,15 @@ namespace Security.Tests
             Assert.Equal("Success", State(Post(browser, "user", "alice", "password", "Alice-Passw0rd")));
 
             site = Site.WithSettings("FunctionalTokens", "Finger_Print");
-            foreach (var screen in new[] { "1920x1080", "1920x1080", "800x600" })
+            foreach (var step in new[] { "1920x1080:new", "1920x1080:known", "800x600:new" })
             {
+                var screen = step.Split(':')[0];
                 var other = screen == "800x600";
-                var known = FingerprintCount(site) > 0 && !other;
                 browser = new Browser(site);
                 browser.Get(Page);
                 Assert.Equal("Browser_SecondFactorFingerPrint_Check", State(Post(browser, "user", "alice")));
                 var state = State(Post(browser, "plugins", other ? "" : "pdf", "fonts", other ? "Serif" : "Arial", "screen", screen, "timezone", other ? "300" : "-60", "cookieEnabled", "true"));
-                if (known)
+                if (step.EndsWith(":known"))
                     Assert.Equal("FingerPrint_Check_Password", state);
                 else
                     SecondFactor(site, browser, "FingerPrint_Check_Password");
