@@ -41,6 +41,18 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void An_authorization_code_gives_tokens_once()
+        {
+            var code = Oidc.Authorize(Oidc.SignedIn(Oidc.Site), Oidc.CodeQuery + "openid")["code"];
+            var redeem = new NameValueCollection { { "grant_type", "authorization_code" }, { "code", code }, { "redirect_uri", Oidc.Callback } };
+
+            Assert.Equal(200, Oidc.Token(Oidc.Site, redeem, Oidc.Basic("webapp", Oidc.WebAppSecret)).Status);
+            var again = Oidc.Token(Oidc.Site, redeem, Oidc.Basic("webapp", Oidc.WebAppSecret));
+            Assert.Equal(400, again.Status);
+            Assert.Equal("invalid_grant", (string)JObject.Parse(again.Body)["error"]);
+        }
+
+        [Fact]
         public void Password_grant_is_refused_without_a_licence()
         {
             var response = Oidc.Token(Oidc.Site, new NameValueCollection { { "grant_type", "password" }, { "scope", "openid" }, { "username", "alice" }, { "password", "Alice-Passw0rd" } }, Oidc.Basic("service", Oidc.ServiceSecret));

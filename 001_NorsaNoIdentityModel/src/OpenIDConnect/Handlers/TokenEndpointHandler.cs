@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Security.Claims;
 using System.Text;
 using System.Web;
+using System.Web.Caching;
 using System.Web.Security;
 using Net.NorsaNo.Transaction;
 using Newtonsoft.Json;
@@ -297,6 +298,15 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                     IsValid = false;
                     Error = "invalid_request";
                     ErrorDescription = "Invalid redirect_uri.";
+                }
+                else if (HttpRuntime.Cache.Add("oidc-code-" + JsonConvert.SerializeObject(AuthCode), AuthCode, null, AuthCode.exp, Cache.NoSlidingExpiration, CacheItemPriority.NotRemovable, null) != null)
+                {
+                    // A code is redeemed once: this process keeps the redeemed ones until they expire.
+                    Debug.Show(String.Format("[TokenEndpointHandler].[ValidateAuthorizationCodeFlow]: Authorization code was already redeemed."));
+
+                    IsValid = false;
+                    Error = "invalid_grant";
+                    ErrorDescription = "Invalid code.";
                 }
                 else
                 {
