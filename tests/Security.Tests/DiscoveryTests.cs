@@ -10,18 +10,22 @@ namespace Security.Tests
     public class DiscoveryTests
     {
         [Fact]
-        public void Metadata_takes_issuer_from_configuration_and_endpoints_from_the_request()
+        public void Metadata_publishes_the_endpoints_under_the_configured_issuer_else_under_the_request_address()
         {
             var response = new Browser().Get("http://sso.example:8443/.well-known/OpenID-Configuration.json");
 
             Assert.Equal(200, response.Status);
             var doc = JObject.Parse(response.Body);
             Assert.Equal("http://127.0.0.1:8080", (string)doc["issuer"]);
-            Assert.Equal("http://sso.example:8443/NorsaNo.aspx", (string)doc["authorization_endpoint"]);
-            Assert.Equal("http://sso.example:8443/OidcToken.aspx", (string)doc["token_endpoint"]);
-            Assert.Equal("http://sso.example:8443/.well-known/jwks", (string)doc["jwks_uri"]);
+            Assert.Equal("http://127.0.0.1:8080/NorsaNo.aspx", (string)doc["authorization_endpoint"]);
+            Assert.Equal("http://127.0.0.1:8080/OidcToken.aspx", (string)doc["token_endpoint"]);
+            Assert.Equal("http://127.0.0.1:8080/.well-known/jwks", (string)doc["jwks_uri"]);
             Assert.Equal(new[] { "openid", "profile", "email", "offline_access" }, doc["scopes_supported"].Select(s => (string)s));
             Assert.Contains("sub", doc["claims_supported"].Select(s => (string)s));
+
+            var site = Site.Start(config => config.Descendants("realm").Single().SetAttributeValue("issuer", null));
+            doc = JObject.Parse(new Browser(site).Get("http://sso.example:8443/.well-known/openid-configuration").Body);
+            Assert.Equal("http://sso.example:8443/NorsaNo.aspx", (string)doc["authorization_endpoint"]);
         }
 
         [Fact]

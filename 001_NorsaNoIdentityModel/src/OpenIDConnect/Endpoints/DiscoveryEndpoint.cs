@@ -87,13 +87,14 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Endpoints
                                where claim.Discoverable
                                select claim.Name).ToList();
 
-                // The configured issuer is only a fallback. The request URL below replaces it
-                // whenever it can be read.
+                // The endpoints are published under the configured issuer. The request URL below
+                // is only the fallback when no issuer is configured.
                 var baseUrl = _oIdcService.Realm.Issuer.TrimEnd('/');
 
                 try
                 {
-                    baseUrl = Regex.Split(System.Web.HttpContext.Current.Request.Url.AbsoluteUri, ".well-known")[0].TrimEnd('/');                    
+                    if (string.IsNullOrWhiteSpace(baseUrl))
+                        baseUrl = Regex.Split(System.Web.HttpContext.Current.Request.Url.AbsoluteUri, ".well-known")[0].TrimEnd('/');                    
                 }
                 catch (Exception){ }
 
