@@ -99,6 +99,7 @@ namespace Security.Tests
         [InlineData("response_type=code&state=s9&scope=openid%20unknown", "invalid_scope")]
         [InlineData("response_type=code&state=s9&scope=openid&max_age=-1", "invalid_request")]
         [InlineData("response_type=id_token&state=s9&scope=openid", "invalid_request")]
+        [InlineData("response_type=id_token%20token&state=s9&scope=openid&nonce=n9&response_mode=query", "unsupported_response_type")]
         public void Invalid_requests_of_a_trusted_client_go_back_to_it_with_the_error(string query, string error)
         {
             var answer = Oidc.Authorize(Oidc.SignedIn(Oidc.Site), query + "&client_id=webapp&redirect_uri=" + Oidc.Callback);

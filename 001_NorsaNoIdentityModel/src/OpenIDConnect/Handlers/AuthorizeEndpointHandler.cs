@@ -192,12 +192,14 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                             // used.
                             ResponseMode = Constants.AllowedResponseModesForFlow[Flow].First();
                         }
-                        else if (!Constants.SupportedResponseModes.Contains(ResponseMode))
+                        else if (!Constants.AllowedResponseModesForFlow[Flow].Contains(ResponseMode))
                         {
                             Debug.Show(string.Format("[AuthorizeEndpointHandler].[ValidateParameters]: Response mode, {0}, is unsupported.", ResponseMode));
                             IsValid = false;
                             Error = "unsupported_response_type";
                             ErrorType = Models.AuthErrorType.Safe;
+                            // The error goes back in the flow's default mode.
+                            ResponseMode = Constants.AllowedResponseModesForFlow[Flow].First();
                             return;
                         }
 
@@ -391,9 +393,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 responseParams.Add("error_description", ErrorDescription);
                 responseParams.Add("state", State);
 
-                // An error can occur before ResponseMode is defaulted, so query mode is the
-                // fallback.
-                if (string.IsNullOrWhiteSpace(ResponseMode))
+                // An error can occur before ResponseMode is defaulted or checked, so query mode is
+                // the fallback.
+                if (!Constants.SupportedResponseModes.Contains(ResponseMode))
                 {
                     ResponseMode = "query";
                 }
