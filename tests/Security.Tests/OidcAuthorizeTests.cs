@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Specialized;
+using System.Linq;
+using System.Threading;
 using System.Web;
 using Xunit;
 
@@ -78,6 +80,18 @@ namespace Security.Tests
             Assert.Contains("<form method=\"post\" action=\"" + Oidc.Callback + "\">", response.Body);
             Assert.Contains("<input type=\"hidden\" name=\"code\" value=\"", response.Body);
             Assert.Contains("<input type=\"hidden\" name=\"state\" value=\"s1\" />", response.Body);
+        }
+
+        [Fact]
+        public void A_sign_in_time_older_than_max_age_is_renewed_in_an_http_only_cookie()
+        {
+            var browser = Oidc.SignedIn(Oidc.Site);
+            Oidc.Authorize(browser, Oidc.CodeQuery + "openid");
+            Thread.Sleep(1500);
+
+            var renewed = browser.Get("http://localhost/OidcAuthorize.aspx?" + Oidc.CodeQuery + "openid&max_age=1");
+
+            Assert.Contains("HttpOnly", renewed.Headers.Single(h => h.Key == "Set-Cookie" && h.Value.StartsWith("sa_opathn.NorsaNo1=")).Value);
         }
 
         [Theory]

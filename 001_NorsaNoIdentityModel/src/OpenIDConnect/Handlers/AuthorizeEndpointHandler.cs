@@ -566,6 +566,13 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                             //Cookie has expired, so we need to set a new one
                             var newTicket = new FormsAuthenticationTicket(Convert.ToInt16(ApplianceEnvironment.SharedSecret), User.UserID, DateTime.Now, DateTime.Now.AddMinutes(FormsAuthentication.Timeout.TotalMinutes), Tools.ReadBooleanAppSettings("FBAPersistence", false), string.Empty, FormsAuthentication.FormsCookiePath);
                             cachedCookie.Value = FormsAuthentication.Encrypt(newTicket);
+                            // A request cookie has only its value: it gets what a new one gets.
+                            cachedCookie.HttpOnly = true;
+                            cachedCookie.Domain = FormsAuthentication.CookieDomain;
+                            if (newTicket.IsPersistent)
+                            {
+                                cachedCookie.Expires = newTicket.Expiration;
+                            }
                             HttpContext.Current.Response.Cookies.Set(cachedCookie);
                             //use the new cookie
                             currentNow = newTicket.IssueDate.ToUniversalTime();
