@@ -1,4 +1,6 @@
 using System.Collections.Specialized;
+using System.Linq;
+using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -7,9 +9,9 @@ namespace Security.Tests
     [Collection("Oidc")]
     public class OidcIntrospectionTests
     {
-        private static Response Introspect(string token, string client = "webapp", string secret = Oidc.WebAppSecret)
+        private static Response Introspect(string token, string client = "webapp", string secret = Oidc.WebAppSecret, Site site = null)
         {
-            return new Browser(Oidc.Site).Post("http://localhost/OidcIntrospection.aspx", new NameValueCollection { { "token", token } }, Oidc.Basic(client, secret));
+            return new Browser(site ?? Oidc.Site).Post("http://localhost/OidcIntrospection.aspx", new NameValueCollection { { "token", token } }, Oidc.Basic(client, secret));
         }
 
         [Fact]
@@ -26,9 +28,18 @@ namespace Security.Tests
                 Assert.Equal("webapp", (string)answer["client_id"]);
                 Assert.Equal("alice", (string)answer["username"]);
                 Assert.NotNull((string)answer["exp"]);
+                Assert.Equal("offline_access openid", (string)answer["scope"]);
             }
-            Assert.Equal("offline_access openid", (string)access["scope"]);
-            Assert.Equal("offline_access,openid", (string)refresh["scope"]);
+        }
+
+        [Fact]
+        public void Without_consent_storage_the_users_tokens_are_active()
+        {
+            var site = Oidc.Start(config => config.Descendants("realm").Single().SetAttributeValue("storeConsent", "false"));
+            var tokens = Oidc.CodeFlow(site, "openid%20offline_access");
+
+            foreach (var kind in new[] { "access_token", "refresh_token" })
+                Assert.Equal("true", (string)JObject.Parse(Introspect((string)tokens[kind], site: site).Body)["active"]);
         }
 
         [Fact]

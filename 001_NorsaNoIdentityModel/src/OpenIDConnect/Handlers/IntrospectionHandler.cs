@@ -222,7 +222,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                     // For refresh tokens the id field is given as both client_id and aud, and the
                     // issuer comes from the realm settings.
                     response.Add("client_id", RefreshToken.id);
-                    response.Add("scope", RefreshToken.scps);
+                    response.Add("scope", RefreshToken.scps.Replace(',', ' '));
                     response.Add("username", RefreshToken.sub);
                     response.Add("aud", RefreshToken.id);
                     response.Add("iss", _oIdcService.Realm.Issuer);
@@ -326,8 +326,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
         }
 
         /// <summary>
-        /// True only when consent storage is on and a stored consent carries this refresh token id.
-        /// With storage off it always returns false.
+        /// True when consent storage is off, or a stored consent carries this refresh token id.
         /// </summary>
         private bool StillHasConsentByRefreshTokenId(string refreshTokenId, ContextUser ctxUser)
         {
@@ -351,6 +350,10 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         }
                     }
                 }
+            }
+            else
+            {
+                hasConsent = true;
             }
 
             return hasConsent;
@@ -381,6 +384,10 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         }
                     }
                 }
+            }
+            else
+            {
+                hasConsent = true;
             }
 
             return hasConsent;
