@@ -54,7 +54,8 @@ namespace Security.Tests
         {
             var clientKey = new RSACryptoServiceProvider(2048);
             var parameters = clientKey.ExportParameters(false);
-            var jwks = new JObject { { "keys", new JArray { new JObject { { "kty", "RSA" }, { "use", "enc" }, { "kid", "client-key" }, { "n", Base64Url.Encode(parameters.Modulus) }, { "e", Base64Url.Encode(parameters.Exponent) } } } } };
+            var jwks = new JObject { { "keys", new JArray { new JObject { { "kty", "RSA" }, { "kid", "other" }, { "n", Base64Url.Encode(parameters.Modulus) }, { "e", Base64Url.Encode(parameters.Exponent) } },
+                new JObject { { "kty", "RSA" }, { "use", "enc" }, { "kid", "client-key" }, { "n", Base64Url.Encode(parameters.Modulus) }, { "e", Base64Url.Encode(parameters.Exponent) } } } } };
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var address = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";

@@ -213,7 +213,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
                 string requiredJwkUse = "enc";
                 string requiredJwkType = "RSA";
                 // Only use the RSA key we use this to (a) identify it in JWS header and (b) encrypt data with
-                if (joKey["use"].ToString().Equals(requiredJwkUse, StringComparison.InvariantCultureIgnoreCase) && 
+                if (joKey["use"] != null && joKey["use"].ToString().Equals(requiredJwkUse, StringComparison.InvariantCultureIgnoreCase) && 
                             joKey["kty"].ToString().Equals(requiredJwkType, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // If there is an x509 embedded in JWK set, use it ...
