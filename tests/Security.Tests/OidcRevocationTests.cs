@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Specialized;
+using System.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -29,13 +31,18 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Revocation_is_refused_for_a_client_without_it()
+        public void Revocation_is_refused_for_a_client_without_it_or_without_readable_credentials()
         {
             var refreshToken = (string)Oidc.CodeFlow(Oidc.Site, "openid%20offline_access")["refresh_token"];
 
             var withoutRevocation = Revoke(refreshToken, "service", Oidc.ServiceSecret);
             Assert.Equal(401, withoutRevocation.Status);
             Assert.Equal("unauthorized_client", (string)JObject.Parse(withoutRevocation.Body)["error"]);
+
+            var headers = new NameValueCollection { { "Authorization", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("webapp")) } };
+            var withoutColon = new Browser(Oidc.Site).Post("http://localhost/OidcRevocation.aspx", new NameValueCollection { { "token", refreshToken } }, headers);
+            Assert.Equal(400, withoutColon.Status);
+            Assert.Equal("invalid_request", (string)JObject.Parse(withoutColon.Body)["error"]);
         }
     }
 }

@@ -67,14 +67,22 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
             {
                 Debug.Show("[IntrospectionHandler].[ExtractParameters]: Attempting to extract client data via header param.");
                 var auth = headers["Authorization"];
-                // Expects "Basic " followed by Base64 of "id:secret"; bad Base64 throws
-                // FormatException.
-                var credBytes = Convert.FromBase64String(auth.Replace("Basic ", ""));
-                var userPass = Encoding.UTF8.GetString(credBytes);
-                // Splits on the first colon, so a secret may contain colons; with no colon IndexOf
-                // returns -1 and Substring throws.
-                ClientID = MFA.Utilities.Tools.SanitizeUserInput(userPass.Substring(0, userPass.IndexOf(':')));
-                ClientSecret = MFA.Utilities.Tools.SanitizeUserInput(userPass.Substring(userPass.IndexOf(':') + 1));
+                try
+                {
+                    // Expects "Basic " followed by Base64 of "id:secret"; bad Base64 throws
+                    // FormatException.
+                    var credBytes = Convert.FromBase64String(auth.Replace("Basic ", ""));
+                    var userPass = Encoding.UTF8.GetString(credBytes);
+                    // Splits on the first colon, so a secret may contain colons; with no colon IndexOf
+                    // returns -1 and Substring throws.
+                    ClientID = MFA.Utilities.Tools.SanitizeUserInput(userPass.Substring(0, userPass.IndexOf(':')));
+                    ClientSecret = MFA.Utilities.Tools.SanitizeUserInput(userPass.Substring(userPass.IndexOf(':') + 1));
+                }
+                catch (Exception ex)
+                {
+                    // A header that is not Basic with "id:secret" leaves the client unknown.
+                    Debug.Show(string.Format("[IntrospectionHandler].[ExtractParameters]: Unreadable Basic credentials: {0}", ex.Message));
+                }
             }
             else
             {

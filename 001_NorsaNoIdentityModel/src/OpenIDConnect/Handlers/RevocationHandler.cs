@@ -63,11 +63,19 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
             {
                 Debug.Show("[RevocationHandler].[ExtractParameters]: Attempting to extract client data via header param.");
                 var auth = headers["Authorization"];
-                var credBytes = Convert.FromBase64String(auth.Replace("Basic ", ""));
-                var userPass = Encoding.UTF8.GetString(credBytes);
-                // Unlike introspection, the credentials are used without SanitizeUserInput.
-                ClientID = userPass.Substring(0, userPass.IndexOf(':'));
-                ClientSecret = userPass.Substring(userPass.IndexOf(':') + 1);
+                try
+                {
+                    var credBytes = Convert.FromBase64String(auth.Replace("Basic ", ""));
+                    var userPass = Encoding.UTF8.GetString(credBytes);
+                    // Unlike introspection, the credentials are used without SanitizeUserInput.
+                    ClientID = userPass.Substring(0, userPass.IndexOf(':'));
+                    ClientSecret = userPass.Substring(userPass.IndexOf(':') + 1);
+                }
+                catch (Exception ex)
+                {
+                    // A header that is not Basic with "id:secret" leaves the client unknown.
+                    Debug.Show(string.Format("[RevocationHandler].[ExtractParameters]: Unreadable Basic credentials: {0}", ex.Message));
+                }
             }
             else
             {

@@ -95,11 +95,19 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 Debug.Show(string.Format("[TokenEndpointHandler].[ExtractParameters]: Attempting to extract client data via header param."));
 
                 var basic = headers["Authorization"];
-                var svcCredentials = Convert.FromBase64String(basic.Replace("Basic ", ""));
-                var svcCredentialsString = Encoding.UTF8.GetString(svcCredentials);
+                try
+                {
+                    var svcCredentials = Convert.FromBase64String(basic.Replace("Basic ", ""));
+                    var svcCredentialsString = Encoding.UTF8.GetString(svcCredentials);
 
-                this.ClientID = svcCredentialsString.Substring(0, svcCredentialsString.IndexOf(':'));
-                this.ClientSecret = svcCredentialsString.Substring(svcCredentialsString.IndexOf(':') + 1);
+                    this.ClientID = svcCredentialsString.Substring(0, svcCredentialsString.IndexOf(':'));
+                    this.ClientSecret = svcCredentialsString.Substring(svcCredentialsString.IndexOf(':') + 1);
+                }
+                catch (Exception ex)
+                {
+                    // A header that is not Basic with "id:secret" leaves the client unknown.
+                    Debug.Show(string.Format("[TokenEndpointHandler].[ExtractParameters]: Unreadable Basic credentials: {0}", ex.Message));
+                }
             } else
             {
                 Debug.Show(string.Format("[TokenEndpointHandler].[ExtractParameters]: Attempting to extract client data via form params."));
