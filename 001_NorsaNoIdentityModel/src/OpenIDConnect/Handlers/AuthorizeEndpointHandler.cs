@@ -542,7 +542,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 var cachedCookie = HttpContext.Current.Request.Cookies[cookieName];
                 if (cachedCookie != null)
                 {
-                    var ticket = FormsAuthentication.Decrypt(cachedCookie.Value);
+                    FormsAuthenticationTicket ticket = null;
+                    // An empty or unreadable value throws; it counts as no ticket.
+                    try { ticket = FormsAuthentication.Decrypt(cachedCookie.Value); } catch (Exception) { }
                     // The ticket is accepted only if its version matches the configured shared
                     // secret value and its name matches the current user, case-insensitively.
                     if ((ticket != null) && (ticket.Version == Convert.ToInt16(ApplianceEnvironment.SharedSecret))

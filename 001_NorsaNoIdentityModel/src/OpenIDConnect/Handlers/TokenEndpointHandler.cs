@@ -671,7 +671,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                 var cookie = HttpContext.Current.Request.Cookies[samlCookieName];
                 if (cookie != null)
                 {
-                    var authCookie = FormsAuthentication.Decrypt(cookie.Value);
+                    FormsAuthenticationTicket authCookie = null;
+                    // An empty or unreadable value throws; it counts as no ticket.
+                    try { authCookie = FormsAuthentication.Decrypt(cookie.Value); } catch (Exception) { }
                     if (authCookie != null && authCookie.Version == Convert.ToInt16(ApplianceEnvironment.SharedSecret) && 
                         string.Equals(authCookie.Name, User.UserID, StringComparison.InvariantCultureIgnoreCase))
                     {
