@@ -85,13 +85,12 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     appBeingUsed = WILD_CARD;
                 }
 
-                // Simply return true if the app being used is empty
+                // An empty header counts as a missing one
                 if (appBeingUsed.Length == 0)
                 {
-                    Debug.Show("[ApplicationAgent].[ValidateApp]: Header value is 0 length. Defaulting to true.");
+                    Debug.Show("[ApplicationAgent].[ValidateApp]: Header value is 0 length. Defaulting value to '*'.");
 
-                    this.AllowAccess = true;
-                    return;
+                    appBeingUsed = WILD_CARD;
                 }
 
                 bool isMatch = IsRemoteAppAMatch(appBeingUsed);

@@ -52,9 +52,10 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     // Take apart the IP values.
                     string[] parts = ip.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
 
+                    // An IPv6 or other address without four octets matches only a wild card rule.
                     string octet1 = parts[0];     // 127
-                    string octet2 = parts[1];     // 127
-                    string octet3 = parts[2];     // 127
+                    string octet2 = parts.Length > 1 ? parts[1] : string.Empty;     // 127
+                    string octet3 = parts.Length > 2 ? parts[2] : string.Empty;     // 127
 
                     string ipClass1 = octet1;                                   // 127
                     string ipClass2 = String.Format("{0}.{1}", octet1, octet2);    // 127.127
@@ -160,7 +161,8 @@ namespace NorsaNo.IdentityModel.RequestBlocking
 
                 string ipBeingUsed;
 
-                bool isForwardedIp = forwardedIps != null;
+                // An empty header counts as a missing one.
+                bool isForwardedIp = !string.IsNullOrEmpty(forwardedIps);
                 bool isRemoteIp = remoteIps != null;
 
                 if (isForwardedIp)
@@ -189,7 +191,7 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                 // Simply return true if the IP being used is empty
                 if ((isForwardedIp || isRemoteIp) && ipBeingUsed.Length == 0)
                 {
-                    Debug.Show("[IPAgent].[ValidateIp]: Header value is 0 length. Defaulting to true.");
+                    Debug.Show("[IPAgent].[ValidateIp]: Address value is 0 length. Defaulting to true.");
 
                     this.AllowAccess = true;
                     return;
@@ -200,7 +202,8 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                 switch (this.accessRule)
                 {
                     case "Deny":
-                        this.AllowAccess = !isMatch;
+                        // A forwarded address does not hide a denied client address.
+                        this.AllowAccess = !isMatch && !(isForwardedIp && isRemoteIp && IsRemoteIpAMatch(remoteIps));
                         break;
 
                     case "Allow":

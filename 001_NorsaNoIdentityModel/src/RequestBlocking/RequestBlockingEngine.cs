@@ -69,21 +69,22 @@ namespace NorsaNo.IdentityModel.RequestBlocking
             string forwardedIp = HttpContext.Current.Request.Headers["X-MS-Forwarded-Client-IP"];
             string remoteIp = HttpContext.Current.Request.ServerVariables["REMOTE_ADDR"];
 
-            ipAgent.ValidateIp(forwardedIp, remoteIp);
-            appAgent.ValidateApp();
-            userAgent.ValidateUserAgent();
+            // A type with no rule has no say: it counts as allowing under AND and as refusing under OR.
+            ipAgent?.ValidateIp(forwardedIp, remoteIp);
+            appAgent?.ValidateApp();
+            userAgent?.ValidateUserAgent();
 
             switch(blockingCondition)
             {
                 case "AND":
                     Debug.Show(String.Format("[RequestBlockingEngine].[IsRequestValid]: AND results (IP:{0} && App:{1} && UA:{2})",
-                        ipAgent.AllowAccess, appAgent.AllowAccess, userAgent.AllowAccess));
-                    return ipAgent.AllowAccess && appAgent.AllowAccess && userAgent.AllowAccess;
+                        ipAgent?.AllowAccess, appAgent?.AllowAccess, userAgent?.AllowAccess));
+                    return (ipAgent?.AllowAccess ?? true) && (appAgent?.AllowAccess ?? true) && (userAgent?.AllowAccess ?? true);
 
                 case "OR":
                     Debug.Show(String.Format("[RequestBlockingEngine].[IsRequestValid]: OR results (IP:{0} || App:{1} || UA:{2})",
-                        ipAgent.AllowAccess, appAgent.AllowAccess, userAgent.AllowAccess));
-                    return ipAgent.AllowAccess || appAgent.AllowAccess || userAgent.AllowAccess;
+                        ipAgent?.AllowAccess, appAgent?.AllowAccess, userAgent?.AllowAccess));
+                    return (ipAgent?.AllowAccess ?? false) || (appAgent?.AllowAccess ?? false) || (userAgent?.AllowAccess ?? false);
 
                 default:
                     Debug.Show("[RequestBlockingEngine].[IsRequestValid]: Unknown blocking condition. Defaulting to true.");

@@ -86,13 +86,12 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     userAgentBeingUsed = WILD_CARD;
                 }
 
-                // Simply return true if the user agent being used is empty
+                // An empty header counts as a missing one
                 if (userAgentBeingUsed.Length == 0)
                 {
-                    Debug.Show("[UserAgentAgent].[ValidateUserAgent]: Header value is 0 length. Defaulting to true.");
+                    Debug.Show("[UserAgentAgent].[ValidateUserAgent]: Header value is 0 length. Defaulting value to '*'.");
 
-                    this.AllowAccess = true;
-                    return;
+                    userAgentBeingUsed = WILD_CARD;
                 }
 
                 bool isMatch = IsRemoteUserAgentAMatch(userAgentBeingUsed);

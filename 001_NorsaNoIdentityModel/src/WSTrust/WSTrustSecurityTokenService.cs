@@ -155,8 +155,9 @@ namespace NorsaNo.IdentityModel.WSTrust
 
 		public override RequestSecurityTokenResponse EndIssue(IAsyncResult result)
 		{
+			var response = base.EndIssue(result);
 			TransactionManager.LogAuthTransaction(ApplianceEnvironment.ApplianceInfo, Principal.Identity.Name, true, "WS-Trust success.", "");
-			return base.EndIssue(result);
+			return response;
 		}
 
 		protected override Scope GetScope(ClaimsPrincipal principal, RequestSecurityToken request)
@@ -304,7 +305,7 @@ namespace NorsaNo.IdentityModel.WSTrust
 				WebHeaderCollection requestHeaders = requestProperty.Headers;
 
 				if (requestHeaders[X_MS_KEY] != null) parameters.Add(X_MS_KEY, requestHeaders[X_MS_KEY]);
-				if (requestHeaders[REMOTE_ADDR] != null) parameters.Add(REMOTE_ADDR, requestHeaders[REMOTE_ADDR]);
+				if (System.Web.HttpContext.Current?.Request.ServerVariables[REMOTE_ADDR] != null) parameters.Add(REMOTE_ADDR, System.Web.HttpContext.Current.Request.ServerVariables[REMOTE_ADDR]);
 				if (requestHeaders["X-MS-Client-User-Agent"] != null) parameters.Add("X-MS-Client-User-Agent", requestHeaders["X-MS-Client-User-Agent"]);
 				if (requestHeaders["X-MS-Client-Application"] != null) parameters.Add("X-MS-Client-Application", requestHeaders["X-MS-Client-Application"]);
 			}
@@ -385,9 +386,10 @@ namespace NorsaNo.IdentityModel.WSTrust
 					ip = System.Web.HttpContext.Current.Request.Headers[X_MS_KEY].Trim();
 					Debug.Show($"[IPAgent].[ValidateIp]: Found header key, {X_MS_KEY}. With value {ip}");
 				}
-				else if (System.Web.HttpContext.Current.Request.ServerVariables[REMOTE_ADDR] != null)
+				// The client address is analysed too, so a forwarded address does not hide it.
+				if (System.Web.HttpContext.Current.Request.ServerVariables[REMOTE_ADDR] != null)
 				{
-					ip = System.Web.HttpContext.Current.Request.ServerVariables[REMOTE_ADDR].Trim();
+					ip += "," + System.Web.HttpContext.Current.Request.ServerVariables[REMOTE_ADDR].Trim();
 					Debug.Show($"[IPAgent].[ValidateIp]: Found server key {REMOTE_ADDR}. With value {ip}");
 				}
 			}
