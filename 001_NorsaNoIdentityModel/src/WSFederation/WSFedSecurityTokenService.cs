@@ -37,7 +37,9 @@ namespace NorsaNo.IdentityModel.WSFederation
             Scope scope = new Scope(request.AppliesTo.Uri.OriginalString, SecurityTokenServiceConfiguration.SigningCredentials);
 
             scope.TokenEncryptionRequired = false;
-            if (request.ReplyTo.IsNotNullOrEmpty())
+            // The token goes only to the configured relying party: a reply address of the request
+            // counts when it is the configured one, the realm when it is the configured audience.
+            if (request.ReplyTo.IsNotNullOrEmpty() && string.Equals(request.ReplyTo, SASetting.SAMLWSReplyUrl, StringComparison.InvariantCultureIgnoreCase))
             {
                 Debug.Show(string.Format("[WSFedSecurityTokenService].[GetScope] Request's reply to address {0}", request.ReplyTo));
                 scope.ReplyToAddress = request.ReplyTo;
@@ -47,9 +49,9 @@ namespace NorsaNo.IdentityModel.WSFederation
                 Debug.Show(string.Format("[WSFedSecurityTokenService].[GetScope] SA configured reply to address {0}", SASetting.SAMLWSReplyUrl));
                 scope.ReplyToAddress = SASetting.SAMLWSReplyUrl;
             }
-            else if (request.AppliesTo.Uri.ToString().IsNotNullOrEmpty())
+            else if (string.Equals(request.AppliesTo.Uri.OriginalString, SASetting.SAMLAudience, StringComparison.InvariantCultureIgnoreCase))
             {
-                Debug.Show(string.Format("[WSFedSecurityTokenService].[GetScope] wreply and SA configured reply are empty, Reply address taken from AppliesTo address: {0}", request.AppliesTo.Uri.ToString()));
+                Debug.Show(string.Format("[WSFedSecurityTokenService].[GetScope] No configured reply address, Reply address taken from AppliesTo address: {0}", request.AppliesTo.Uri.ToString()));
                 scope.ReplyToAddress = request.AppliesTo.Uri.ToString();
             }
 
