@@ -238,7 +238,7 @@ namespace NorsaNo.IdentityModel
         /// <summary>
         /// Maps the user's UPN domain to an issuer name through the DynamicIssuerUPNList setting,
         /// entries "issuer|suffix" separated by commas. It returns an empty string when the feature
-        /// is off, the UPN is empty or no suffix matches.
+        /// is off, the UPN is empty or has no '@', or no suffix matches.
         /// </summary>
         public static string GetIssuerFromUpnSuffix(string userId)
         {
@@ -271,9 +271,9 @@ namespace NorsaNo.IdentityModel
                 Debug.Show(
                     $@"[SASetting].[GetIssuerFromUpnSuffix]: Retrieved UPN value - {upn}");
 
-                if (upn.IsNotNullOrEmpty())
+                if (upn.IsNotNullOrEmpty() && upn.Contains("@"))
                 {
-                    // Takes the text after the first '@'; a UPN without '@' throws here.
+                    // Takes the text after the first '@'.
                     result = upn.Split('@')[1].Trim();
 
                     Debug.Show(
@@ -323,7 +323,7 @@ namespace NorsaNo.IdentityModel
                 Debug.Show(
                     $@"[SASetting].[GetIssuerFromUpnSuffix]: Retrieved UPN value - {upn}");
 
-                if (upn.IsNotNullOrEmpty())
+                if (upn.IsNotNullOrEmpty() && upn.Contains("@"))
                 {
                     result = upn.Split('@')[1].Trim();
 
@@ -575,9 +575,8 @@ namespace NorsaNo.IdentityModel
             if (string.IsNullOrEmpty(property))
                 return string.Empty;
 
-            // ToString on the property value throws when the property is null; callers catch this
-            // for attributes, but the UPN and NameID lookups have no catch.
-            return profile.GetPropertyValue(property).ToString();
+            // A property with no value gives an empty string.
+            return profile.GetPropertyValue(property)?.ToString() ?? string.Empty;
         }
     }
 }

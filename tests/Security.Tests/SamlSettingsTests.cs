@@ -74,8 +74,10 @@ namespace Security.Tests
                 Assert.Equal("urn:issuer:example", SASetting.GetIssuerFromUpnSuffix(new ClaimsPrincipal(Populated("alice"))));
                 Assert.Equal("", SASetting.GetIssuerFromUpnSuffix(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("IssuerUPN", "x@unknown.test") }))));
                 Assert.Equal("", SASetting.GetIssuerFromUpnSuffix(new ClaimsPrincipal(new ClaimsIdentity())));
+                Assert.Equal("", SASetting.GetIssuerFromUpnSuffix(new ClaimsPrincipal(new ClaimsIdentity(new[] { new Claim("IssuerUPN", "alice") }))));
             });
             Site.Default.Run(() => Assert.Equal("", SASetting.GetIssuerFromUpnSuffix("alice")));
+            Site.WithSettings("DynamicIssuerEnabled", "true", "DynamicIssuerUpnAttr", "9").Run(() => Assert.Equal("", SASetting.GetIssuerFromUpnSuffix("alice")));
         }
     }
 }
