@@ -63,8 +63,7 @@ namespace NorsaNo.IdentityModel
         {
             Uri uri = new Uri(baseUriString);
 
-            // An empty or missing setting makes the rewrite below replace the realm label with
-            // nothing, rather than leave the base unchanged.
+            // An empty or missing setting leaves the base unchanged.
             string newFqdn = Tools.ReadAppSettings("WSTrustRewriteEndpoint", "");
             // A negative realm number means no suffix, so the label is "NorsaNo" alone; realm 3
             // gives "NorsaNo3".
@@ -73,7 +72,7 @@ namespace NorsaNo.IdentityModel
             // Replace is ordinal and case-sensitive, so a host written in a different case is not
             // rewritten. Every occurrence anywhere in the base string is replaced, not only in the
             // host.
-            Uri baseUriFqdnRewrite = new Uri(baseUriString.Replace(oldFqdn, newFqdn));
+            Uri baseUriFqdnRewrite = new Uri(newFqdn.IsNullOrEmpty() ? baseUriString : baseUriString.Replace(oldFqdn, newFqdn));
 
             // The federation page comes from the realm URL, not from baseUriString, and is forced
             // to https whatever scheme that URL carries.

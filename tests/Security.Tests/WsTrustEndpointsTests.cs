@@ -13,7 +13,7 @@ namespace Security.Tests
     public class WsTrustEndpointsTests
     {
         [Fact]
-        public void Addresses_are_published_for_the_base_url_with_windows_transport_under_the_rewritten_host()
+        public void Addresses_are_published_for_the_base_url_with_windows_transport_under_the_rewritten_host_if_one_is_set()
         {
             Site.WithSettings("WSTrustRewriteEndpoint", "winauth").Run(() =>
             {
@@ -26,6 +26,8 @@ namespace Security.Tests
                 Assert.Equal("https://idp.example", endpoints.WSFederation.GetLeftPart(UriPartial.Authority));
                 return 0;
             }, url: "http://idp.example/NorsaNo.aspx");
+            Site.Default.Run(() => Assert.Equal("https://sso.norsano1.example/idp/webservice/wstrust.svc/13/windowstransport",
+                new Endpoints("https://sso.NorsaNo1.example/idp").WSTrust13WindowsTransport.AbsoluteUri));
         }
 
         [Fact]

@@ -106,10 +106,11 @@ namespace NorsaNo.IdentityModel.WSTrust
                     }
                 }
                 // Removal waits until enumeration ends, because changing the collection mid-loop
-                // throws. The list is not cleared, so later port types retry operations that are
-                // already gone.
+                // throws. The list is then cleared, since removing another port type's operation
+                // from this one throws.
                 foreach (Operation op in operationsToRemove)
                     pt.Operations.Remove(op);
+                operationsToRemove.Clear();
             }
 
             // Messages are removed once, after every port type is processed. A message may be
@@ -154,7 +155,7 @@ namespace NorsaNo.IdentityModel.WSTrust
             string oldFqdn = "NorsaNo" + (result < 0 ? "" : result.ToString());
             string newFqdn = Tools.ReadAppSettings("WSTrustRewriteEndpoint", "");
 
-            // An empty setting leaves the address unchanged, unlike the constructor in Endpoints.
+            // An empty setting leaves the address unchanged, as in the constructor in Endpoints.
             if (newFqdn.Length > 0)
             {
                 string newUri = oldUri.Replace(oldFqdn, newFqdn);

@@ -46,7 +46,8 @@ namespace NorsaNo.IdentityModel.WSTrust
                 baseAddresses = RewriteUris(baseAddresses);
 
                 SAWSTrustServiceHost serviceHost = new SAWSTrustServiceHost(config, baseAddresses);
-                ServiceCredentials cred = new ServiceCredentials();
+                // The host may hold credentials already, and a second behavior of a type cannot be added.
+                ServiceCredentials cred = serviceHost.Description.Behaviors.Remove<ServiceCredentials>() ?? new ServiceCredentials();
                 cred.ServiceCertificate.Certificate = SASetting.ServerSigningCertificate;
                 serviceHost.Description.Behaviors.Add(cred);
 
@@ -55,7 +56,7 @@ namespace NorsaNo.IdentityModel.WSTrust
             catch (Exception ex)
             {
                 Debug.Show($"[SaWSTrustServiceHostFactory].[CreateServiceHost]: {ex}");
-                return null;
+                throw;
             }
         }
 
@@ -66,7 +67,7 @@ namespace NorsaNo.IdentityModel.WSTrust
             {
                 // Get the uri, then change the hostname as needed.
                 // https://[servername]:portno/endpointpath/13
-                return oldAddresses.Select(uri => new Uri(string.Format("{0}://{1}{2}", uri.Scheme, epConfig.HostName, uri.AbsolutePath))).ToArray();
+                return oldAddresses.Select(uri => new Uri(string.Format("{0}://{1}:{2}{3}", uri.Scheme, epConfig.HostName, uri.Port, uri.AbsolutePath))).ToArray();
             }
             else return oldAddresses.ToArray();
         }
