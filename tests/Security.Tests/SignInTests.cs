@@ -3,6 +3,8 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Web.Security;
+using System.Xml.Linq;
 using MFA.WebControls;
 using Newtonsoft.Json.Linq;
 using OtpNet;
@@ -264,6 +266,62 @@ namespace Security.Tests
                 FinishWithPassword(browser);
             }
             Assert.Equal(2, FingerprintCount(site));
+        }
+
+        /// <summary>
+        /// A site with these settings whose directory also has the user ali.
+        /// </summary>
+        private static Site WithAli(params string[] settings)
+        {
+            var site = Site.WithSettings(settings);
+            var users = XDocument.Load(Path.Combine(site.Root, "App_Data", "users.xml"));
+            users.Root.Add(XElement.Parse("<user name=\"ali\" newPassword=\"Ali-Passw0rd\"><property name=\"GroupList\" value=\"MFAUsers\" /></user>"));
+            users.Save(Path.Combine(site.Root, "App_Data", "users.xml"));
+            return site;
+        }
+
+        [Fact]
+        public void A_browser_token_stands_only_for_the_users_it_was_issued_to_and_only_until_it_expires()
+        {
+            var site = WithAli("FunctionalTokens", "UBC_Files", "RenewCert", "true");
+            var browser = AtSelection(site);
+            SecondFactor(site, browser, "Cookie_Check_Password");
+            FinishWithPassword(browser);
+            Post(browser, "restart", "");
+            Post(browser, "user", "alice");
+            FinishWithPassword(browser);
+            var token = browser.Cookies["sa_token.NorsaNo1"];
+            Assert.Equal("alice", site.Run(() => FormsAuthentication.Decrypt((string)AppDomain.CurrentDomain.GetData("user")).UserData, token));
+            Post(browser, "restart", "");
+            Assert.Equal("Browser_RegistrationMethod_Selection", State(Post(browser, "user", "ali")));
+
+            site = WithAli("FunctionalTokens", "X509_Files", "ProductType", "MFA_Plus_Mobile");
+            browser = new Browser(site);
+            browser.Cookies["sa_token.NorsaNo1"] = token;
+            browser.Get(Page);
+            Assert.Equal("Browser_SecondFactorX509FallBack_Check", State(Post(browser, "user", "ali")));
+            Assert.Equal("Browser_RegistrationMethod_Selection", State(Post(browser, "installed", "true", "result", "1")));
+
+            site = Site.WithSettings("FunctionalTokens", "UBC_Files", "CookieTokenWindowHours", "0");
+            browser = AtSelection(site);
+            SecondFactor(site, browser, "Cookie_Check_Password");
+            FinishWithPassword(browser);
+            Post(browser, "restart", "");
+            Assert.Equal("Browser_RegistrationMethod_Selection", State(Post(browser, "user", "alice")));
+        }
+
+        [Fact]
+        public void A_user_at_the_browser_limit_registers_no_other_browser()
+        {
+            var site = Site.WithSettings("FunctionalTokens", "ZombieCookie", "GUIMode", "NotSpecified", "MobileCountAllowed", "1");
+            foreach (var next in new[] { "Register_UBC_Browser", "SecurityViolation_X509" })
+            {
+                var browser = new Browser(site);
+                browser.Get(Page);
+                Assert.Equal("Browser_SecondFactorZombieCookie_Check", State(Post(browser, "user", "alice")));
+                Assert.Equal(next, State(Post(browser, "installed", "true", "result", "2")));   // no credential in this browser
+                Post(browser, "installed", "true", "result", "1");                               // the first one is registered
+            }
         }
 
         [Fact]

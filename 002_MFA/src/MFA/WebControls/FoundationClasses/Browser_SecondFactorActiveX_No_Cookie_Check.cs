@@ -39,8 +39,8 @@ namespace MFA.WebControls.FoundationClasses
                     catch { }
 
                     if (ticket != null
-                        && ticket.UserData.ToLower().Contains(CurrentContext.CurrentUser.UserID.ToLower())
-                        && ticket.IssueDate > CurrentContext.CurrentUser.MobileResetDate
+                        && ticket.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower())
+                        && ticket.IssueDate > CurrentContext.CurrentUser.MobileResetDate && !ticket.Expired
                         && ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.MFA_Plus_Mobile)
                     {
                         if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.EnrollForm2

@@ -47,8 +47,8 @@ namespace MFA.WebControls.FoundationClasses
                         Logging.LogExtendedMsg(23510, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, string.Format("The cookie '{0}' value can be decrypted - UserData:{1}, Token issue date:{2}", Tools.MobileCookieName(), ticket.UserData, ticket.IssueDate.ToString()), Logging.LogProviderMFC);
 
                     if (ticket != null
-                        && ticket.UserData.ToLower().Contains(CurrentContext.CurrentUser.UserID.ToLower())
-                        && ticket.IssueDate > CurrentContext.CurrentUser.MobileResetDate
+                        && ticket.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower())
+                        && ticket.IssueDate > CurrentContext.CurrentUser.MobileResetDate && !ticket.Expired
                         && ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.MFA_Plus_Mobile)
                     {
                         if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.EnrollForm2

@@ -2,6 +2,7 @@ using MFA.Utilities;
 using NorsaNo.Environment;
 using NorsaNo.Foundation.Enumeration;
 using System;
+using System.Linq;
 using System.Web;
 using System.Web.Security;
 
@@ -75,10 +76,10 @@ namespace MFA.WebControls.FoundationClasses
                         if (ticket != null)
                         {
                             Logging.LogExtendedMsg((int)MFAExtendedLoggingMessage.MFC_BROWSER_SECOND_FACTOR_COOKIE_CHECK_SUCCESS, (int)Logging.LogVerbosity.Complex, CurrentContext.CurrentUser.UserID, string.Format("The cookie '{0}' value can be decrypted - UserData:{1}, Token issue date:{2}", Tools.MobileCookieName(), ticket.UserData, ticket.IssueDate.ToString()));
-                            if (ticket.UserData.ToLower().Contains(CurrentContext.CurrentUser.UserID.ToLower()))
+                            if (ticket.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower()))
                             {
                                 CurrentContext.CurrentUser.HasPersistentToken = true;
-                                if (ticket.IssueDate <= CurrentContext.CurrentUser.MobileResetDate)
+                                if (ticket.Expired || ticket.IssueDate <= CurrentContext.CurrentUser.MobileResetDate)
                                 {
                                     CurrentContext.CurrentUser.PersistentTokenExpired = true;
                                 }

@@ -155,7 +155,7 @@ namespace MFA.WebControls.FoundationClasses
                                     break;
                                 case MFAEnums.GUIMode.NotSpecified:
                                 case MFAEnums.GUIMode.Success:
-                                    if (HitMaxMobileCookieCount())
+                                    if (HitMaxUBCCookieCount())
                                     {
                                         ((StateMachine)o).Next(new SecurityViolation_X509(_id, (int)MFAExt.MSG_STATUS.MSG_CERT_NOT_FOUND_BLOCKED_MAXDEVICE, ""));
                                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using MFA.Utilities;
 using System.Web.Security;
@@ -33,8 +34,8 @@ namespace MFA.WebControls.FoundationClasses
 
                 DateTime ct = DateTime.Now;
 
-                // Expiration is extremely tentative, it has no bearing on anything, it can be
-                // deleted by the user, Fiddler, stolen and used anywhere at any time
+                // Expiration is extremely tentative: the cookie checks refuse the token after
+                // it, but it can be deleted by the user, Fiddler, stolen and used until then
                 DateTime expireDate = ct;
 
                 bool isSet = false;
@@ -73,9 +74,9 @@ namespace MFA.WebControls.FoundationClasses
                     if (t != null)
                     {
                         // The existing ticket data is kept and this user ID is appended after a
-                        // comma, so one browser cookie can list several users. For example,
-                        // "alice" becomes "alice,bob".
-                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, t.UserData + "," + CurrentContext.CurrentUser.UserID);
+                        // comma unless the token already holds it, so one browser cookie can list
+                        // several users. For example, "alice" becomes "alice,bob".
+                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, t.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower()) ? t.UserData : t.UserData + "," + CurrentContext.CurrentUser.UserID);
                     }
                     else
                     {
