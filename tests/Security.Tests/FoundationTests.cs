@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Principal;
 using System.Web;
+using System.Web.SessionState;
 using System.Xml.Linq;
 using MFA.WebControls;
 using MFA.WebControls.FoundationClasses;
@@ -101,6 +103,33 @@ namespace Security.Tests
                 Assert.Equal("alice", CurrentContext.CurrentUser.UserID);
                 return 0;
             }, sessionId: session);
+        }
+
+        /// <summary>
+        /// What an out-of-process session store does with the session at the end of a request.
+        /// </summary>
+        private static void StoreSession()
+        {
+            var items = new SessionStateItemCollection();
+            foreach (string key in HttpContext.Current.Session.Keys)
+                items[key] = HttpContext.Current.Session[key];
+            items.Serialize(new BinaryWriter(new MemoryStream()));
+        }
+
+        [Fact]
+        public void The_sign_in_states_can_be_kept_in_a_session_stored_out_of_process()
+        {
+            Site.Default.Run(() =>
+            {
+                CurrentContext.GetCurrentUser("alice");
+                StoreSession();
+                foreach (var state in new State[] { new Kiosk_Check_Password(), new Browser_RegistrationMethod_AcceptDeny_LoginRequest(), new Register_UBC_Browser() })
+                {
+                    CurrentContext.Machine.Next(state);
+                    StoreSession();
+                }
+                return 0;
+            });
         }
     }
 }

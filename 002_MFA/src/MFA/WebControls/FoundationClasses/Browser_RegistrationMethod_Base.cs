@@ -621,6 +621,7 @@ namespace MFA.WebControls.FoundationClasses
         }
     }
 
+    [Serializable]
     public class Browser_RegistrationMethod_AcceptDeny_Base : Browser_RegistrationMethod_Base
     {
         protected Browser_RegistrationMethod_AcceptDeny_Base(MFAEnums.UserState s, int i)
@@ -720,6 +721,7 @@ namespace MFA.WebControls.FoundationClasses
 
     }
 
+    [Serializable]
     public class Browser_RegistrationMethod_AcceptDeny_LoginRequest : Browser_RegistrationMethod_AcceptDeny_Base
     {
         public Browser_RegistrationMethod_AcceptDeny_LoginRequest()
@@ -729,6 +731,7 @@ namespace MFA.WebControls.FoundationClasses
         }
     }
 
+    [Serializable]
     public class Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest : Browser_RegistrationMethod_AcceptDeny_Base
     {
         public Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest(int i)
@@ -738,6 +741,7 @@ namespace MFA.WebControls.FoundationClasses
         }
     }
 
+    [Serializable]
     public class Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest : Browser_RegistrationMethod_AcceptDeny_Base
     {
         public Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest(int i)
@@ -747,6 +751,7 @@ namespace MFA.WebControls.FoundationClasses
         }
     }
 
+    [Serializable]
     public class Denied_Browser_RegistrionMethod_AcceptDeny_LoginRequest : SecurityViolation
     {
         public Denied_Browser_RegistrionMethod_AcceptDeny_LoginRequest(string message)

@@ -293,9 +293,7 @@ namespace MFA.WebControls.FoundationClasses
     #endregion
 
     #region Register UBC
-    /// <summary>
-    /// Not marked Serializable, unlike the X509 states.
-    /// </summary>
+    [Serializable]
     public class Register_UBC_Browser
         : State
     {

@@ -216,6 +216,7 @@ namespace MFA.WebControls.FoundationClasses
     /// State that carries the attempt counter. The counter is fixed at construction, so a retry is
     /// recorded by building a new state with Attempts + 1.
     /// </summary>
+    [Serializable]
     public abstract class AttemptState : State
     {
         public int Attempts { get; }

@@ -362,6 +362,7 @@ namespace MFA.WebControls.FoundationClasses
     /// success route and the retry state. _eventId sets the log IDs: success uses _eventId and
     /// exceptions use _eventId + 1.
     /// </summary>
+    [Serializable]
     public abstract class Check_Password_Base : AttemptState
     {
         #region Protected fields
