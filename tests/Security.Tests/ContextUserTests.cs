@@ -27,6 +27,7 @@ namespace Security.Tests
             Assert.Equal(-6, Status(site, "dave"));     // password expired
             Assert.Equal(-2, Status(site, "erin"));     // not in the configured groups
             Assert.Equal(-1, Status(site, "nobody"));
+            Assert.True(site.Run(() => new ContextUser("dave", false).MFARegistered));
             site.Run(() =>
             {
                 var alice = new ContextUser("alice");
@@ -35,6 +36,42 @@ namespace Security.Tests
                 Assert.True(alice.MFARegistered);
                 Assert.True(alice.ValidateUser("Alice-Passw0rd"));
                 Assert.False(alice.ValidateUser("wrong"));
+                Assert.True(alice.IsUserInGroup("alice", "Admins,staff"));
+                Assert.False(alice.IsUserInGroup("alice", "MFA,"));
+            });
+        }
+
+        [Fact]
+        public void A_user_loaded_with_the_analyze_engine_gets_its_verdict()
+        {
+            var site = Site.WithSettings("AnalyzeEngineEnabled", "true", "AnalyzeEngineHardStopIPs", "127.0.0.1");
+            Assert.Equal("Hardstopping", site.Run(() =>
+            {
+                var user = new ContextUser();
+                user.GetUser("alice", true, true);
+                return user.FinalState.State.ToString();
+            }));
+        }
+
+        [Fact]
+        public void Second_factor_attempts_are_kept_and_count_within_their_window()
+        {
+            var site = Site.WithSettings("MultiFactorThrottleField", "AuxID8", "MultiFactorThrottleCount", "3");
+            site.Run(() =>
+            {
+                var alice = new ContextUser("alice");
+                for (var i = 0; i < 3; i++)
+                    alice.AddMultiFactorAttempt("OATH");   // at once: two fall in the same second
+            });
+            site.Run(() =>
+            {
+                var alice = new ContextUser("alice");
+                Assert.True(alice.MultiFactorLimitReached());
+                // A full record of yesterday's attempts makes room for today's.
+                alice.MultiFactorAttempts = Enumerable.Range(0, 99).ToDictionary(i => DateTime.UtcNow.AddDays(-1).AddMinutes(i), i => "OATH");
+                for (var i = 0; i < 3; i++)
+                    alice.AddMultiFactorAttempt("OATH");
+                Assert.True(alice.MultiFactorLimitReached());
             });
         }
 

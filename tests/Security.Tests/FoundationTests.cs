@@ -58,7 +58,9 @@ namespace Security.Tests
         [Fact]
         public void The_transformation_engine_changes_the_user_when_it_is_on()
         {
-            Assert.Equal("Alice Archer", Site.WithSettings("UseTransformationEngine", "true").Run(() => ((ContextUser)TransformationEngine.GetUser("alice")).AuxID2));
+            var site = Site.WithSettings("UseTransformationEngine", "true");
+            Assert.Equal("Alice Archer", site.Run(() => ((ContextUser)TransformationEngine.GetUser("alice")).AuxID2));
+            Assert.True(site.Run(() => TransformationEngine.GetUser() == null));   // no user in the session yet
             Assert.Equal("", Site.Default.Run(() => ((ContextUser)TransformationEngine.GetUser("alice")).AuxID2));
         }
 

@@ -235,6 +235,8 @@ namespace MFA.WebControls {
                     sResult = MFA.NorsaNo.Resource.ClientLanguage.LocalLanguage.GetText(this.Language, "contextuser_changepwd4", "Your new password does not meet the password requirements.");
                 else if (ex.Message.Contains("InvalidOriginalPassword"))
                     sResult = MFA.NorsaNo.Resource.ClientLanguage.LocalLanguage.GetText(this.Language, "contextuser_changepwd3", "Unable to validate your original password.");
+                else
+                    sResult = MFA.NorsaNo.Resource.ClientLanguage.LocalLanguage.GetText(this.Language, "contextuser_changepwd2", "Your password cannot be changed at this time, please notify an administrator.");
             } catch {
                 sResult = MFA.NorsaNo.Resource.ClientLanguage.LocalLanguage.GetText(this.Language, "contextuser_changepwd2", "Your password cannot be changed at this time, please notify an administrator.");
             }
@@ -407,7 +409,7 @@ namespace MFA.WebControls {
                         }
                     }
                 }
-                if (!runAnalyzeEngine || !global::NorsaNo.AnalyzeEngine.AnalyzeEngine.Enabled || this.FinalState == null || this.FinalState.IsFinal) {
+                if (!runAnalyzeEngine || !global::NorsaNo.AnalyzeEngine.AnalyzeEngine.Enabled || (this.FinalState != null && this.FinalState.IsFinal)) {
                     return this.Status;
                 }
 
@@ -628,12 +630,12 @@ namespace MFA.WebControls {
 
         public bool IsUserInGroup(string userId, string groupName) {
             var result = false;
+            var currentContextPrincipal = _principal;
+            var currentPrincipal = HttpContext.Current.User;
             try {
                 if (string.IsNullOrEmpty(groupName.Trim())) {
                     result = true;
                 } else {
-                    var currentContextPrincipal = _principal;
-                    var currentPrincipal = HttpContext.Current.User;
                     HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(userId), new string[] { "dummy" });
                     HttpContext.Current.Profile.Initialize(userId, true);
 
@@ -654,7 +656,7 @@ namespace MFA.WebControls {
 
                         if (grouparraySplit[i].Trim() != "") {
                             for (int j = 0; j <= groupnames.Length - 1; j++) {
-                                if (grouparraySplit[i].ToUpper().Contains(groupnames[j].ToUpper().Trim())) {
+                                if (grouparraySplit[i].ToUpper().Split(',')[0].Replace("CN=", "").Trim() == groupnames[j].ToUpper().Trim()) {
                                     result = true;
                                     break;
                                 }
@@ -671,6 +673,8 @@ namespace MFA.WebControls {
                 }
                 return result;
             } catch (Exception e) {
+                HttpContext.Current.User = currentPrincipal;
+                _principal = currentContextPrincipal;
                 MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.IsUserInGroup: Exception - " + e.Message, MFA.Utilities.Logging.LOGERROR);
                 return false;
             }
@@ -699,11 +703,11 @@ namespace MFA.WebControls {
         }
 
         public void GetProfileProperties() {
+            var currentContextPrincipal = _principal;
+            var currentPrincipal = HttpContext.Current.User;
             try {
                 MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties", MFA.Utilities.Logging.LOGDEBUG, 4);
 
-                var currentContextPrincipal = _principal;
-                var currentPrincipal = HttpContext.Current.User;
                 HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(_userID), new string[] { "dummy" });
 
                 _firstName = (string)HttpContext.Current.Profile.GetPropertyValue("FirstName");
@@ -912,7 +916,7 @@ namespace MFA.WebControls {
                             string throttleValue = HttpContext.Current.Profile.GetPropertyValue(global::NorsaNo.Environment.ApplianceEnvironment.MultiFactorThrottleField).ToString();
                             _multiFactorAttempts = throttleValue.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                                 .Select(part => part.Split(','))
-                                .ToDictionary(split => DateTime.Parse(split[0]), split => split[1]);
+                                .ToDictionary(split => DateTime.Parse(split[0], null, System.Globalization.DateTimeStyles.RoundtripKind), split => split[1]);
                         }
                     }
                 } catch {
@@ -923,6 +927,8 @@ namespace MFA.WebControls {
                 _principal = currentContextPrincipal;
 
             } catch (Exception e) {
+                HttpContext.Current.User = currentPrincipal;
+                _principal = currentContextPrincipal;
 
                 MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties: Exception - " + e.Message, MFA.Utilities.Logging.LOGERROR, 1);
                 _isRegistered = false;
@@ -933,7 +939,7 @@ namespace MFA.WebControls {
         private void Get1Kba(int count, string splitStringQ, string splitStringA) {
             var kbaList = splitStringA.Split(new char[] { ';' });
             var kbqList = splitStringQ.Split(new char[] { ';' });
-            var pick_1 = count - 1;
+            var pick_1 = count;
             var rand_1 = new Random();
             var i_1 = rand_1.Next(0, pick_1);
             _kba1 = kbaList[i_1];
@@ -959,9 +965,9 @@ namespace MFA.WebControls {
         private void Get3Kba(int count, string splitStringQ, string splitStringA) {
             var kbaList = splitStringA.Split(new char[] { ';' });
             var kbqList = splitStringQ.Split(new char[] { ';' });
-            var pick_3 = count - 1;
-            var pick_2 = count - 2;
-            var pick_1 = count - 3;
+            var pick_3 = count;
+            var pick_2 = count - 1;
+            var pick_1 = count - 2;
             var rand_1 = new Random();
             var tempArr = new ArrayList();
             for (var i = 0; i < count; i++) {
@@ -1400,11 +1406,11 @@ namespace MFA.WebControls {
                     return _isRegistered.Value;
                 } else {
                     try {
-                        _isRegistered = (this.GetUser(_userID, true) == 1);
+                        this.GetUser(_userID, true);
                     } catch {
                         _isRegistered = false;
                     }
-                    return _isRegistered.Value;
+                    return _isRegistered ?? false;
                 }
             }
         }
@@ -2018,9 +2024,12 @@ namespace MFA.WebControls {
 
         public void AddMultiFactorAttempt(string authType) {
             if (global::NorsaNo.Environment.ApplianceEnvironment.MultiFactorThrottleEnabled) {
+                if (_multiFactorAttempts.Count >= 99) {
+                    _multiFactorAttempts.Remove(_multiFactorAttempts.Keys.Min());
+                }
                 if (_multiFactorAttempts.Count < 99) {
                     _multiFactorAttempts.Add(DateTime.UtcNow, authType);
-                    var sMultiFactorAttempts = string.Join(";", _multiFactorAttempts.Select(kv => kv.Key + "," + kv.Value).ToArray());
+                    var sMultiFactorAttempts = string.Join(";", _multiFactorAttempts.Select(kv => kv.Key.ToString("o") + "," + kv.Value).ToArray());
                     this.SetMultiFactorAttempts(sMultiFactorAttempts);
                 }
             }

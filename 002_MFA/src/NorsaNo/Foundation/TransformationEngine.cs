@@ -30,7 +30,7 @@ namespace NorsaNo.Foundation
                     return user;
             }
 
-            if (NorsaNo.Environment.ApplianceEnvironment.UseTransformationEngine)
+            if (user != null && NorsaNo.Environment.ApplianceEnvironment.UseTransformationEngine)
                 user = ModifyData(user);
 
             return user;
