@@ -29,7 +29,7 @@ namespace MFA.WebControls.FoundationClasses
                 Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4, -1, "", null, CurrentContext.CurrentUser.UserID);
                 Logging.LogExtendedMsg(26200, 3, CurrentContext.CurrentUser.UserID, "Start writing iOS Device ID to database", 3, "MFC Extended Logging", null);
                 //Log device info into profile DB
-                CurrentContext.CurrentUser.iOSDevices +=  String.Format("{0}|{1}|{2}~",  DateTime.Now.ToString("MM/dd/yyyy hh:mm:ss"), HttpContext.Current.Session["iOSDeviceID"], HttpContext.Current.Session["iOSFriendlyName"]); 
+                CurrentContext.CurrentUser.iOSDevices +=  String.Format("{0}|{1}|{2}~",  DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), HttpContext.Current.Session["iOSDeviceID"], HttpContext.Current.Session["iOSFriendlyName"]); 
                 // Appending to iOSDevices only changes the in-memory user; this call is what
                 // persists the new entry, so it must follow the append.
                 CurrentContext.CurrentUser.SetProfileiOSDevices();

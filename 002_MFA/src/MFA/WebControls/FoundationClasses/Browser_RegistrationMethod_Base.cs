@@ -735,9 +735,9 @@ namespace MFA.WebControls.FoundationClasses
     public class Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest : Browser_RegistrationMethod_AcceptDeny_Base
     {
         public Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest(int i)
-            : base(MFAEnums.UserState.Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest, i)
+            : base(MFAEnums.UserState.Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest, i)
         {
-            _stateName = "Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest";
+            _stateName = "Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest";
         }
     }
 
@@ -745,9 +745,9 @@ namespace MFA.WebControls.FoundationClasses
     public class Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest : Browser_RegistrationMethod_AcceptDeny_Base
     {
         public Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest(int i)
-            : base(MFAEnums.UserState.Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest, i)
+            : base(MFAEnums.UserState.Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest, i)
         {
-            _stateName = "Expired_Browser_RegistrationMethod_AcceptDeny_LoginRequest";
+            _stateName = "Failed_Browser_RegistrationMethod_AcceptDeny_LoginRequest";
         }
     }
 

@@ -56,9 +56,7 @@ namespace MFA.WebControls.FoundationClasses
         public SecurityViolation_ExceededMaxUserAttempts(int i, string userInput)
             : base(MFAEnums.UserState.SecurityViolation_ExceededMaxUserAttempts, i)
         {
-            // The state name reads as the password-attempts state, even though the user state is
-            // ExceededMaxUserAttempts.
-            _stateName = "SecurityViolation_ExceededMaxUserPasswordAttempts";
+            _stateName = "SecurityViolation_ExceededMaxUserAttempts";
 
             // userInput is logged in place of a user ID, probably because no user has been
             // resolved yet at this point.
