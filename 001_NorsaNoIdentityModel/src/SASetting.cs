@@ -26,8 +26,7 @@ namespace NorsaNo.IdentityModel
         /// </summary>
         public static bool SAMLAttributeToInclude(eSAMLAttributeSetting index)
         {
-            string text = MFA.Utilities.Tools.ReadAppSettings(index.ToName(), "");
-            return text.IsNotNullOrEmpty();
+            return MFA.Utilities.Tools.ReadAppSettings(index.ToName(), "").IsNotNullOrEmpty();
         }
 
         public static string SAMLAttributeFriendlyName(eSAMLAttributeSetting index)
@@ -42,69 +41,68 @@ namespace NorsaNo.IdentityModel
         /// </summary>
         public static string SAMLAttributeNameSpace(eSAMLAttributeSetting index)
         {
-            string text = MFA.Utilities.Tools.ReadAppSettings(index.ToName(), "");
-            string text2 = MFA.Utilities.Tools.ReadAppSettings(index.ToNameSpace(), "");
-            string text3 = text2;
-            bool flag = true;
+            string name = MFA.Utilities.Tools.ReadAppSettings(index.ToName(), "");
+            string configuredNameSpace = MFA.Utilities.Tools.ReadAppSettings(index.ToNameSpace(), "");
+            string nameSpace = configuredNameSpace;
+            bool isAbsoluteUri = true;
             // A relative or malformed namespace throws or fails the absolute check here, and that
-            // clears the flag, so the built-in default is used instead of the configured value.
+            // clears isAbsoluteUri, so the built-in default is used instead of the configured value.
             try
             {
-                var uri = new Uri(text3);
+                var uri = new Uri(nameSpace);
                 if (!uri.IsAbsoluteUri)
                 {
-                    flag = false;
+                    isAbsoluteUri = false;
                 }
             }
             catch
             {
-                flag = false;
+                isAbsoluteUri = false;
             }
-            if (!text.IsNullOrEmpty() && !text2.IsNullOrEmpty() && flag)
-                return text2;
+            if (!name.IsNullOrEmpty() && !configuredNameSpace.IsNullOrEmpty() && isAbsoluteUri)
+                return configuredNameSpace;
 
             switch (index)
             {
                 case eSAMLAttributeSetting._2:
-                    text3 = ClaimNamespace.Email;
+                    nameSpace = ClaimNamespace.Email;
                     break;
                 case eSAMLAttributeSetting._3:
-                    text3 = ClaimNamespace.GivenName;
+                    nameSpace = ClaimNamespace.GivenName;
                     break;
                 case eSAMLAttributeSetting._4:
-                    text3 = ClaimNamespace.UPN;
+                    nameSpace = ClaimNamespace.UPN;
                     break;
                 case eSAMLAttributeSetting._5:
-                    text3 = ClaimNamespace.SurName;
+                    nameSpace = ClaimNamespace.SurName;
                     break;
                 case eSAMLAttributeSetting._6:
-                    text3 = ClaimNamespace.HomePhone;
+                    nameSpace = ClaimNamespace.HomePhone;
                     break;
                 case eSAMLAttributeSetting._7:
-                    text3 = ClaimNamespace.MobilePhone;
+                    nameSpace = ClaimNamespace.MobilePhone;
                     break;
                 case eSAMLAttributeSetting._8:
-                    text3 = ClaimNamespace.OtherPhone;
+                    nameSpace = ClaimNamespace.OtherPhone;
                     break;
                 case eSAMLAttributeSetting._9:
-                    text3 = ClaimNamespace.StreetAddress;
+                    nameSpace = ClaimNamespace.StreetAddress;
                     break;
                 case eSAMLAttributeSetting._10:
-                    text3 = ClaimNamespace.PPID;
+                    nameSpace = ClaimNamespace.PPID;
                     break;
                 // Attributes with no built-in default get an empty namespace when the configured
                 // one is unusable.
                 default:
-                    text3 = "";
+                    nameSpace = "";
                     break;
             }
-            return text3;
+            return nameSpace;
         }
 
         public static string SAMLAttributeFormat(eSAMLAttributeSetting index)
         {
-            string text = MFA.Utilities.Tools.ReadAppSettings(index.ToFormat(), "");
-            return text;
+            return MFA.Utilities.Tools.ReadAppSettings(index.ToFormat(), "");
         }
 
         /// <summary>
@@ -242,7 +240,7 @@ namespace NorsaNo.IdentityModel
         /// </summary>
         public static string GetIssuerFromUpnSuffix(string userId)
         {
-            var result = string.Empty;
+            var domain = string.Empty;
             var issuerName = string.Empty;
             var upn = string.Empty;
             if (MFA.Utilities.Tools.ReadBooleanAppSettings(ClaimNamespace.DynamicIssuerEnabled))
@@ -274,10 +272,10 @@ namespace NorsaNo.IdentityModel
                 if (upn.IsNotNullOrEmpty() && upn.Contains("@"))
                 {
                     // Takes the text after the first '@'.
-                    result = upn.Split('@')[1].Trim();
+                    domain = upn.Split('@')[1].Trim();
 
                     Debug.Show(
-                        $@"[SASetting].[GetIssuerFromUpnSuffix]: Lookup issuer for domain - {result}");
+                        $@"[SASetting].[GetIssuerFromUpnSuffix]: Lookup issuer for domain - {domain}");
 
                     var upnList = MFA.Utilities.Tools.ReadAppSettings(ClaimNamespace.DynamicIssuerUPNList, "").Split(',');
 
@@ -291,7 +289,7 @@ namespace NorsaNo.IdentityModel
                         var upnSuffix = mapping.Split('|')[1].Trim();
 
                         // Suffixes match case-insensitively and the first matching entry wins.
-                        if (string.Compare(result, upnSuffix, StringComparison.InvariantCultureIgnoreCase) == 0)
+                        if (string.Compare(domain, upnSuffix, StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             issuerName = mapping.Split('|')[0].Trim();
                             break;
@@ -313,7 +311,7 @@ namespace NorsaNo.IdentityModel
         /// </summary>
         public static string GetIssuerFromUpnSuffix(System.Security.Claims.ClaimsPrincipal claimsPrincipal)
         {
-            var result = string.Empty;
+            var domain = string.Empty;
             var issuerName = string.Empty;
             var upn = string.Empty;
             if (MFA.Utilities.Tools.ReadBooleanAppSettings(ClaimNamespace.DynamicIssuerEnabled))
@@ -325,10 +323,10 @@ namespace NorsaNo.IdentityModel
 
                 if (upn.IsNotNullOrEmpty() && upn.Contains("@"))
                 {
-                    result = upn.Split('@')[1].Trim();
+                    domain = upn.Split('@')[1].Trim();
 
                     Debug.Show(
-                        $@"[SASetting].[GetIssuerFromUpnSuffix]: Lookup issuer for domain - {result}");
+                        $@"[SASetting].[GetIssuerFromUpnSuffix]: Lookup issuer for domain - {domain}");
 
                     var upnList = MFA.Utilities.Tools.ReadAppSettings(ClaimNamespace.DynamicIssuerUPNList, "").Split(',');
 
@@ -339,7 +337,7 @@ namespace NorsaNo.IdentityModel
 
                         var upnSuffix = mapping.Split('|')[1].Trim();
 
-                        if (string.Compare(result, upnSuffix, StringComparison.InvariantCultureIgnoreCase) == 0)
+                        if (string.Compare(domain, upnSuffix, StringComparison.InvariantCultureIgnoreCase) == 0)
                         {
                             issuerName = mapping.Split('|')[0].Trim();
                             break;
@@ -389,26 +387,26 @@ namespace NorsaNo.IdentityModel
             result.AddClaim(nameIdentifier);
 
             // Attributes are processed in enum value order, so claims appear in that order.
-            foreach (eSAMLAttributeSetting eSAMLAttributeSetting in Enum.GetValues(typeof(eSAMLAttributeSetting)))
+            foreach (eSAMLAttributeSetting attribute in Enum.GetValues(typeof(eSAMLAttributeSetting)))
             {
-                if (SAMLAttributeToInclude(eSAMLAttributeSetting))
+                if (SAMLAttributeToInclude(attribute))
                 {
                     // A failure on one attribute is logged and skipped, so the remaining
                     // attributes still produce claims.
                     try
                     {
-                        Debug.Show($@"[SASetting].[GetClaimsIdentity]: Attempting to add claim for {eSAMLAttributeSetting.ToName()}");
+                        Debug.Show($@"[SASetting].[GetClaimsIdentity]: Attempting to add claim for {attribute.ToName()}");
 
-                        var value = MFA.Utilities.Tools.GetCaseData(MFA.Utilities.Tools.ReadAppSettings(eSAMLAttributeSetting.ToValue(), ""), username, "", false, ctxUser);
-                        var type = MFA.Utilities.Tools.ReadAppSettings(eSAMLAttributeSetting.ToNameSpace(), "");
-                        var format = MFA.Utilities.Tools.ReadAppSettings(eSAMLAttributeSetting.ToFormat(), "");
+                        var value = MFA.Utilities.Tools.GetCaseData(MFA.Utilities.Tools.ReadAppSettings(attribute.ToValue(), ""), username, "", false, ctxUser);
+                        var type = MFA.Utilities.Tools.ReadAppSettings(attribute.ToNameSpace(), "");
+                        var format = MFA.Utilities.Tools.ReadAppSettings(attribute.ToFormat(), "");
 
                         // Attributes need both a value and a configured namespace; the namespace
                         // fallback in SAMLAttributeNameSpace is not used here.
                         if (value.IsNullOrEmpty() || type.IsNullOrEmpty())
                         {
                             Debug.Show(
-                                $@"[SASetting].[GetClaimsIdentity]: Empty property value for {eSAMLAttributeSetting.ToValue()}");
+                                $@"[SASetting].[GetClaimsIdentity]: Empty property value for {attribute.ToValue()}");
                             continue;
                         }
 
@@ -488,21 +486,21 @@ namespace NorsaNo.IdentityModel
             nameIdentifier.Properties.Add(ClaimNamespace.ClaimFormat, SAMLSubjectNameFormat);
             identity.AddClaim(nameIdentifier);
 
-            foreach (eSAMLAttributeSetting eSAMLAttributeSetting in Enum.GetValues(typeof(eSAMLAttributeSetting)))
+            foreach (eSAMLAttributeSetting attribute in Enum.GetValues(typeof(eSAMLAttributeSetting)))
             {
-                if (SAMLAttributeToInclude(eSAMLAttributeSetting))
+                if (SAMLAttributeToInclude(attribute))
                 {
                     try
                     {
-                        Debug.Show($@"[SASetting].[GetClaimsIdentity]: Attempting to add claim for {eSAMLAttributeSetting.ToName()}");
+                        Debug.Show($@"[SASetting].[GetClaimsIdentity]: Attempting to add claim for {attribute.ToName()}");
 
-                        var value = GetProfilePropertyValue(profile, eSAMLAttributeSetting.ToValue());
-                        var type = MFA.Utilities.Tools.ReadAppSettings(eSAMLAttributeSetting.ToNameSpace(), "");
-                        var format = MFA.Utilities.Tools.ReadAppSettings(eSAMLAttributeSetting.ToFormat(), "");
+                        var value = GetProfilePropertyValue(profile, attribute.ToValue());
+                        var type = MFA.Utilities.Tools.ReadAppSettings(attribute.ToNameSpace(), "");
+                        var format = MFA.Utilities.Tools.ReadAppSettings(attribute.ToFormat(), "");
 
                         if (value.IsNullOrEmpty() || type.IsNullOrEmpty())
                         {
-                            Debug.Show($@"[SASetting].[GetClaimsIdentity]: Empty property value for {eSAMLAttributeSetting.ToValue()}");
+                            Debug.Show($@"[SASetting].[GetClaimsIdentity]: Empty property value for {attribute.ToValue()}");
                             continue;
                         }
 
