@@ -170,7 +170,7 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     ipBeingUsed = forwardedIps;
 
                     Debug.Show(String.Format("[IPAgent].[ValidateIp]: Found header key, {0}. With value {1}",
-                        X_MS_KEY, ipBeingUsed.ToString()));
+                        X_MS_KEY, ipBeingUsed));
                 }
                 else
                 {
@@ -179,7 +179,7 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                         ipBeingUsed = remoteIps;
 
                         Debug.Show(String.Format("[IPAgent].[ValidateIp]: Found server key {0}. With value {1}",
-                            REMOTE_ADDR, ipBeingUsed.ToString()));
+                            REMOTE_ADDR, ipBeingUsed));
                     }
                     else
                     {

@@ -42,8 +42,7 @@ namespace NorsaNo.IdentityModel.WSTrust
 			//  Construct the token for this claim
             ClaimsIdentity identity = new ClaimsIdentity(new Claim[] { claim }, "NameToken");
 			//  Create the identity collection
-			var identities = new ReadOnlyCollection<ClaimsIdentity>(new List<ClaimsIdentity>() { identity });
-			return identities;
+			return new ReadOnlyCollection<ClaimsIdentity>(new List<ClaimsIdentity>() { identity });
         }
 
         private string GetUserIdDirtyFix(string tokenUsername)

@@ -19,8 +19,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Endpoints
         {
             // Returns null if the section is missing or is not an OpenIdConnectSection. Callers
             // must handle a null result.
-            var oIdcSection = ConfigurationManager.GetSection("openIDConnect") as OpenIdConnectSection;
-            return oIdcSection;
+            return ConfigurationManager.GetSection("openIDConnect") as OpenIdConnectSection;
         }
 
         /// <summary>

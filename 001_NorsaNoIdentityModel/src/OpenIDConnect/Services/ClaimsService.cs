@@ -104,9 +104,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
             Debug.Show(string.Format("[ClaimsService].[CreatePrincipal]: ClaimsPrincipal created with {0} claims", claims.Count));
 
             ClaimsIdentity identity = new ClaimsIdentity(claims, "NorsaNoIdP");
-            ClaimsPrincipal ClaimsPrincipal = new ClaimsPrincipal(identity);
-
-            return ClaimsPrincipal;
+            return new ClaimsPrincipal(identity);
         }
 
         static Dictionary<string,string> RetrieveConfiguredProfileClaims(ContextUser subject, IEnumerable<ClaimElement> claims)

@@ -21,9 +21,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
             string userConsentProperty = Tools.GetCaseData(consentProperty, userId, "", true, ctxUser);
 
             // Unzip the list of consent objects from the profile property
-            var consents = Consent.UnzipConsents(userConsentProperty);
-
-            return consents;
+            return Consent.UnzipConsents(userConsentProperty);
         }
 
         public void SaveConsentsToProfile(List<Consent> consents, string consentProperty, ContextUser ctxUser)
