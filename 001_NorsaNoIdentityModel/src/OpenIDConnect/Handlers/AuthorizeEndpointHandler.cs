@@ -128,18 +128,18 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                     //https://tools.ietf.org/html/rfc6749#section-3.1.2.1 says that if the request fails client authentication or is invalid due to lack of a client id etc.
                     //the server SHOULD inform the resource owner of the error.
                     //https://tools.ietf.org/html/rfc6749#section-3.1.2.3 says that validation of the redirect_uri is left up to the admin
-                    Uri tempUri;
-                    string testUri;
-                    if (Uri.TryCreate(RedirectUriRaw, UriKind.Absolute, out tempUri))
+                    Uri parsedUri;
+                    string normalizedUri;
+                    if (Uri.TryCreate(RedirectUriRaw, UriKind.Absolute, out parsedUri))
                     {
                         // Plain http is accepted only for loopback addresses such as local
                         // development; any other http address is refused.
-                        if ((tempUri.Scheme == Uri.UriSchemeHttp) && (!tempUri.IsLoopback))
+                        if ((parsedUri.Scheme == Uri.UriSchemeHttp) && (!parsedUri.IsLoopback))
                         {
                             Debug.Show("[AuthorizeEndpointHandler].[ValidateParameters]: Redirect URI is not SSL.");
                             IsValid = false;
                             Error = "invalid_request";
-                            ErrorDescription = string.Format("Redirect URI is not SSL: {0}", tempUri.AbsoluteUri);
+                            ErrorDescription = string.Format("Redirect URI is not SSL: {0}", parsedUri.AbsoluteUri);
                             ErrorType = Models.AuthErrorType.Unsafe;
                             return;
                         }
@@ -154,13 +154,13 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         return;
                     }
 
-                    RedirectUri = tempUri;
+                    RedirectUri = parsedUri;
 
-                    testUri = (RedirectUri.Query.Length > 0) ? RedirectUri.AbsoluteUri.Replace(RedirectUri.Query, string.Empty) : RedirectUri.AbsoluteUri;
-                    testUri = testUri.TrimEnd('/').ToLower();
-                    if (!Client.RedirectUris.AllKeys.Select(x => x.TrimEnd('/').ToLower()).Contains(testUri))
+                    normalizedUri = (RedirectUri.Query.Length > 0) ? RedirectUri.AbsoluteUri.Replace(RedirectUri.Query, string.Empty) : RedirectUri.AbsoluteUri;
+                    normalizedUri = normalizedUri.TrimEnd('/').ToLower();
+                    if (!Client.RedirectUris.AllKeys.Select(x => x.TrimEnd('/').ToLower()).Contains(normalizedUri))
                     {
-                        Debug.Show(string.Format("[AuthorizeEndpointHandler].[ValidateParameters]: Redirect URI '{0}' is not valid for client", testUri));
+                        Debug.Show(string.Format("[AuthorizeEndpointHandler].[ValidateParameters]: Redirect URI '{0}' is not valid for client", normalizedUri));
                         IsValid = false;
                         Error = "unauthorized_client";
                         ErrorDescription = "'redirect_uri' is unsafe.";
@@ -323,15 +323,15 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                                     {
                                         if (!string.IsNullOrWhiteSpace(MaxAgeString))
                                         {
-                                            int tempInt;
-                                            if (int.TryParse(MaxAgeString, out tempInt))
+                                            int maxAge;
+                                            if (int.TryParse(MaxAgeString, out maxAge))
                                             {
                                                 // Zero is allowed and handled specially when the
                                                 // cookie is read: the cookie time is reused without
                                                 // an age check.
-                                                if (tempInt >= 0)
+                                                if (maxAge >= 0)
                                                 {
-                                                    MaxAgeInt = tempInt;
+                                                    MaxAgeInt = maxAge;
                                                 }
                                                 else
                                                 {
@@ -534,7 +534,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
         private DateTime GetCookieAuthenticationTime()
         {
             var generateCookie = false;
-            var currentNow = DateTime.UtcNow;
+            var authenticationTime = DateTime.UtcNow;
             var cookieName = string.Format("{0}.NorsaNo{1}", "sa_opathn", Tools.GetRealmNumber());
 
             if (HttpContext.Current.Request.Cookies.AllKeys.Contains(cookieName))
@@ -554,14 +554,14 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         if (MaxAgeInt == 0)
                         {
                             //If max age is supplied as zero, then use the authentication time in the cookie, but don't check expiration
-                            currentNow = ticket.IssueDate.ToUniversalTime();
-                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Max age is 0. Using cookie value: {0}", currentNow.ToEpoch()));
+                            authenticationTime = ticket.IssueDate.ToUniversalTime();
+                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Max age is 0. Using cookie value: {0}", authenticationTime.ToEpoch()));
                         }
                         else if (DateTime.UtcNow < ticket.IssueDate.ToUniversalTime().AddSeconds(MaxAgeInt))
                         {
                             //Not an expired cookie, so accept the cookie value and don't change anything
-                            currentNow = ticket.IssueDate.ToUniversalTime();
-                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Using cookie value: {0}", currentNow.ToEpoch()));
+                            authenticationTime = ticket.IssueDate.ToUniversalTime();
+                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Using cookie value: {0}", authenticationTime.ToEpoch()));
                         }
                         else
                         {
@@ -577,8 +577,8 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                             }
                             HttpContext.Current.Response.Cookies.Set(cachedCookie);
                             //use the new cookie
-                            currentNow = newTicket.IssueDate.ToUniversalTime();
-                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Time elapsed. Updating cookie with current time: {0}", currentNow.ToEpoch()));
+                            authenticationTime = newTicket.IssueDate.ToUniversalTime();
+                            Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Time elapsed. Updating cookie with current time: {0}", authenticationTime.ToEpoch()));
                         }
                     }
                     else
@@ -617,11 +617,11 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                     newCookie.Expires = timeoutTicket.Expiration;
                 }
                 HttpContext.Current.Response.AppendCookie(newCookie);
-                currentNow = timeoutTicket.IssueDate.ToUniversalTime();
-                Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Creating cookie with value: {0}", currentNow.ToEpoch()));
+                authenticationTime = timeoutTicket.IssueDate.ToUniversalTime();
+                Debug.Show(string.Format("[AuthorizeEndpointHandler].[GetCookieAuthenticationTime]: Creating cookie with value: {0}", authenticationTime.ToEpoch()));
             }
 
-            return currentNow;
+            return authenticationTime;
         }
     }
 }

@@ -201,7 +201,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
 
             if (IsValid)
             {
-                var ts = new TokenService();
+                var tokenService = new TokenService();
 
                 ClaimsPrincipal claimsPrincipal = null;
 
@@ -215,14 +215,14 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
                         _oIdcService, authTime);
                 }
 
-                var accessToken = ts.CreateAccessToken(AccessTokenId, _oIdcService.Realm,
+                var accessToken = tokenService.CreateAccessToken(AccessTokenId, _oIdcService.Realm,
                                                     claimsPrincipal, Client, Scopes.Select(scopeEl => scopeEl.Id).ToList(), _oIdcService);
 
                 response.Add("access_token", accessToken);
 
                 if (IsOpenIdFlow)
                 {
-                    var identityToken = ts.CreateIdentityToken(IdTokenId, _oIdcService.Realm, claimsPrincipal,
+                    var identityToken = tokenService.CreateIdentityToken(IdTokenId, _oIdcService.Realm, claimsPrincipal,
                                                                 Client, Nonce, accessToken);
                     response.Add("id_token", identityToken);
                 }
@@ -659,25 +659,25 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Handlers
         private long GetAuthenticationTime()
         {
             var authTime = DateTime.UtcNow.ToEpoch();
-            var samlCookieName = string.Format("{0}.NorsaNo{1}", "sa_opathn", Tools.GetRealmNumber());
+            var cookieName = string.Format("{0}.NorsaNo{1}", "sa_opathn", Tools.GetRealmNumber());
 
             if (AuthCode != null)
             {
                 authTime = AuthCode.at;
                 Debug.Show(String.Format("[TokenEndpointHandler].[GetAuthenticationTime]: Retrieving auth time from code: {0}", authTime));
             }
-            else if (HttpContext.Current.Request.Cookies.AllKeys.Contains(samlCookieName))
+            else if (HttpContext.Current.Request.Cookies.AllKeys.Contains(cookieName))
             {
-                var cookie = HttpContext.Current.Request.Cookies[samlCookieName];
+                var cookie = HttpContext.Current.Request.Cookies[cookieName];
                 if (cookie != null)
                 {
-                    FormsAuthenticationTicket authCookie = null;
+                    FormsAuthenticationTicket ticket = null;
                     // An empty or unreadable value throws; it counts as no ticket.
-                    try { authCookie = FormsAuthentication.Decrypt(cookie.Value); } catch (Exception) { }
-                    if (authCookie != null && authCookie.Version == Convert.ToInt16(ApplianceEnvironment.SharedSecret) && 
-                        string.Equals(authCookie.Name, User.UserID, StringComparison.InvariantCultureIgnoreCase))
+                    try { ticket = FormsAuthentication.Decrypt(cookie.Value); } catch (Exception) { }
+                    if (ticket != null && ticket.Version == Convert.ToInt16(ApplianceEnvironment.SharedSecret) && 
+                        string.Equals(ticket.Name, User.UserID, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        authTime = authCookie.IssueDate.ToUniversalTime().ToEpoch();
+                        authTime = ticket.IssueDate.ToUniversalTime().ToEpoch();
                         Debug.Show(String.Format("[TokenEndpointHandler].[GetAuthenticationTime]: Retrieving auth time from cookie: {0}", authTime));
                     }
                 }

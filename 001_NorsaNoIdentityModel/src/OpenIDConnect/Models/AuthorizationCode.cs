@@ -36,8 +36,8 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Models
         {
             try
             {
-                var authorizationCode = encrypted.DecodeToString();
-                return JsonConvert.DeserializeObject<AuthorizationCode>(Encryption.DecryptString3(authorizationCode));
+                var encryptedAuthString = encrypted.DecodeToString();
+                return JsonConvert.DeserializeObject<AuthorizationCode>(Encryption.DecryptString3(encryptedAuthString));
             }
             catch (Exception ex)
             {

@@ -16,7 +16,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
 {
     public class ClaimsService
     {
-        public static ClaimsPrincipal CreatePrincipal(ContextUser subject, string[] authMethods, string saRealm, IEnumerable<ClaimElement> configdClaims, List<string> requestedScopes, OpenIdConnectSection oidcConfiguration, long authTime=0)
+        public static ClaimsPrincipal CreatePrincipal(ContextUser subject, string[] authMethods, string saRealm, IEnumerable<ClaimElement> configuredClaims, List<string> requestedScopes, OpenIdConnectSection oidcConfiguration, long authTime=0)
         {
             if (authTime <= 0)
                 authTime = DateTime.UtcNow.ToEpoch();
@@ -33,7 +33,7 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
                 claims.AddRange(authMethods.Select(a => new Claim("amr", a)));
 
             // Get desired profile (key) to claim (value) mappings
-            Dictionary<string,string> populatedClaims = RetrieveConfiguredProfileClaims(subject, configdClaims);
+            Dictionary<string,string> populatedClaims = RetrieveConfiguredProfileClaims(subject, configuredClaims);
 
             Dictionary<string,string> address = new Dictionary<string,string>();
 

@@ -27,79 +27,79 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
         public void SaveConsentsToProfile(List<Consent> consents, string consentProperty, ContextUser ctxUser)
         {
 
-			string keyByIdentifier = string.Empty;
+			string zippedConsents = string.Empty;
 
             // Zip the consents list
             if (consents.Count >0)
-			    keyByIdentifier = consents.ZipConsents();
+			    zippedConsents = consents.ZipConsents();
 
             // Save zipped consents to queried profile property
             switch (consentProperty) {
 			case "1":
-				ctxUser.FirstName = keyByIdentifier;
+				ctxUser.FirstName = zippedConsents;
 				break;
 			case "2":
-				ctxUser.LastName = keyByIdentifier;
+				ctxUser.LastName = zippedConsents;
 				break;
 			case "3":
-				ctxUser.Phone1 = keyByIdentifier;
+				ctxUser.Phone1 = zippedConsents;
 				break;
 			case "4":
-				ctxUser.Phone2 = keyByIdentifier;
+				ctxUser.Phone2 = zippedConsents;
 				break;
 			case "5":
-				ctxUser.Phone3 = keyByIdentifier;
+				ctxUser.Phone3 = zippedConsents;
 				break;
 			case "6":
-				ctxUser.Phone4 = keyByIdentifier;
+				ctxUser.Phone4 = zippedConsents;
 				break;
 
 			case "7":
 			case "10":
-				ctxUser.Email1 = keyByIdentifier;
+				ctxUser.Email1 = zippedConsents;
 				break;
 			case "8":
 			case "11":
-				ctxUser.Email2 = keyByIdentifier;
+				ctxUser.Email2 = zippedConsents;
 				break;
 			case "27":
 			case "29":
-				ctxUser.Email3 = keyByIdentifier;
+				ctxUser.Email3 = zippedConsents;
 				break;
 			case "28":
 			case "30":
-				ctxUser.Email4 = keyByIdentifier;
+				ctxUser.Email4 = zippedConsents;
 				break;
 
 			case "9":
-				ctxUser.AuxID1 = keyByIdentifier;
+				ctxUser.AuxID1 = zippedConsents;
 				break;
 			case "12":
-				ctxUser.AuxID2 = keyByIdentifier;
+				ctxUser.AuxID2 = zippedConsents;
 				break;
 			case "13":
-				ctxUser.AuxID3 = keyByIdentifier;
+				ctxUser.AuxID3 = zippedConsents;
 				break;
 			case "14":
-				ctxUser.AuxID4 = keyByIdentifier;
+				ctxUser.AuxID4 = zippedConsents;
 				break;
 			case "15":
-				ctxUser.AuxID5 = keyByIdentifier;
+				ctxUser.AuxID5 = zippedConsents;
 				break;
 			case "16":
-				ctxUser.AuxID6 = keyByIdentifier;
+				ctxUser.AuxID6 = zippedConsents;
 				break;
 			case "17":
-				ctxUser.AuxID7 = keyByIdentifier;
+				ctxUser.AuxID7 = zippedConsents;
 				break;
 			case "18":
-				ctxUser.AuxID8 = keyByIdentifier;
+				ctxUser.AuxID8 = zippedConsents;
 				break;
 			case "19":
-				ctxUser.AuxID9 = keyByIdentifier;
+				ctxUser.AuxID9 = zippedConsents;
 				break;
 			case "20":
-				ctxUser.AuxID10 = keyByIdentifier;
+				ctxUser.AuxID10 = zippedConsents;
 				break;
 			}
 

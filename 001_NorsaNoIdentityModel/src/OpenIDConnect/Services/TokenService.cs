@@ -128,9 +128,9 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
                 CheckAmrValue(jwtPayload);
 
                 // Need to create new RSA CSP to handle SHA-256 signing
-                RSACryptoServiceProvider rsaDecryptor = (RSACryptoServiceProvider)cert.Certificate.PrivateKey;
+                RSACryptoServiceProvider rsaPrivateKey = (RSACryptoServiceProvider)cert.Certificate.PrivateKey;
                 RSACryptoServiceProvider rsaCryptoProvider = new RSACryptoServiceProvider();
-                rsaCryptoProvider.ImportParameters(rsaDecryptor.ExportParameters(true));
+                rsaCryptoProvider.ImportParameters(rsaPrivateKey.ExportParameters(true));
 
                 jwtStr = Jose.JWT.Encode(jwtPayload.SerializeToJson(), rsaCryptoProvider, JwsAlgorithm.RS256, jwtHeaders);
             }
@@ -153,11 +153,11 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
 
         internal string EncryptJwtToken(string jwtStr, ClientElement client)
         {
-            RSACryptoServiceProvider rsaSigningProvider = null;
+            RSACryptoServiceProvider rsaEncryptionProvider = null;
 
-            string signingKeyId = GetRsaPublicKey(client, out rsaSigningProvider);
+            string encryptionKeyId = GetRsaPublicKey(client, out rsaEncryptionProvider);
 
-            if ((rsaSigningProvider == null) || String.IsNullOrEmpty(signingKeyId))
+            if ((rsaEncryptionProvider == null) || String.IsNullOrEmpty(encryptionKeyId))
             {
                 Logging.LogMsg("[TokenService].[EncryptJwtToken]: No RSA encryption key available for client", 0, -1, 40204);
                 throw new CryptographicException("No RSA encryption key is available for the client.");
@@ -166,13 +166,13 @@ namespace NorsaNo.IdentityModel.OpenIDConnect.Services
             {
                 IDictionary<string, object> jweHeaders = new Dictionary<string, object>
                 {
-                    { "kid", signingKeyId },
+                    { "kid", encryptionKeyId },
                     { "typ", "JWE" },
                 };
                 try
                 {
-                    Logging.LogMsg(string.Format("[TokenService].[EncryptJwtToken] Attempting to encrypt with kid={0}", signingKeyId), 1, -1, 40204);
-                    jwtStr = Jose.JWT.Encode(jwtStr, rsaSigningProvider, JweAlgorithm.RSA_OAEP, JweEncryption.A256GCM, null, jweHeaders);
+                    Logging.LogMsg(string.Format("[TokenService].[EncryptJwtToken] Attempting to encrypt with kid={0}", encryptionKeyId), 1, -1, 40204);
+                    jwtStr = Jose.JWT.Encode(jwtStr, rsaEncryptionProvider, JweAlgorithm.RSA_OAEP, JweEncryption.A256GCM, null, jweHeaders);
                 }
                 catch (Exception ex)
                 {
