@@ -28,7 +28,7 @@ namespace NorsaNo.IdentityModel.RequestBlocking
             {
                 Debug.Show("[ApplicationAgent].[IsRemoteAppAMatch]: Method Begin");
 
-                bool bRetVal = false;
+                bool isMatch = false;
 
                 // Need to loop through all possible values in our application list to ensure a match
                 // can be made.
@@ -41,20 +41,20 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     {
                         Debug.Show("[ApplicationAgent].[IsRemoteAppAMatch]: Wild card detected.");
 
-                        bRetVal = true;
+                        isMatch = true;
                         break;
                     }
                     else
                     if (remoteApp.Trim().ToLower().Contains(app.Trim().ToLower()))
                     {
-                        bRetVal = true;
+                        isMatch = true;
                         break;
                     }
                 }
 
-                Debug.Show(String.Format("[ApplicationAgent].[IsRemoteAppAMatch]: Found a match? {0}", bRetVal));
+                Debug.Show(String.Format("[ApplicationAgent].[IsRemoteAppAMatch]: Found a match? {0}", isMatch));
 
-                return bRetVal;
+                return isMatch;
             }
             catch (Exception ex)
             {

@@ -28,7 +28,7 @@ namespace NorsaNo.IdentityModel.RequestBlocking
             {
                 Debug.Show("[UserAgentAgent].[IsRemoteUserAgentAMatch]: Method Begin");
 
-                bool bRetVal = false;
+                bool isMatch = false;
 
                 // Need to loop through all possible values in our user agent list to ensure a match
                 // can be made.
@@ -42,20 +42,20 @@ namespace NorsaNo.IdentityModel.RequestBlocking
                     {
                         Debug.Show("[UserAgentAgent].[IsRemoteUserAgentAMatch]: Wild card detected.");
 
-                        bRetVal = true;
+                        isMatch = true;
                         break;
                     }
                     else
                     if (remoteUserAgent.Trim().ToLower().Contains(userAgent.Trim().ToLower()))
                     {
-                        bRetVal = true;
+                        isMatch = true;
                         break;
                     }
                 }
 
-                Debug.Show(String.Format("[UserAgentAgent].[IsRemoteUserAgentAMatch]: Found a match? {0}", bRetVal));
+                Debug.Show(String.Format("[UserAgentAgent].[IsRemoteUserAgentAMatch]: Found a match? {0}", isMatch));
 
-                return bRetVal;
+                return isMatch;
             }
             catch (Exception ex)
             {
