@@ -67,8 +67,8 @@ namespace NorsaNo.IdentityModel
             string newFqdn = Tools.ReadAppSettings("WSTrustRewriteEndpoint", "");
             // A negative realm number means no suffix, so the label is "NorsaNo" alone; realm 3
             // gives "NorsaNo3".
-            int result = Tools.GetRealmNumber();
-            string oldFqdn = "NorsaNo" + (result < 0 ? "" : result.ToString());
+            int realmNumber = Tools.GetRealmNumber();
+            string oldFqdn = "NorsaNo" + (realmNumber < 0 ? "" : realmNumber.ToString());
             // Replace is ordinal and case-sensitive, so a host written in a different case is not
             // rewritten. Every occurrence anywhere in the base string is replaced, not only in the
             // host.

@@ -205,15 +205,15 @@ namespace NorsaNo.IdentityModel.WSFederation
                         XmlNode meta = doc.DocumentElement;
                         XmlNode parent = meta.ParentNode;
 
-                        XmlElement m = doc.CreateElement("Metadata");
+                        XmlElement metadataElement = doc.CreateElement("Metadata");
 
                         parent.RemoveChild(meta);
-                        m.AppendChild(meta);
+                        metadataElement.AppendChild(meta);
 
-                        parent.AppendChild(m);
+                        parent.AppendChild(metadataElement);
 
                         EndpointReference mex = new EndpointReference(_endPoints.LookupEndpointPath(ep.Name).AbsoluteUri);
-                        mex.Details.Add(m);
+                        mex.Details.Add(metadataElement);
 
                         endpointCollection.Add(mex);
                     }
@@ -250,10 +250,10 @@ namespace NorsaNo.IdentityModel.WSFederation
         public void BuildClaimList(ICollection<DisplayClaim> claims)
         {
             claims.Add(new DisplayClaim(ClaimNamespace.NameIdentifier) { DisplayTag = "Name ID" });
-            foreach (eSAMLAttributeSetting em in Enum.GetValues(typeof(eSAMLAttributeSetting)))
+            foreach (eSAMLAttributeSetting attribute in Enum.GetValues(typeof(eSAMLAttributeSetting)))
             {
-                if (SASetting.SAMLAttributeToInclude(em))
-                    claims.Add(new DisplayClaim(SASetting.SAMLAttributeNameSpace(em)) { DisplayTag = SASetting.SAMLAttributeFriendlyName(em) });
+                if (SASetting.SAMLAttributeToInclude(attribute))
+                    claims.Add(new DisplayClaim(SASetting.SAMLAttributeNameSpace(attribute)) { DisplayTag = SASetting.SAMLAttributeFriendlyName(attribute) });
             }
         }
 

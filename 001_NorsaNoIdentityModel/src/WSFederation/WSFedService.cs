@@ -21,8 +21,8 @@ namespace NorsaNo.IdentityModel.WSFederation
                     null);
             string upn = WSFedEnvironment.LoginUserIDFromPostAuthCookie; //用户认证结果，假设用户通过认证
             GenericIdentity id = new GenericIdentity(upn); //通过用户UPN创建用户身份，无密码和授权角色
-            GenericPrincipal Principal = new GenericPrincipal(id, null);
-            HttpContext.Current.User = Principal; //同时将用户识别结果赋予HttpContext的用户属性
+            GenericPrincipal principal = new GenericPrincipal(id, null);
+            HttpContext.Current.User = principal; //同时将用户识别结果赋予HttpContext的用户属性
             HttpContext.Current.Profile.Initialize(upn, true);
 
             try
@@ -30,20 +30,20 @@ namespace NorsaNo.IdentityModel.WSFederation
                 WSFederationMessage msg = RetrieveWSFederationMessage();
 
                 Debug.Show("[WSFedService].[Start]: WS-Fed request message created.");
-                SignInRequestMessage m = msg as SignInRequestMessage;
+                SignInRequestMessage signInMsg = msg as SignInRequestMessage;
 
-                if (m != null)
+                if (signInMsg != null)
                 {
                     Debug.Show("[WSFedService].[Start]: Process Sign in request");
-                    StartSignIn(m, Principal);
+                    StartSignIn(signInMsg, principal);
                     return;
                 }
 
-                SignOutRequestMessage ms = msg as SignOutRequestMessage;
-                if (ms != null)
+                SignOutRequestMessage signOutMsg = msg as SignOutRequestMessage;
+                if (signOutMsg != null)
                 {
                     Debug.Show("[WSFedService].[Start]: Process Sign out request");
-                    StartSignOut(ms);
+                    StartSignOut(signOutMsg);
                     return;
                 }
 

@@ -151,8 +151,8 @@ namespace NorsaNo.IdentityModel.WSTrust
 
         Uri GetNewWindowsTransportUrl(string oldUri)
         {
-            int result = Tools.GetRealmNumber();
-            string oldFqdn = "NorsaNo" + (result < 0 ? "" : result.ToString());
+            int realmNumber = Tools.GetRealmNumber();
+            string oldFqdn = "NorsaNo" + (realmNumber < 0 ? "" : realmNumber.ToString());
             string newFqdn = Tools.ReadAppSettings("WSTrustRewriteEndpoint", "");
 
             // An empty setting leaves the address unchanged, as in the constructor in Endpoints.

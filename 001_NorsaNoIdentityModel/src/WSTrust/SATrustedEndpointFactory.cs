@@ -199,10 +199,10 @@ namespace NorsaNo.IdentityModel.WSTrust
             TrustVersion trustVersion,
             SecurityMode securityMode)
         {
-            WSTrustBindingBase wSTrustBinding = new KerberosWSTrustBinding(securityMode);
-            wSTrustBinding.TrustVersion = trustVersion;
-            wSTrustBinding.EnableRsaProofKeys = true;
-            Binding result = wSTrustBinding;
+            WSTrustBindingBase wsTrustBinding = new KerberosWSTrustBinding(securityMode);
+            wsTrustBinding.TrustVersion = trustVersion;
+            wsTrustBinding.EnableRsaProofKeys = true;
+            Binding result = wsTrustBinding;
 
             result.Namespace = @"http://schemas.microsoft.com/ws/2008/06/identity/securitytokenservice";
 
@@ -215,11 +215,11 @@ namespace NorsaNo.IdentityModel.WSTrust
             TrustVersion trustVersion,
             SecurityMode securityMode)
         {
-            WSTrustBindingBase wSTrustBinding = new CertificateWSTrustBinding(securityMode);
-            wSTrustBinding.TrustVersion = trustVersion;
-            wSTrustBinding.Namespace = @"http://schemas.microsoft.com/ws/2008/06/identity/securitytokenservice";
-            wSTrustBinding.EnableRsaProofKeys = true;
-            this.AddEndpoint(serviceHost, endpoint.EndpointPath, wSTrustBinding, trustVersion);
+            WSTrustBindingBase wsTrustBinding = new CertificateWSTrustBinding(securityMode);
+            wsTrustBinding.TrustVersion = trustVersion;
+            wsTrustBinding.Namespace = @"http://schemas.microsoft.com/ws/2008/06/identity/securitytokenservice";
+            wsTrustBinding.EnableRsaProofKeys = true;
+            this.AddEndpoint(serviceHost, endpoint.EndpointPath, wsTrustBinding, trustVersion);
         }
 
         private void CreateUserNameWSTrustBinding(
@@ -228,16 +228,16 @@ namespace NorsaNo.IdentityModel.WSTrust
             TrustVersion trustVersion,
             SecurityMode securityMode)
         {
-            WSTrustBindingBase wSTrustBinding = !StringComparer.OrdinalIgnoreCase.Equals(
+            WSTrustBindingBase wsTrustBinding = !StringComparer.OrdinalIgnoreCase.Equals(
             endpoint.Mode.Substring(0, endpoint.Mode.Length - 2), "UsernameBasicTransport") ? new UserNameWSTrustBinding(securityMode,
                     HttpClientCredentialType.Windows) :
                 new UserNameWSTrustBinding(securityMode,
                     HttpClientCredentialType.Basic);
 
-            wSTrustBinding.TrustVersion = trustVersion;
-            wSTrustBinding.Namespace = @"http://schemas.microsoft.com/ws/2008/06/identity/securitytokenservice";
-            wSTrustBinding.EnableRsaProofKeys = true;
-            this.AddEndpoint(serviceHost, endpoint.EndpointPath, wSTrustBinding, trustVersion);
+            wsTrustBinding.TrustVersion = trustVersion;
+            wsTrustBinding.Namespace = @"http://schemas.microsoft.com/ws/2008/06/identity/securitytokenservice";
+            wsTrustBinding.EnableRsaProofKeys = true;
+            this.AddEndpoint(serviceHost, endpoint.EndpointPath, wsTrustBinding, trustVersion);
         }
 
         private void CreateWindowsWSTrustBinding(
@@ -246,10 +246,10 @@ namespace NorsaNo.IdentityModel.WSTrust
             TrustVersion trustVersion,
             SecurityMode securityMode)
         {
-            WSTrustBindingBase wSTrustBinding = new WindowsWSTrustBinding(securityMode);
-            wSTrustBinding.TrustVersion = trustVersion;
-            wSTrustBinding.EnableRsaProofKeys = true;
-            Binding result = wSTrustBinding;
+            WSTrustBindingBase wsTrustBinding = new WindowsWSTrustBinding(securityMode);
+            wsTrustBinding.TrustVersion = trustVersion;
+            wsTrustBinding.EnableRsaProofKeys = true;
+            Binding result = wsTrustBinding;
 
             // The webHttpBinding is designed for Windows Authentication and was removing a message credential element
             // (as designed).  This code will reinsert the element since we are explicitly defining backchannel endpoints
