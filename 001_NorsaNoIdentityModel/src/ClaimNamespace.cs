@@ -31,10 +31,9 @@ namespace NorsaNo.IdentityModel
         public static readonly string PPID = "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/PPID";
 
         /// <summary>
-        /// The spelling of this member name is kept because callers reference it by name. The URI
-        /// value is the standard one.
+        /// The URI value is the standard one.
         /// </summary>
-        public static readonly string Authenticateionmethod = "http://schemas.microsoft.com/ws/2008/06/identity/claims/authenticationmethod";
+        public static readonly string Authenticationmethod = "http://schemas.microsoft.com/ws/2008/06/identity/claims/authenticationmethod";
 
         public static readonly string Authenticationinstant = "http://schemas.microsoft.com/ws/2008/06/identity/claims/authenticationinstant";
 

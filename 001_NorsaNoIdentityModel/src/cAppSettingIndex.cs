@@ -139,7 +139,7 @@ namespace NorsaNo.IdentityModel
         /// its spelling. Renaming the text here without editing the deployed settings makes lookups
         /// return null.
         /// </summary>
-        public static readonly string OAUTH2_CLIENTSECERT = "OAuth2_ClientSecert";
+        public static readonly string OAUTH2_CLIENTSECRET = "OAuth2_ClientSecert";
         public static readonly string OAUTH2_CLIENTREDIRECT = "OAuth2_RedirectUrl";
         /// <summary>
         /// Looked up verbatim as written. Keep it in step with the setting name in the
