@@ -23,8 +23,8 @@ namespace MFA.WebControls
                 {
                     // The user object is created lazily and stored at once, so every later call in
                     // the same session gets this same instance.
-                    object obj = HttpContext.Current.Session["MFACurrentUser"];
-                    if (obj == null)
+                    object storedUser = HttpContext.Current.Session["MFACurrentUser"];
+                    if (storedUser == null)
                     {
                         IContextUser user = new ContextUser();
                         HttpContext.Current.Session["MFACurrentUser"] = user;
@@ -32,7 +32,7 @@ namespace MFA.WebControls
                     }
                     else
                     {
-                        return (IContextUser)obj;
+                        return (IContextUser)storedUser;
                     }
                 }
                 else
@@ -61,10 +61,10 @@ namespace MFA.WebControls
             IContextUser curUser = null;
             if (HttpContext.Current != null && HttpContext.Current.Session != null)
             {
-                object obj = HttpContext.Current.Session["MFACurrentUser"];
+                object storedUser = HttpContext.Current.Session["MFACurrentUser"];
                 // A stored user with a null UserID would throw here, because Equals is called on
                 // that value.
-                if (obj == null || !((IContextUser)obj).UserID.Equals(userId, StringComparison.InvariantCultureIgnoreCase))
+                if (storedUser == null || !((IContextUser)storedUser).UserID.Equals(userId, StringComparison.InvariantCultureIgnoreCase))
                 {
                     // loadProfile and runAnalyzeEngine only take effect when a new user is built;
                     // a cached matching user is returned as is.
@@ -73,7 +73,7 @@ namespace MFA.WebControls
                 }
                 else
                 {
-                    curUser = (IContextUser)obj;
+                    curUser = (IContextUser)storedUser;
                 }
             }
             else
@@ -94,8 +94,8 @@ namespace MFA.WebControls
             {
                 if (HttpContext.Current != null && HttpContext.Current.Session != null)
                 {
-                    object obj = HttpContext.Current.Session["MFAStateMachine"];
-                    if (obj == null)
+                    object storedMachine = HttpContext.Current.Session["MFAStateMachine"];
+                    if (storedMachine == null)
                     {
                         StateMachine machine = new StateMachine();
                         HttpContext.Current.Session["MFAStateMachine"] = machine;
@@ -103,7 +103,7 @@ namespace MFA.WebControls
                     }
                     else
                     {
-                        return (StateMachine)obj;
+                        return (StateMachine)storedMachine;
                     }
                 }
                 else
@@ -132,8 +132,8 @@ namespace MFA.WebControls
                 // built once from license resources on first access.
                 if (HttpContext.Current != null && HttpContext.Current.Application != null)
                 {
-                    object obj = HttpContext.Current.Application["ApplianceInformation"];
-                    if (obj == null)
+                    object storedInformation = HttpContext.Current.Application["ApplianceInformation"];
+                    if (storedInformation == null)
                     {
                         applianceInformation = new ApplianceInformation();
                         // new Guid throws if the resource value is null or not a valid GUID
@@ -149,7 +149,7 @@ namespace MFA.WebControls
                     }
                     else
                     {
-                        applianceInformation = (ApplianceInformation)obj;
+                        applianceInformation = (ApplianceInformation)storedInformation;
                     }
                 }
                 else
@@ -176,12 +176,12 @@ namespace MFA.WebControls
                 bool isMobileDevice = false;
                 if (HttpContext.Current != null && HttpContext.Current.Session != null)
                 {
-                    object obj = HttpContext.Current.Session["boolMobileInclude"];
-                    if (obj != null)
+                    object storedFlag = HttpContext.Current.Session["boolMobileInclude"];
+                    if (storedFlag != null)
                     {
                         // Cast assumes only bool values are stored under "boolMobileInclude";
                         // anything else throws.
-                        isMobileDevice = (bool)obj;
+                        isMobileDevice = (bool)storedFlag;
                     }
                 }
                 return isMobileDevice;

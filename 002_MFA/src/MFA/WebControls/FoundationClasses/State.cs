@@ -35,9 +35,9 @@ namespace MFA.WebControls.FoundationClasses
         public bool IsActiveXInstalled { get; private set; }
         public int Result { get; private set; }
         public string Message { get; private set; }
-        public ResultArgs(bool flag, int result, string message = "")
+        public ResultArgs(bool isActiveXInstalled, int result, string message = "")
         {
-            IsActiveXInstalled = flag;
+            IsActiveXInstalled = isActiveXInstalled;
             Result = result;
             Message = message;
         }
@@ -130,9 +130,9 @@ namespace MFA.WebControls.FoundationClasses
     public class ContextUserEventArgs : EventArgs
     {
         public IContextUser User { get; private set; }
-        public ContextUserEventArgs(IContextUser u)
+        public ContextUserEventArgs(IContextUser user)
         {
-            User = u;
+            User = user;
         }
     }
 
@@ -150,13 +150,13 @@ namespace MFA.WebControls.FoundationClasses
 
         public string Message { get; protected set; }
 
-        protected void OnOneTimePasswordEvent(IContextUser u)
+        protected void OnOneTimePasswordEvent(IContextUser user)
         {
             // Raised only when a handler is attached; the user object is passed as sender as well
             // as in the args.
             if (OneTimePasswordEvent != null)
             {
-                OneTimePasswordEvent(u, new ContextUserEventArgs(u));
+                OneTimePasswordEvent(user, new ContextUserEventArgs(user));
             }
         }
 
