@@ -392,12 +392,12 @@ namespace MFA.WebControls.FoundationClasses
         {
             // Whether the PIN is checked as an open PIN comes from the appliance
             // registration-method setting, not from the user.
-            Boolean b = args.User.VerifyPIN(args.Text, global::NorsaNo.Environment.ApplianceEnvironment.RegistrationMethod.IsOpenPIN);
-            if (b)
+            Boolean verified = args.User.VerifyPIN(args.Text, global::NorsaNo.Environment.ApplianceEnvironment.RegistrationMethod.IsOpenPIN);
+            if (verified)
             {
                 Logging.LogExtendedMsg(24100, 3, args.User.UserID, SuccessMessage);
             }
-            return b;
+            return verified;
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace MFA.WebControls.FoundationClasses
         /// <summary>
         /// Split character for the security answers entered as one string.
         /// </summary>
-        protected static char[] seperators = new char[] { ';' };
+        protected static char[] separators = new char[] { ';' };
 
         protected sealed override string SuccessMessage
         {
@@ -478,12 +478,12 @@ namespace MFA.WebControls.FoundationClasses
         {
             // The entered text holds all answers joined by ';'. For example, "blue;Paris" becomes
             // two answers, and an empty entry becomes one empty answer.
-            Boolean b = args.User.VerifyKBA(args.Text.Split(seperators));
-            if (b)
+            Boolean verified = args.User.VerifyKBA(args.Text.Split(separators));
+            if (verified)
             {
                 Logging.LogExtendedMsg(24110, 3, args.User.UserID, SuccessMessage);
             }
-            return b;
+            return verified;
         }
 
         protected override State IncorrectState(int i)
