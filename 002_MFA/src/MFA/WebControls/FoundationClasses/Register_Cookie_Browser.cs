@@ -32,11 +32,11 @@ namespace MFA.WebControls.FoundationClasses
                         return new Success();
                 }
 
-                DateTime ct = DateTime.Now;
+                DateTime now = DateTime.Now;
 
                 // Expiration is extremely tentative: the cookie checks refuse the token after
                 // it, but it can be deleted by the user, Fiddler, stolen and used until then
-                DateTime expireDate = ct;
+                DateTime expireDate = now;
 
                 bool isSet = false;
                 if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.MatchCertLengthToPasswordExpiration )
@@ -48,54 +48,54 @@ namespace MFA.WebControls.FoundationClasses
                     int days = CurrentContext.CurrentUser.DaysUntilPasswordExpiration();
                     if (days > 0)
                     {
-                        expireDate = ct + TimeSpan.FromDays(days);
+                        expireDate = now + TimeSpan.FromDays(days);
                         isSet = true;
                     }
                 }
                 if (!isSet)
-                    expireDate = ct + TimeSpan.FromHours(global::NorsaNo.Environment.ApplianceEnvironment.Workflow.CookieTokenWindowHours);
+                    expireDate = now + TimeSpan.FromHours(global::NorsaNo.Environment.ApplianceEnvironment.Workflow.CookieTokenWindowHours);
 
-                HttpCookie m_cookieToken = HttpContext.Current.Request.Cookies[Tools.MobileCookieName()];
+                HttpCookie cookieToken = HttpContext.Current.Request.Cookies[Tools.MobileCookieName()];
                 string issuer = MFC.NorsaNo.License.CompanyClass.GetResource("CompanyName");
-                if (m_cookieToken != null)
+                if (cookieToken != null)
                 {
                     Logging.LogMsg(_stateName + ".initalize: token!=null ", Logging.LOGDEBUG, -1, -1, "", null, CurrentContext.CurrentUser.UserID);
-                    FormsAuthenticationTicket t = null;
+                    FormsAuthenticationTicket ticket = null;
 
                     try
                     {
-                        t = FormsAuthentication.Decrypt(m_cookieToken.Value);
+                        ticket = FormsAuthentication.Decrypt(cookieToken.Value);
                     }
                     catch (Exception ex)
                     {
                         Logging.LogMsg(_stateName + ".initalize: catch exception: " + ex.Message, Logging.LOGERROR, 1, 26011, "", null, CurrentContext.CurrentUser.UserID);
                         Logging.LogExtendedMsg(26011, 3, CurrentContext.CurrentUser.UserID, "Exception: " + ex.Message); 
                     }
-                    if (t != null)
+                    if (ticket != null)
                     {
                         // The existing ticket data is kept and this user ID is appended after a
                         // comma unless the token already holds it, so one browser cookie can list
                         // several users. For example, "alice" becomes "alice,bob".
-                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, t.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower()) ? t.UserData : t.UserData + "," + CurrentContext.CurrentUser.UserID);
+                        ticket = new FormsAuthenticationTicket(1, issuer, now.AddMinutes(-10), expireDate, true, ticket.UserData.ToLower().Split(',').Contains(CurrentContext.CurrentUser.UserID.ToLower()) ? ticket.UserData : ticket.UserData + "," + CurrentContext.CurrentUser.UserID);
                     }
                     else
                     {
                         // If the cookie could not be decrypted, it is replaced with a new one
                         // holding only this user.
-                        t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
-                        m_cookieToken = new HttpCookie(Tools.MobileCookieName());
+                        ticket = new FormsAuthenticationTicket(1, issuer, now.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
+                        cookieToken = new HttpCookie(Tools.MobileCookieName());
                     }
 
-                    Tools.SetCookie(m_cookieToken, expireDate, FormsAuthentication.Encrypt(t));
+                    Tools.SetCookie(cookieToken, expireDate, FormsAuthentication.Encrypt(ticket));
                     Logging.LogExtendedMsg(26010, 3, CurrentContext.CurrentUser.UserID, "upudate the existing token cookie"); 
 
                 }
                 else
                 {
                     Logging.LogMsg(_stateName + ".initalize: token!=null else ", Logging.LOGDEBUG, -1, -1, "", null, "");
-                    FormsAuthenticationTicket t = new FormsAuthenticationTicket(1, issuer, ct.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
-                    m_cookieToken = new HttpCookie(Tools.MobileCookieName());
-                    Tools.AddCookie(m_cookieToken, expireDate, FormsAuthentication.Encrypt(t));
+                    FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, issuer, now.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
+                    cookieToken = new HttpCookie(Tools.MobileCookieName());
+                    Tools.AddCookie(cookieToken, expireDate, FormsAuthentication.Encrypt(ticket));
                     Logging.LogExtendedMsg(26020, 3, CurrentContext.CurrentUser.UserID, "Add a token cookie"); 
 
                 }
