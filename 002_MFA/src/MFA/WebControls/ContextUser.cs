@@ -293,34 +293,34 @@ namespace MFA.WebControls {
                         message = message.Replace("{0}", _userID);
                         string sender = MFA.NorsaNo.Resource.ClientLanguage.LocalLanguage.GetText(this.Language, "contextuser_lockusersender", "noreply@mail.example");
 
-                        List<String> receipients = new List<string>();
+                        List<String> recipients = new List<string>();
                         foreach (string s in MFA.Utilities.Tools.ReadAppSettings("LockUserEmailList", "").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries)) {
                             switch (s.ToLower()) {
                                 case "email1": {
-                                        receipients.Add(_email1);
+                                        recipients.Add(_email1);
                                         break;
                                     }
                                 case "email2": {
-                                        receipients.Add(_email2);
+                                        recipients.Add(_email2);
                                         break;
                                     }
                                 case "email3": {
-                                        receipients.Add(_email3);
+                                        recipients.Add(_email3);
                                         break;
                                     }
                                 case "email4": {
-                                        receipients.Add(_email4);
+                                        recipients.Add(_email4);
                                         break;
                                     }
                                 default: {
-                                        receipients.Add(s);
+                                        recipients.Add(s);
                                         break;
                                     }
                             }
                         }
 
-                        if (receipients.Count > 0) {
-                            MFA.Utilities.Tools.SendEmail(receipients, sender, subject, message, true, machineDisplayName);
+                        if (recipients.Count > 0) {
+                            MFA.Utilities.Tools.SendEmail(recipients, sender, subject, message, true, machineDisplayName);
                         }
                     }
                     _membershipUser = Membership.GetUser(_userID);
@@ -400,11 +400,11 @@ namespace MFA.WebControls {
                         if (!this.InProfileGroup(MFA.Utilities.Tools.ReadAppSettings("UserGroups", ""))) {
                             _status = ContextUserStatus.InvalidGroup;
                         } else {
-                            var pe = this.PasswordExpired();
-                            if (pe == 0) {
+                            var daysUntilPasswordExpiration = this.PasswordExpired();
+                            if (daysUntilPasswordExpiration == 0) {
                                 _status = ContextUserStatus.PasswordExpired;
-                            } else if (pe > 0) {
-                                MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: Password Expire Warning: " + pe + " day(s)", MFA.Utilities.Logging.LOGDEBUG, 1, 1);
+                            } else if (daysUntilPasswordExpiration > 0) {
+                                MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: Password Expire Warning: " + daysUntilPasswordExpiration + " day(s)", MFA.Utilities.Logging.LOGDEBUG, 1, 1);
                             }
                         }
                     }
