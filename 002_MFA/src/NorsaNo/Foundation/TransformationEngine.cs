@@ -54,12 +54,12 @@ namespace NorsaNo.Foundation
                 {
                     // Strips path-like and separator characters from the UserID so it can be used
                     // as a file name; a null UserID throws, but the catch handles it.
-                    string s = user.UserID;
-                    s = s.Replace("\\", "");
-                    s = s.Replace("@", "");
-                    s = s.Replace(".", "");
-                    s = s.Replace(" ", "");
-                    xdoc.Save(HttpContext.Current.Server.MapPath("~/postauthdata/" + s + ".debugoutput.xml"), SaveOptions.DisableFormatting);
+                    string fileName = user.UserID;
+                    fileName = fileName.Replace("\\", "");
+                    fileName = fileName.Replace("@", "");
+                    fileName = fileName.Replace(".", "");
+                    fileName = fileName.Replace(" ", "");
+                    xdoc.Save(HttpContext.Current.Server.MapPath("~/postauthdata/" + fileName + ".debugoutput.xml"), SaveOptions.DisableFormatting);
                 }
                 catch (Exception exp)
                 {
@@ -88,13 +88,13 @@ namespace NorsaNo.Foundation
             contextDoc.Root.Add(groupElement);
 
             // Transform to XDocument
-            XDocument _document = new XDocument();
-            using (XmlWriter writer = _document.CreateWriter())
+            XDocument document = new XDocument();
+            using (XmlWriter writer = document.CreateWriter())
             {
                 xsltTransform.Transform(contextDoc.CreateReader(), writer);
             }
 
-            return _document;
+            return document;
         }
 
         private static IContextUser FinalUser(IContextUser user, XDocument xdoc)
@@ -103,16 +103,16 @@ namespace NorsaNo.Foundation
             // Assigning to a property that is not a string throws, and no name means no change.
             foreach (XElement element in xdoc.Root.Elements())
             {
-                PropertyInfo p = user.GetType().GetProperty(element.Name.LocalName);
-                if (!p.IsNull()) p.SetValue(user, element.Value.Trim(), null);
+                PropertyInfo property = user.GetType().GetProperty(element.Name.LocalName);
+                if (!property.IsNull()) property.SetValue(user, element.Value.Trim(), null);
                 if (element.Name.LocalName.ToLower() == "grouplist")
                 {
                     foreach (XElement group in element.Elements())
                     {
-                        PropertyInfo ig = user.GetType().GetProperty(group.Name.LocalName);
+                        PropertyInfo groupProperty = user.GetType().GetProperty(group.Name.LocalName);
                         // Each GroupList child becomes a string[] built from its Value children.
                         // An empty child gives an empty array.
-                        if (!ig.IsNull()) ig.SetValue(user, group.Elements("Value").Select((valueElement) => valueElement.Value.Trim()).ToArray(), null);
+                        if (!groupProperty.IsNull()) groupProperty.SetValue(user, group.Elements("Value").Select((valueElement) => valueElement.Value.Trim()).ToArray(), null);
                     }
                 }
             }
@@ -122,21 +122,21 @@ namespace NorsaNo.Foundation
         private static XElement ContexttoElement(IContextUser user)
         {
             // Only readable string properties are exported; a null value becomes an empty element.
-            var d = user.GetType().GetProperties()
+            var values = user.GetType().GetProperties()
                                                 .Where(pi => pi.PropertyType == typeof(string) && pi.GetGetMethod() != null)
                                                 .Select(pi => new KeyValuePair<string, object>(pi.Name, pi.GetGetMethod().Invoke(user, null)));
 
-            return new XElement("user", d.Select(kvp => new XElement(kvp.Key, kvp.Value)));
+            return new XElement("user", values.Select(kvp => new XElement(kvp.Key, kvp.Value)));
         }
 
         private static XElement ContexttoGroupElement(IContextUser user)
         {
-            var d = user.GetType().GetProperties()
+            var values = user.GetType().GetProperties()
                                                 .Where(pi => pi.PropertyType == typeof(string[]) && pi.GetGetMethod() != null)
                                                 .Select(pi => new KeyValuePair<string, object>(pi.Name, pi.GetGetMethod().Invoke(user, null)));
 
             // A null string[] property makes Select throw, which aborts the whole transform.
-            return new XElement("GroupList", d.Select(groups => new XElement(groups.Key, ((string[])groups.Value).Select(groupvalue => new XElement("Value", groupvalue)))));
+            return new XElement("GroupList", values.Select(groups => new XElement(groups.Key, ((string[])groups.Value).Select(groupvalue => new XElement("Value", groupvalue)))));
 
         }
         #endregion
