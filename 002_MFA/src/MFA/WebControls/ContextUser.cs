@@ -1074,7 +1074,7 @@ namespace MFA.WebControls {
             get {
                 if (_salt == null) {
                     var cri = new CRIHelper();
-                    _salt = cri.GenerateCRI((int)Convert.ToInt16(ConfigurationManager.AppSettings["saltSize"].ToString()));
+                    _salt = cri.GenerateCRI(Convert.ToInt16(ConfigurationManager.AppSettings["saltSize"].ToString()));
                 }
                 return _salt;
             }

@@ -86,7 +86,7 @@ namespace MFA.WebControls.FoundationClasses
         /// </summary>
         public StateMachine()
         {
-            this.Current = new Init_Logon().Initialize() as State;
+            this.Current = new Init_Logon().Initialize();
             this.IsKiosk = true;
             this.IsFallBack = false;
             this.FunctionalTokens = MFAEnums.AllowedTokens.Others;
