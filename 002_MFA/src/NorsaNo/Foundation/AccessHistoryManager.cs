@@ -42,10 +42,9 @@ namespace NorsaNo.Foundation
 						
                         accessHistories.Add(accessHistory);
                     }
-                    catch(Exception ex)
+                    catch(Exception)
                     {
                         //ignore
-                        String x = ex.Message;
                     }
                 }
             }

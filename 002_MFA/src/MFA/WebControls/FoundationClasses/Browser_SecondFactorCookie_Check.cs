@@ -144,8 +144,7 @@ namespace MFA.WebControls.FoundationClasses
                             case MFAEnums.GUIMode.EnrollmentError:
                             case MFAEnums.GUIMode.FormAdapter:
                             case MFAEnums.GUIMode.SingleSignOn:
-                                int status =  (int)MFAExt.MSG_STATUS.MSG_CERT_NOT_FOUND_BLOCKED;
-                                return new SecurityViolation_X509(_id, status, "");                                        
+                                return new SecurityViolation_X509(_id, (int)MFAExt.MSG_STATUS.MSG_CERT_NOT_FOUND_BLOCKED, "");                                        
                             case MFAEnums.GUIMode.MultiPage:
                             case MFAEnums.GUIMode.SingleDropDown:
                             case MFAEnums.GUIMode.SinglePage:

@@ -139,8 +139,7 @@ namespace MFA.WebControls.FoundationClasses
                                 case MFAEnums.GUIMode.ChangePassword_Success:
                                 case MFAEnums.GUIMode.SingleSignOn:
                                 case MFAEnums.GUIMode.EnrollmentError:
-                                    int status = (int)MFAExt.MSG_STATUS.MSG_CERT_NOT_FOUND_BLOCKED;
-                                    ((StateMachine)o).Next(new SecurityViolation_X509(_id, status, ""));
+                                    ((StateMachine)o).Next(new SecurityViolation_X509(_id, (int)MFAExt.MSG_STATUS.MSG_CERT_NOT_FOUND_BLOCKED, ""));
                                     break;
                                 case MFAEnums.GUIMode.NotSpecified:
                                 case MFAEnums.GUIMode.Success:

@@ -68,8 +68,7 @@ namespace MFA.WebControls.FoundationClasses
                     if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_COOKIE || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_SSO
                         || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_STRONGONLY || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.ENTERPRISE_WAAD)
                     {
-                        int errorCode = (int)Errors.UV_ERR_INVALID_USERNAME_PASSWORD_X509;
-                        toState = new SecurityViolation_X509(_id, errorCode, string.Empty);
+                        toState = new SecurityViolation_X509(_id, (int)Errors.UV_ERR_INVALID_USERNAME_PASSWORD_X509, string.Empty);
                     }
                     else
                     {
