@@ -80,7 +80,7 @@ namespace MFA.WebControls.FoundationClasses
                 switch (rtnCode)
                 {
                     case 1:     // Password
-                        Logging.LogExtendedMsg(21010, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
+                        Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
 
                         // Registered and unregistered users both continue to
                         // Browser_SecondFactor_Check after a valid password. They differ only in
@@ -103,8 +103,8 @@ namespace MFA.WebControls.FoundationClasses
                                     if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                     {
                                         // User password is going to expire. To skip the check
-                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                        Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
+                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
                                         goto case -6;
                                     }
 
@@ -122,8 +122,8 @@ namespace MFA.WebControls.FoundationClasses
                             if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                             {
                                 // User password is going to expire. To skip the check
-                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
+                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
                                 goto case -6;
                             }
 
@@ -139,8 +139,8 @@ namespace MFA.WebControls.FoundationClasses
                                 if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                 {
                                     // User password is going to expire. To skip the check
-                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                    Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
+                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                    Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
                                     goto case -6;
                                 }
 
@@ -172,7 +172,7 @@ namespace MFA.WebControls.FoundationClasses
                         if ((args.Texts.Length >= 3) && (args.Texts[2].Trim() != string.Empty))
                         {
                             // Verify old password first
-                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, 1, 21060, "", null, args.Texts[0]);
+                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, "", null, args.Texts[0]);
 
                             // An empty return string is the only result treated as success. Any
                             // other text is kept in rtnPwdResetMsg and passed on to
@@ -212,8 +212,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(21001, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 21001, "", null, args.User.UserID);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, "", null, args.User.UserID);
                 throw SaEx;
             }
         }
