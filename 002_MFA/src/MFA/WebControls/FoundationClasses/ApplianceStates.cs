@@ -27,20 +27,20 @@ namespace MFA.WebControls.FoundationClasses
             try
             {
                 Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4, -1, "", null, CurrentContext.CurrentUser.UserID);
-                Logging.LogExtendedMsg(26200, 3, CurrentContext.CurrentUser.UserID, "Start writing iOS Device ID to database", 3, "MFC Extended Logging", null);
+                Logging.LogExtendedMsg(26200, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Start writing iOS Device ID to database", Logging.LogProviderMFC, "MFC Extended Logging", null);
                 //Log device info into profile DB
                 CurrentContext.CurrentUser.iOSDevices +=  String.Format("{0}|{1}|{2}~",  DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), HttpContext.Current.Session["iOSDeviceID"], HttpContext.Current.Session["iOSFriendlyName"]); 
                 // Appending to iOSDevices only changes the in-memory user; this call is what
                 // persists the new entry, so it must follow the append.
                 CurrentContext.CurrentUser.SetProfileiOSDevices();
-                Logging.LogExtendedMsg(26210, 3, CurrentContext.CurrentUser.UserID, "Write iOS Device ID to database", 3, "MFC Extended Logging", null);
+                Logging.LogExtendedMsg(26210, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Write iOS Device ID to database", Logging.LogProviderMFC, "MFC Extended Logging", null);
                 // Returning a different state makes StateMachine.Next initialize Success in turn,
                 // so this state never stays current.
                 return new Success();
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg(26201, 1, CurrentContext.CurrentUser.UserID, String.Concat("Writing iOSDevice ID, Exception: ", ex.Message), 3, "MFC Extended Logging", null);
+                Logging.LogExtendedMsg(26201, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, String.Concat("Writing iOSDevice ID, Exception: ", ex.Message), Logging.LogProviderMFC, "MFC Extended Logging", null);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26201, "", null, CurrentContext.CurrentUser.UserID);
                 // Rethrow keeps the original stack trace so the caller's handling still sees the
                 // failure after it has been logged.

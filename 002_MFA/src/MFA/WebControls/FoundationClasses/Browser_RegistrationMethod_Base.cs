@@ -358,7 +358,7 @@ namespace MFA.WebControls.FoundationClasses
             {
                 // Both the extended log and the error log get the message before the exception
                 // propagates.
-                Logging.LogExtendedMsg(24101, 1, args.User.UserID, _stateName + " - Exception error: " + e.Message);
+                Logging.LogExtendedMsg(24101, Logging.LOGERROR, args.User.UserID, _stateName + " - Exception error: " + e.Message);
                 Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 24101, "", null, args.User.UserID);
                 throw (e);
             }
@@ -395,7 +395,7 @@ namespace MFA.WebControls.FoundationClasses
             Boolean verified = args.User.VerifyPIN(args.Text, global::NorsaNo.Environment.ApplianceEnvironment.RegistrationMethod.IsOpenPIN);
             if (verified)
             {
-                Logging.LogExtendedMsg(24100, 3, args.User.UserID, SuccessMessage);
+                Logging.LogExtendedMsg(24100, Logging.LOGINFO, args.User.UserID, SuccessMessage);
             }
             return verified;
         }
@@ -440,7 +440,7 @@ namespace MFA.WebControls.FoundationClasses
             _stateName = "Incorrect_Browser_RegistrationMethod_PIN";
             // The count shown is one less than the value passed. For example, i = 3 is logged as
             // "attemps: 2".
-            Logging.LogExtendedMsg(24200, 2, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
+            Logging.LogExtendedMsg(24200, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
         }
 
     }
@@ -481,7 +481,7 @@ namespace MFA.WebControls.FoundationClasses
             Boolean verified = args.User.VerifyKBA(args.Text.Split(separators));
             if (verified)
             {
-                Logging.LogExtendedMsg(24110, 3, args.User.UserID, SuccessMessage);
+                Logging.LogExtendedMsg(24110, Logging.LOGINFO, args.User.UserID, SuccessMessage);
             }
             return verified;
         }
@@ -519,7 +519,7 @@ namespace MFA.WebControls.FoundationClasses
             : base(MFAEnums.UserState.Incorrect_Browser_RegistrationMethod_KBA, i)
         {
             _stateName = "Incorrect_Browser_RegistrationMethod_KBA";
-            Logging.LogExtendedMsg(24210, 2, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
+            Logging.LogExtendedMsg(24210, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
         }
     }
 
@@ -569,7 +569,7 @@ namespace MFA.WebControls.FoundationClasses
             if (global::NorsaNo.Foundation.Enumeration.VerifiedOTPStatus.Verfied == FailureReason)
             {
                 success = true;
-                Logging.LogExtendedMsg(24120, 3, args.User.UserID, SuccessMessage);
+                Logging.LogExtendedMsg(24120, Logging.LOGINFO, args.User.UserID, SuccessMessage);
             }
             return success;
         }
@@ -617,7 +617,7 @@ namespace MFA.WebControls.FoundationClasses
             : base(MFAEnums.UserState.Incorrect_Browser_RegistrationMethod_OTP, i)
         {
             _stateName = "Incorrect_Browser_RegistrationMethod_OTP";
-            Logging.LogExtendedMsg(24220, 2, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
+            Logging.LogExtendedMsg(24220, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, FailedMessage + ", attemps: " + (i - 1));
         }
     }
 

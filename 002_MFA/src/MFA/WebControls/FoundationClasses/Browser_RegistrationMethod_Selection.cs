@@ -25,7 +25,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // Logged in the constructor, so it is written every time this state is created, even
             // when Initialize routes on right away.
-            Logging.LogExtendedMsg(24000, 3, CurrentContext.CurrentUser.UserID, "Show registration method options", 3, "MFC Extended Logging");
+            Logging.LogExtendedMsg(24000, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Show registration method options", Logging.LogProviderMFC, "MFC Extended Logging");
         }
 
         /// <summary>
@@ -299,43 +299,43 @@ namespace MFA.WebControls.FoundationClasses
                     case RegistrationMethod.eMAIL_OTP:
                         // The OTP is issued before moving on, so the OTP page has a code to check.
                         OnOneTimePasswordEvent(args.User);
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgEmailMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgEmailMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     case RegistrationMethod.fONE_OTP:
                         OnOneTimePasswordEvent(args.User);
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPhoneMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPhoneMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     case RegistrationMethod.VOICE:
                         OnOneTimePasswordEvent(args.User);
                         // The VOICE method logs the SMS message key.
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgSmsMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgSmsMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     // KBA, PIN, OATH and VIP credential issue nothing here; their pages check the
                     // user's own answer or token.
                     case RegistrationMethod.KBA:
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgKbaMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgKbaMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_KBA());
                         break;
                     case RegistrationMethod.PIN:
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPINMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPINMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_PIN());
                         break;
                     case RegistrationMethod.OOBHELP:
                         OnOneTimePasswordEvent(args.User);
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgHelpMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgHelpMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     case RegistrationMethod.OATH:
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgOATHMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgOATHMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     case RegistrationMethod.PUSH_NOTIFICATION:
                         // Send the notification and go to the OTP authentication page
                         OnOneTimePasswordEvent(args.User);
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPushNotificationMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPushNotificationMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
                     case RegistrationMethod.PUSH_NOTIFICATION_ACCEPTDENY:
@@ -345,17 +345,17 @@ namespace MFA.WebControls.FoundationClasses
                         // is sent, so the accept/deny wait page can look it up. This throws if the
                         // session has no UniqueID.
                         AcceptDenyRequestStatusManager.Instance.SetRequestId(HttpContext.Current.Session["UniqueID"].ToString(), CurrentContext.CurrentUser.SecondFactorRequestInfo);
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPushNotificationMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPushNotificationMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_AcceptDeny_LoginRequest());
                         break;
                     case RegistrationMethod.VIPCREDENTIAL:
-                        Logging.LogExtendedMsg(24010, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgVIPCredentialMethod"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgVIPCredentialMethod"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Browser_RegistrationMethod_OTP());
                         break;
 
                     // An unknown method logs the pick-method error and ends the attempt.
                     default:
-                        Logging.LogExtendedMsg(24020, 3, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPickMethodError"], 3, "MFC Extended Logging");
+                        Logging.LogExtendedMsg(24020, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPickMethodError"], Logging.LogProviderMFC, "MFC Extended Logging");
                         ((StateMachine)o).Next(new Failure());
                         break;
                 }
@@ -366,7 +366,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg(24001, 1, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, 3, "MFC Extended Logging");
+                Logging.LogExtendedMsg(24001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 24001, string.Empty, null, args.User.UserID);
                 throw ex;
             }

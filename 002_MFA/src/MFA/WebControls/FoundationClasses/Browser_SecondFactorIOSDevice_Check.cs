@@ -38,7 +38,7 @@ namespace MFA.WebControls.FoundationClasses
                 // Test whether an iOS device id was saved previously in the session
                 if (HttpContext.Current.Session["iOSDeviceID"] != null && CurrentContext.CurrentUser.iOSDevices.Contains(HttpContext.Current.Session["iOSDeviceID"].ToString() + "|"))
                 {
-                    Logging.LogExtendedMsg(23700, 4, CurrentContext.CurrentUser.UserID, "iOS device ID is found: " + HttpContext.Current.Session["iOSDeviceID"].ToString(), 3, "MFC Extended Logging");
+                    Logging.LogExtendedMsg(23700, Logging.LOGDEBUG, CurrentContext.CurrentUser.UserID, "iOS device ID is found: " + HttpContext.Current.Session["iOSDeviceID"].ToString(), Logging.LogProviderMFC, "MFC Extended Logging");
 
                     // iOS device was registered before
                     if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_ENROLLMENT
@@ -62,7 +62,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(23710, 3, CurrentContext.CurrentUser.UserID, "iOS device ID is not found", 3, "MFC Extended Logging");
+                    Logging.LogExtendedMsg(23710, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "iOS device ID is not found", Logging.LogProviderMFC, "MFC Extended Logging");
                     // Certificate-only modes reject an unknown device outright; the rest fall back
                     // to the cookie check.
                     if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_COOKIE || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_SSO
@@ -80,7 +80,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg(23701, 1, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, 3, "MFC Extended Logging");
+                Logging.LogExtendedMsg(23701, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23101, string.Empty, null, string.Empty);
                 throw ex;
             }

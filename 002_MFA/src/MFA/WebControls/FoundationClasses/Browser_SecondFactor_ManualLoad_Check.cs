@@ -43,7 +43,7 @@ namespace MFA.WebControls.FoundationClasses
                 // state picks the next step.
                 base.OnResult(o, args);
 
-                Logging.LogExtendedMsg(23400, 3, CurrentContext.CurrentUser.UserID, _stateName + " - Is ActiveX/Java-plugin installed: " + args.IsActiveXInstalled, 3, "MFC Extended Logging");
+                Logging.LogExtendedMsg(23400, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, _stateName + " - Is ActiveX/Java-plugin installed: " + args.IsActiveXInstalled, Logging.LogProviderMFC, "MFC Extended Logging");
 
                 // The plugin flag decides the whole path: true routes on args.Result, false
                 // ignores the result and uses the fallback setting.
@@ -51,12 +51,12 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     // When the ActiveX/Java-plugin is installed, the authentication is either succeeded, or failed
                     int errCode = -1;
-                    Logging.LogExtendedMsg(23410, 3, CurrentContext.CurrentUser.UserID, _stateName + " - Verify result: " + args.Result, 3, "MFC Extended Logging");
+                    Logging.LogExtendedMsg(23410, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, _stateName + " - Verify result: " + args.Result, Logging.LogProviderMFC, "MFC Extended Logging");
 
                     switch (args.Result)
                     {
                         case CertVerifyConstants.OKAY:
-                            Logging.LogExtendedMsg(23420, 3, CurrentContext.CurrentUser.UserID, Tools.ReadAppSettings("msgCertValidationSuccess", ""), 3, "MFC Extended Logging");
+                            Logging.LogExtendedMsg(23420, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, Tools.ReadAppSettings("msgCertValidationSuccess", ""), Logging.LogProviderMFC, "MFC Extended Logging");
                             // A user whose final state is the web dashboard always goes to method
                             // selection, whatever the GUI mode or renewal flag.
                             if (CurrentContext.CurrentUser.FinalState != null && CurrentContext.CurrentUser.FinalState.State == ContextUserFinalState.WLE_WEB_DASBOARD)
@@ -73,7 +73,7 @@ namespace MFA.WebControls.FoundationClasses
                                 {
                                     if (ApplianceEnvironment.Certificate.RenewCert)
                                     {
-                                        Logging.LogExtendedMsg(23130, 3, CurrentContext.CurrentUser.UserID, Tools.ReadAppSettings("msgCertValidationSuccess", "") + " - Need to renew certificate.", 3, "MFC Extended Logging");
+                                        Logging.LogExtendedMsg(23130, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, Tools.ReadAppSettings("msgCertValidationSuccess", "") + " - Need to renew certificate.", Logging.LogProviderMFC, "MFC Extended Logging");
                                         // Only the two request-capable token sets go to the
                                         // request page; every other token set starts a fresh
                                         // browser registration.
@@ -197,7 +197,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg(23401, 1, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, 3, "MFC Extended Logging");
+                Logging.LogExtendedMsg(23401, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23201, string.Empty, null, CurrentContext.CurrentUser.UserID);
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;

@@ -69,7 +69,7 @@ namespace MFA.WebControls.FoundationClasses
                     catch (Exception ex)
                     {
                         Logging.LogMsg(_stateName + ".initalize: catch exception: " + ex.Message, Logging.LOGERROR, 1, 26011, "", null, CurrentContext.CurrentUser.UserID);
-                        Logging.LogExtendedMsg(26011, 3, CurrentContext.CurrentUser.UserID, "Exception: " + ex.Message); 
+                        Logging.LogExtendedMsg(26011, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Exception: " + ex.Message); 
                     }
                     if (ticket != null)
                     {
@@ -87,7 +87,7 @@ namespace MFA.WebControls.FoundationClasses
                     }
 
                     Tools.SetCookie(cookieToken, expireDate, FormsAuthentication.Encrypt(ticket));
-                    Logging.LogExtendedMsg(26010, 3, CurrentContext.CurrentUser.UserID, "upudate the existing token cookie"); 
+                    Logging.LogExtendedMsg(26010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "upudate the existing token cookie"); 
 
                 }
                 else
@@ -96,7 +96,7 @@ namespace MFA.WebControls.FoundationClasses
                     FormsAuthenticationTicket ticket = new FormsAuthenticationTicket(1, issuer, now.AddMinutes(-10), expireDate, true, CurrentContext.CurrentUser.UserID);
                     cookieToken = new HttpCookie(Tools.MobileCookieName());
                     Tools.AddCookie(cookieToken, expireDate, FormsAuthentication.Encrypt(ticket));
-                    Logging.LogExtendedMsg(26020, 3, CurrentContext.CurrentUser.UserID, "Add a token cookie"); 
+                    Logging.LogExtendedMsg(26020, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Add a token cookie"); 
 
                 }
 
@@ -112,7 +112,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception e)
             {
-                Logging.LogExtendedMsg(26021, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
+                Logging.LogExtendedMsg(26021, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
                 Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 26021, "", null, CurrentContext.CurrentUser.UserID);
                 throw (e);
             }

@@ -53,7 +53,7 @@ namespace MFA.WebControls.FoundationClasses
             : base(MFAEnums.UserState.Register_X509_Browser_Start)
         {
             _stateName = "Register_X509_Browser_Start";
-            Logging.LogExtendedMsg(27000, 3, CurrentContext.CurrentUser.UserID, "Start registering X509 with root cert"); 
+            Logging.LogExtendedMsg(27000, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Start registering X509 with root cert"); 
        }
 
         protected override void OnResultAction(Object o, ResultArgs args)
@@ -68,12 +68,12 @@ namespace MFA.WebControls.FoundationClasses
                     // Only a status of 1 counts as success. Any other value is a failure.
                     if (certStatus == 1) //root cert registration success
                     { 
-                        Logging.LogExtendedMsg(27010, 2, CurrentContext.CurrentUser.UserID, "Registerd the root cert"); 
+                        Logging.LogExtendedMsg(27010, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Registerd the root cert"); 
                         ((StateMachine)o).Next(new Register_X509_Browser_Request());
                     }
                     else //failed
                     {
-                        Logging.LogExtendedMsg(27020, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
+                        Logging.LogExtendedMsg(27020, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
                         // On TwoStep products, a failed root certificate install still allows the
                         // flow to continue. Other products stop in the violation state.
                         if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.TwoStep)
@@ -88,7 +88,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(27030, 2, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. To initiate the installation or reload it."); 
+                    Logging.LogExtendedMsg(27030, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. To initiate the installation or reload it."); 
                     ((StateMachine)o).Next(new Install_ActiveX_Component_2());
                 }
             }
@@ -98,7 +98,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception e)
             {
-                Logging.LogExtendedMsg(27001, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
+                Logging.LogExtendedMsg(27001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
                 Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 27001, "", null, "");
                 throw (e);
             }

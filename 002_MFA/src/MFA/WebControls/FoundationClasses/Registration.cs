@@ -21,7 +21,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_X509_Browser_Request";
 
-            Logging.LogExtendedMsg(27100, 3, CurrentContext.CurrentUser.UserID, "To initiate X509 CSR request.");
+            Logging.LogExtendedMsg(27100, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "To initiate X509 CSR request.");
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     if (args.Result == (int)MFAEnums.CertEnrollResult.Approved)
                     {
-                        Logging.LogExtendedMsg(27110, 2, CurrentContext.CurrentUser.UserID, "Valid CSR and get approved PKCS response to install");
+                        Logging.LogExtendedMsg(27110, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Valid CSR and get approved PKCS response to install");
 
                         // Only the Cookie_and_X509_Key setting uses the Keygen install state;
                         // every other token type uses the standard install state.
@@ -50,7 +50,7 @@ namespace MFA.WebControls.FoundationClasses
                     }
                     else
                     {
-                        Logging.LogExtendedMsg(27120, 2, CurrentContext.CurrentUser.UserID, "Request failed: " + args.Result);
+                        Logging.LogExtendedMsg(27120, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Request failed: " + args.Result);
 
                         // The NorsaNo product type gets the continue variant of the violation,
                         // which moves on to Success on the next result. Other products get the
@@ -63,7 +63,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(27130, 2, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. To initiate the installation or reload it.");
+                    Logging.LogExtendedMsg(27130, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. To initiate the installation or reload it.");
 
                     ((StateMachine)o).Next(new Register_X509_Browser_Request_ManualLoad());
                 }
@@ -73,7 +73,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(27101, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(27101, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27101);
                 // Rethrowing with "throw ex" resets the stack trace, so the logged message is the
                 // main record of where the failure happened.
@@ -95,7 +95,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_X509_Browser_Request_ManualLoad";
 
-            Logging.LogExtendedMsg(27200, 3, CurrentContext.CurrentUser.UserID, "To initiate X509 CSR request manually.");
+            Logging.LogExtendedMsg(27200, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "To initiate X509 CSR request manually.");
         }
 
         protected override void OnResultAction(object o, ResultArgs args)
@@ -108,13 +108,13 @@ namespace MFA.WebControls.FoundationClasses
                     // when the allowed tokens are Cookie_and_X509_Key.
                     if (args.Result == (int)MFAEnums.CertEnrollResult.Approved)
                     {
-                        Logging.LogExtendedMsg(27210, 2, CurrentContext.CurrentUser.UserID, "Valid CSR and get approved PKCS response to install manually");
+                        Logging.LogExtendedMsg(27210, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Valid CSR and get approved PKCS response to install manually");
 
                         ((StateMachine)o).Next(new Register_X509_Browser_Install());
                     }
                     else
                     {
-                        Logging.LogExtendedMsg(27220, 2, CurrentContext.CurrentUser.UserID, "Manually request failed: " + args.Result);
+                        Logging.LogExtendedMsg(27220, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Manually request failed: " + args.Result);
 
                         if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
@@ -124,7 +124,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(27230, 2, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly.");
+                    Logging.LogExtendedMsg(27230, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly.");
 
                     // With the plug-in still missing there is no valid result, so args.Result is
                     // passed to the violation state unchecked.
@@ -139,7 +139,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(27201, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(27201, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27201);
                 throw ex;
             }
@@ -159,7 +159,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_X509_Browser_Install";
 
-            Logging.LogExtendedMsg(27300, 3, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate.");
+            Logging.LogExtendedMsg(27300, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate.");
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     if (args.Result == (int)MFAEnums.CertInstallResult.Success)
                     {
-                        Logging.LogExtendedMsg(27310, 2, CurrentContext.CurrentUser.UserID, "Install X509 certificate successfully.");
+                        Logging.LogExtendedMsg(27310, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Install X509 certificate successfully.");
 
                         ((StateMachine)o).Next(new Success());
                     }
@@ -187,7 +187,7 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         // The failure text comes from the msgCertInstallFailed app setting. If
                         // that key is absent, only ": " and the result code are logged.
-                        Logging.LogExtendedMsg(27320, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
+                        Logging.LogExtendedMsg(27320, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
 
                         if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
@@ -197,7 +197,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(27330, 2, CurrentContext.CurrentUser.UserID, "To Install X509 certificate manually.");
+                    Logging.LogExtendedMsg(27330, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "To Install X509 certificate manually.");
 
                     ((StateMachine)o).Next(new Register_X509_Browser_Install_ManualLoad());
                 }
@@ -207,7 +207,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(27301, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(27301, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27301);
                 throw ex;
             }
@@ -227,7 +227,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_X509_Browser_Install_Keygen";
 
-            Logging.LogExtendedMsg(27300, 3, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate through Keygen.");
+            Logging.LogExtendedMsg(27300, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate through Keygen.");
         }
     }
 
@@ -244,7 +244,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_X509_Browser_Install_ManualLoad";
 
-            Logging.LogExtendedMsg(27400, 3, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate manually.");
+            Logging.LogExtendedMsg(27400, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "To install user's personal X509 certificate manually.");
         }
 
         protected override void OnResultAction(object o, ResultArgs args)
@@ -255,13 +255,13 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     if (args.Result == (int)MFAEnums.CertInstallResult.Success)
                     {
-                        Logging.LogExtendedMsg(27410, 2, CurrentContext.CurrentUser.UserID, "Install X509 certificate successfully.");
+                        Logging.LogExtendedMsg(27410, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Install X509 certificate successfully.");
 
                         ((StateMachine)o).Next(new Success());
                     }
                     else
                     {
-                        Logging.LogExtendedMsg(27420, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
+                        Logging.LogExtendedMsg(27420, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertInstallFailed"] + ": " + args.Result);
 
                         if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                             ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
@@ -271,7 +271,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(27430, 2, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. Installing X509 certificate failed.");
+                    Logging.LogExtendedMsg(27430, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "ActiveX/Java-plugin component is not installed or loaded correctly. Installing X509 certificate failed.");
 
                     if (global::NorsaNo.Environment.ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.NorsaNo)
                         ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
@@ -284,7 +284,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(27401, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(27401, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27401);
                 throw ex;
             }
@@ -303,7 +303,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_UBC_Browser";
 
-            Logging.LogExtendedMsg(26100, 3, CurrentContext.CurrentUser.UserID, "Start registering UBC Credential");
+            Logging.LogExtendedMsg(26100, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Start registering UBC Credential");
         }
         #endregion
 
@@ -320,7 +320,7 @@ namespace MFA.WebControls.FoundationClasses
 
                 if (args.Result == (int)MFAEnums.CertEnrollResult.Approved)
                 {
-                    Logging.LogExtendedMsg(26110, 2, CurrentContext.CurrentUser.UserID, "Registerd UBC credential");
+                    Logging.LogExtendedMsg(26110, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Registerd UBC credential");
 
                     // The mobile count goes up only when no persistent token exists or when the
                     // existing one has expired. Re-registering with a live token leaves the count
@@ -338,7 +338,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(26120, 2, CurrentContext.CurrentUser.UserID, "Failed during registration of UBC credential" + ": " + args.Result);
+                    Logging.LogExtendedMsg(26120, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "Failed during registration of UBC credential" + ": " + args.Result);
                     ((StateMachine)o).Next(new SecurityViolation_X509_Continue(_id, args.Result));
                 }
             }
@@ -347,7 +347,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(26101, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(26101, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 // This logs message id 27001, while the extended log above uses 26101.
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27001, "", null, CurrentContext.CurrentUser.UserID);
                 throw ex;
@@ -370,7 +370,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Register_FingerPrint_Browser";
 
-            Logging.LogExtendedMsg(26300, 3, CurrentContext.CurrentUser.UserID, "Start registering DFP Credential");
+            Logging.LogExtendedMsg(26300, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Start registering DFP Credential");
         }
         #endregion
 
@@ -392,7 +392,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
 
                 //  Set DFP cookie to client
-                Logging.LogExtendedMsg(26310, 3, CurrentContext.CurrentUser.UserID, _stateName + " - private mode - set DFP to data store");
+                Logging.LogExtendedMsg(26310, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, _stateName + " - private mode - set DFP to data store");
 
                 Logging.LogMsg(string.Format("{0} - private mode - set DFP to data store", _stateName),
                     Logging.LOGDEBUG, -1, 26310, "", null, CurrentContext.CurrentUser.UserID);
@@ -466,7 +466,7 @@ namespace MFA.WebControls.FoundationClasses
                 // rethrown and the return below is never reached.
                 next = new Failure();
 
-                Logging.LogExtendedMsg(26301, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(26301, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26301, "", null, CurrentContext.CurrentUser.UserID);
                 throw ex;
             }
@@ -498,7 +498,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogExtendedMsg(26000, 3, args.User.UserID, "Registerd the user.");
+                Logging.LogExtendedMsg(26000, Logging.LOGINFO, args.User.UserID, "Registerd the user.");
 
                 base.OnTextEntry(o, args);
 
@@ -551,7 +551,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(26001, 1, args.User.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(26001, Logging.LOGERROR, args.User.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26001, "", null, args.User.UserID);
                 throw ex;
             }

@@ -285,7 +285,7 @@ namespace MFA.WebControls.FoundationClasses
                     switch (result)
                     {
                         case 1: // success
-                            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], 3, "MFC Extended Logging", null);
+                            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                             if (args.User.MFARegistered == true)
                             {
                                 // Kiosk mode with an MFA or IDP product signs in with the user
@@ -338,7 +338,7 @@ namespace MFA.WebControls.FoundationClasses
                             break;
                         case -6: // user password expired
                             Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, 1, 1088, string.Empty, null, args.User.UserID);
-                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password expired.", 3, "MFC Extended Logging", null);
+                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                             // An expired password does not block this step; it follows the success
                             // path, with the password presumably checked later.
                             goto case 1;//treat password expired at user entry state as success. 
@@ -363,7 +363,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, 3, "MFC Extended Logging", null);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, args.User.UserID);
                 // throw ex resets the stack trace to this line; the original trace is only in the
                 // log written just above.
@@ -413,7 +413,7 @@ namespace MFA.WebControls.FoundationClasses
                         switch (result)
                         {
                             case 1: // success
-                                Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], 3, "MFC Extended Logging", null);
+                                Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 if (args.User.MFARegistered == true)
                                 {
                                     if (CurrentContext.Machine.IsKiosk)
@@ -438,7 +438,7 @@ namespace MFA.WebControls.FoundationClasses
                                                     if (args.User.PasswordExpired() > 0)
                                                     {
                                                         Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                                         ((StateMachine)o).Next(new UserPasswordExpire(1));
                                                         break;
                                                     }
@@ -465,7 +465,7 @@ namespace MFA.WebControls.FoundationClasses
                                         if (args.User.PasswordExpired() > 0)
                                         {
                                             Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
                                         }
@@ -490,7 +490,7 @@ namespace MFA.WebControls.FoundationClasses
                                         if (args.User.PasswordExpired() > 0)
                                         {
                                             Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
                                         }
@@ -515,7 +515,7 @@ namespace MFA.WebControls.FoundationClasses
                                 break;
                             case -6: // user password expired
                                 Logging.LogMsg("User password expired.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password expired.", 3, "MFC Extended Logging", null);
+                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 ((StateMachine)o).Next(new UserPasswordExpire(1));
                                 break;
                             default: // error
@@ -538,7 +538,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, 3, "MFC Extended Logging", null);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, string.Empty);
                 // Plain throw keeps the original stack trace.
                 throw;
@@ -558,7 +558,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Init_Logon";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_Start, 2, string.Empty, "Land on login page", 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_Start, Logging.LOGWARN, string.Empty, "Land on login page", Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 
@@ -638,7 +638,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_User";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectUser, 2, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectUser, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
 
         }
         #endregion
@@ -653,7 +653,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_UserPassword";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_PasswordOnlyVerificationFailed, 2, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_PasswordOnlyVerificationFailed, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
 
         }
         #endregion
@@ -669,7 +669,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "IncorrecT_Group";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectGroup, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserIncorrectGroup"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectGroup, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserIncorrectGroup"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
     }
@@ -685,7 +685,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // Disabled, locked and data-error states log i as it is, not i - 1 like the other
             // incorrect states.
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADDisabled, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgDisabledAcct"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADDisabled, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgDisabledAcct"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
     }
@@ -699,7 +699,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Locked_Account";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADLocked, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgLockedAcct"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADLocked, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgLockedAcct"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 
@@ -714,7 +714,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "ProfileDataErr";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_DataError, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgProfileDataError"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_DataError, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgProfileDataError"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 

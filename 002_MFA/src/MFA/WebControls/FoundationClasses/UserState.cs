@@ -34,7 +34,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "UserPasswordExpire"; 
 
-            Logging.LogExtendedMsg(21110, 2, CurrentContext.CurrentUser.UserID, "User password expires or is going to expire. - attempts: " + i.ToString());
+            Logging.LogExtendedMsg(21110, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "User password expires or is going to expire. - attempts: " + i.ToString());
         }
 
         #endregion
@@ -80,7 +80,7 @@ namespace MFA.WebControls.FoundationClasses
                 switch (rtnCode)
                 {
                     case 1:     // Password
-                        Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
+                        Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
 
                         // Registered and unregistered users both continue to
                         // Browser_SecondFactor_Check after a valid password. They differ only in
@@ -104,7 +104,7 @@ namespace MFA.WebControls.FoundationClasses
                                     {
                                         // User password is going to expire. To skip the check
                                         Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
-                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
+                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                         goto case -6;
                                     }
 
@@ -123,7 +123,7 @@ namespace MFA.WebControls.FoundationClasses
                             {
                                 // User password is going to expire. To skip the check
                                 Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
-                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
+                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                 goto case -6;
                             }
 
@@ -140,7 +140,7 @@ namespace MFA.WebControls.FoundationClasses
                                 {
                                     // User password is going to expire. To skip the check
                                     Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
-                                    Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.");
+                                    Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                     goto case -6;
                                 }
 
@@ -212,7 +212,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
                 Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, "", null, args.User.UserID);
                 throw SaEx;
             }
@@ -244,7 +244,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // i is already the next attempt number, so i - 1 is the number of failures logged so
             // far.
-            Logging.LogExtendedMsg(21120, 2, 
+            Logging.LogExtendedMsg(21120, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 "Change password failed" + " - attempts: " + (i - 1).ToString() + ", " + errMsg);
             _errMsg = errMsg;
@@ -305,7 +305,7 @@ namespace MFA.WebControls.FoundationClasses
                 // until MaxAttempt is reached, and a MaxAttempt of zero or less means no limit.
                 if (args.User.ValidateUser(args.Text))
                 {
-                    Logging.LogExtendedMsg(22000, 3, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
+                    Logging.LogExtendedMsg(22000, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
                     ((StateMachine)o).Next(new Register_User());                
                 }
                 else if (args.MaxAttempt <= 0 || _attempts < args.MaxAttempt)
@@ -318,7 +318,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(22001, 1, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
+                Logging.LogExtendedMsg(22001, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
                 Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 22001);
                 throw SaEx;
             }
@@ -349,7 +349,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Init_Password";
 
-            Logging.LogExtendedMsg(22010, 2, 
+            Logging.LogExtendedMsg(22010, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -423,7 +423,7 @@ namespace MFA.WebControls.FoundationClasses
 
                 if (args.User.ValidateUser(args.Text))
                 {
-                    Logging.LogExtendedMsg(_eventId, 3, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
+                    Logging.LogExtendedMsg(_eventId, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
 
                     VerificationSuccess(o);
                 }
@@ -437,7 +437,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(_eventId + 1, 1, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
+                Logging.LogExtendedMsg(_eventId + 1, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
                 Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, _eventId + 1);
                 throw SaEx;
             }
@@ -502,7 +502,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Kiosk_Check_Password";
 
-            Logging.LogExtendedMsg(22110, 2, 
+            Logging.LogExtendedMsg(22110, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -566,7 +566,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Cookie_Check_Password";
 
-            Logging.LogExtendedMsg(22210, 2, 
+            Logging.LogExtendedMsg(22210, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -636,7 +636,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_X509_Check_Password";
 
-            Logging.LogExtendedMsg(22310, 2, 
+            Logging.LogExtendedMsg(22310, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -717,7 +717,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Standard_Check_Password";
 
-            Logging.LogExtendedMsg(22910, 2, 
+            Logging.LogExtendedMsg(22910, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -781,7 +781,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_ZombieCookie_Check_Password";
 
-            Logging.LogExtendedMsg(22510, 2,
+            Logging.LogExtendedMsg(22510, Logging.LOGWARN,
                 CurrentContext.CurrentUser.UserID,
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -847,7 +847,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_FingerPrint_Check_Password";
 
-            Logging.LogExtendedMsg(22610, 2,
+            Logging.LogExtendedMsg(22610, Logging.LOGWARN,
                 CurrentContext.CurrentUser.UserID,
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -880,7 +880,7 @@ namespace MFA.WebControls.FoundationClasses
             try
             {
                 Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4);
-                Logging.LogExtendedMsg(23000, 4, CurrentContext.CurrentUser.UserID, "FunctionalTokens: " + CurrentContext.Machine.FunctionalTokens.ToString());
+                Logging.LogExtendedMsg(23000, Logging.LOGDEBUG, CurrentContext.CurrentUser.UserID, "FunctionalTokens: " + CurrentContext.Machine.FunctionalTokens.ToString());
                 switch (CurrentContext.Machine.FunctionalTokens)
                 {
                     // X509_Files and AuthenticateAsIs both go to the X509 fallback check.
@@ -908,7 +908,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(23001, 1, CurrentContext.CurrentUser.UserID, _stateName + ".Initialize exception: " + SaEx.Message);
+                Logging.LogExtendedMsg(23001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + ".Initialize exception: " + SaEx.Message);
                 Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 23001);
                 throw SaEx;
             }
@@ -944,7 +944,7 @@ namespace MFA.WebControls.FoundationClasses
             if (!CurrentContext.Machine.IsKiosk && !objUserContext.HasExpiredCertificate && ApplianceEnvironment.Workflow.ProductType != MFAEnums.ProductType.Delete &&
                 ApplianceEnvironment.Workflow.CertCountAllowed >= 0 && objUserContext.CertCount >= ApplianceEnvironment.Workflow.CertCountAllowed)
             {
-                Logging.LogExtendedMsg(27610, 2, objUserContext.UserID, Tools.ReadAppSettings("msgCertCountMax", ""));
+                Logging.LogExtendedMsg(27610, Logging.LOGWARN, objUserContext.UserID, Tools.ReadAppSettings("msgCertCountMax", ""));
                 hitCertMax = true;
             }
 
@@ -962,7 +962,7 @@ namespace MFA.WebControls.FoundationClasses
             if (!CurrentContext.Machine.IsKiosk && ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.Delete &&
                 ApplianceEnvironment.Workflow.MobileCountAllowed >= 0 && CurrentContext.CurrentUser.MobileCount >= ApplianceEnvironment.Workflow.MobileCountAllowed)
             {
-                Logging.LogExtendedMsg(27620, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
+                Logging.LogExtendedMsg(27620, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
                 hitMaxMobileCookie = true;
             }
 
@@ -979,7 +979,7 @@ namespace MFA.WebControls.FoundationClasses
 
             if (!CurrentContext.Machine.IsKiosk && ApplianceEnvironment.Workflow.MobileCountAllowed >= 0 && CurrentContext.CurrentUser.MobileCount >= ApplianceEnvironment.Workflow.MobileCountAllowed)
             {
-                Logging.LogExtendedMsg(27620, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
+                Logging.LogExtendedMsg(27620, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
                 hitMaxMobileCookie = true;
             }
 

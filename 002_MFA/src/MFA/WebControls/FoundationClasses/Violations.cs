@@ -27,7 +27,7 @@ namespace MFA.WebControls.FoundationClasses
 
             this.Message = message;
 
-            Logging.LogExtendedMsg(29000, 2, CurrentContext.CurrentUser.UserID, message);
+            Logging.LogExtendedMsg(29000, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, message);
         }
         #endregion
     }
@@ -60,7 +60,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // userInput is logged in place of a user ID, probably because no user has been
             // resolved yet at this point.
-            Logging.LogExtendedMsg(21080, 2, userInput, ConfigurationManager.AppSettings["msgGetUserMax"]);
+            Logging.LogExtendedMsg(21080, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserMax"]);
         }
         #endregion
     }
@@ -76,7 +76,7 @@ namespace MFA.WebControls.FoundationClasses
             _stateName = "SecurityViolation_ExceededMaxUserPasswordAttempts";
 
             // This reuses the msgGetUserMax setting rather than a message specific to passwords.
-            Logging.LogExtendedMsg(21100, 2, userInput, ConfigurationManager.AppSettings["msgGetUserMax"]);
+            Logging.LogExtendedMsg(21100, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserMax"]);
         }
         #endregion
     }
@@ -91,7 +91,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "SecurityViolation_ExceededMaxChangePasswordAttempts";
 
-            Logging.LogExtendedMsg(21130, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserMax"]);
+            Logging.LogExtendedMsg(21130, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserMax"]);
         }
 
         #endregion
@@ -107,7 +107,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "SecurityViolation_ExceededMaxPasswordAttempts";
 
-            Logging.LogExtendedMsg(22020, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgValidateUserMax"]);
+            Logging.LogExtendedMsg(22020, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgValidateUserMax"]);
         }
         #endregion
     }
@@ -122,7 +122,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "SecurityViolation_ExceededMaxKBAAttempts";
 
-            Logging.LogExtendedMsg(24300, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgKBAMax"]);
+            Logging.LogExtendedMsg(24300, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgKBAMax"]);
         }
         #endregion
     }
@@ -137,7 +137,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "SecurityViolation_ExceededMaxPINAttempts";
 
-            Logging.LogExtendedMsg(24310, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPINMax"]);
+            Logging.LogExtendedMsg(24310, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgPINMax"]);
         }
         #endregion
     }
@@ -152,7 +152,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "SecurityViolation_ExceededMaxOTPAttempts";
 
-            Logging.LogExtendedMsg(24320, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgOTPMax"]);
+            Logging.LogExtendedMsg(24320, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgOTPMax"]);
         }
         #endregion
     }
@@ -186,7 +186,7 @@ namespace MFA.WebControls.FoundationClasses
             this.MsgID = msgID;
             this.Message = message;
 
-            Logging.LogExtendedMsg(29010, 3, CurrentContext.CurrentUser.UserID, string.Format("{0} - Thre previous state: {1} with message Id : {2}", _stateName, previousState.ToString(), msgID));
+            Logging.LogExtendedMsg(29010, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, string.Format("{0} - Thre previous state: {1} with message Id : {2}", _stateName, previousState.ToString(), msgID));
         }
         #endregion
 
@@ -224,7 +224,7 @@ namespace MFA.WebControls.FoundationClasses
             this.MsgID = msgID;
             this.Message = message;
 
-            Logging.LogExtendedMsg(29020, 3, CurrentContext.CurrentUser.UserID, string.Format("{0} - Thre previous state: {1} with message Id : {2}", _stateName, previousState.ToString(), msgID));
+            Logging.LogExtendedMsg(29020, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, string.Format("{0} - Thre previous state: {1} with message Id : {2}", _stateName, previousState.ToString(), msgID));
         }
         #endregion
 
@@ -241,7 +241,7 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (System.Exception ex)
             {
-                Logging.LogExtendedMsg(29021, 1, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
+                Logging.LogExtendedMsg(29021, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 29021);
                 throw ex;
             }
@@ -261,7 +261,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // PreviousUserState is read in the constructor, so it reflects whatever the base set
             // before this state was entered.
-            Logging.LogExtendedMsg(20000, 3, CurrentContext.CurrentUser.UserID, string.Format("{0}, the previous state: {1}", ConfigurationManager.AppSettings["msgSuccess"], PreviousUserState));
+            Logging.LogExtendedMsg(20000, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, string.Format("{0}, the previous state: {1}", ConfigurationManager.AppSettings["msgSuccess"], PreviousUserState));
         }
         #endregion
     }
@@ -276,7 +276,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Failure";
 
-            Logging.LogExtendedMsg(29990, 3, CurrentContext.CurrentUser.UserID, "Authentcation failed, the previous state : " + PreviousUserState);
+            Logging.LogExtendedMsg(29990, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Authentcation failed, the previous state : " + PreviousUserState);
         }
         #endregion
     }
@@ -298,7 +298,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Redirect";
 
-            Logging.LogExtendedMsg(29980, 3, CurrentContext.CurrentUser.UserID, "Authentcation failed, the previous state : " + PreviousUserState);
+            Logging.LogExtendedMsg(29980, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Authentcation failed, the previous state : " + PreviousUserState);
 
             // The current request's query string, including its leading "?", is appended
             // unchanged. The given url should therefore have no query of its own, or the result
