@@ -26,7 +26,7 @@ namespace NorsaNo.Foundation
             else
             {
                 user = new ContextUser();
-                if (user.GetUser(userId, true, false) == -1)
+                if (user.GetUser(userId, true, false) == (int)Enumeration.ContextUserStatus.Undefined)
                     return user;
             }
 

@@ -261,7 +261,7 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 catch (Exception ex)
                 {
-                    result = -3;
+                    result = (int)ContextUserStatus.Profile;
                     Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
                     Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
                 }
@@ -284,7 +284,7 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     switch (result)
                     {
-                        case 1: // success
+                        case (int)ContextUserStatus.OK: // success
                             Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                             if (args.User.MFARegistered == true)
                             {
@@ -324,24 +324,24 @@ namespace MFA.WebControls.FoundationClasses
                                 ((StateMachine)o).Next(new Browser_SecondFactor_Check());
                             }
                             break;
-                        case -2: // incorrect user group
+                        case (int)ContextUserStatus.InvalidGroup: // incorrect user group
                             ((StateMachine)o).Next(new Incorrect_Group(Attempts));
                             break;
-                        case -3: // data error
+                        case (int)ContextUserStatus.Profile: // data error
                             ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                             break;
-                        case -4: // account disabled
+                        case (int)ContextUserStatus.Disabled: // account disabled
                             ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                             break;
-                        case -5: // account locked
+                        case (int)ContextUserStatus.Locked: // account locked
                             ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                             break;
-                        case -6: // user password expired
+                        case (int)ContextUserStatus.PasswordExpired: // user password expired
                             Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, 1, 1088, string.Empty, null, args.User.UserID);
                             Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                             // An expired password does not block this step; it follows the success
                             // path, with the password presumably checked later.
-                            goto case 1;//treat password expired at user entry state as success. 
+                            goto case (int)ContextUserStatus.OK;//treat password expired at user entry state as success. 
                         default: // error
                             // Example: with MaxAttempt 3, attempts 1 and 2 give Incorrect_User
                             // with 2 and 3; at 3 the user is stopped with a security violation.
@@ -395,7 +395,7 @@ namespace MFA.WebControls.FoundationClasses
                     }
                     catch (Exception ex)
                     {
-                        result = -3;
+                        result = (int)ContextUserStatus.Profile;
                         Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
                         Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
                     }
@@ -412,7 +412,7 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         switch (result)
                         {
-                            case 1: // success
+                            case (int)ContextUserStatus.OK: // success
                                 Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 if (args.User.MFARegistered == true)
                                 {
@@ -501,19 +501,19 @@ namespace MFA.WebControls.FoundationClasses
                                 // A password that fails validation on any path falls through here
                                 // and counts as a failed attempt.
                                 goto default;
-                            case -2: // incorrect user group
+                            case (int)ContextUserStatus.InvalidGroup: // incorrect user group
                                 ((StateMachine)o).Next(new Incorrect_Group(Attempts + 1));
                                 break;
-                            case -3: // data error
+                            case (int)ContextUserStatus.Profile: // data error
                                 ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                                 break;
-                            case -4: // account disabled
+                            case (int)ContextUserStatus.Disabled: // account disabled
                                 ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                                 break;
-                            case -5: // account locked
+                            case (int)ContextUserStatus.Locked: // account locked
                                 ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                                 break;
-                            case -6: // user password expired
+                            case (int)ContextUserStatus.PasswordExpired: // user password expired
                                 Logging.LogMsg("User password expired.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
                                 Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 ((StateMachine)o).Next(new UserPasswordExpire(1));

@@ -14,6 +14,7 @@ using MFA.WebControls;
 using MFA.WebControls.FoundationClasses;
 using MFA.Utilities;
 using NorsaNo.Environment;
+using NorsaNo.Foundation.Enumeration;
 
 using MFA.NorsaNo;
 
@@ -62,7 +63,7 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     // An exception from GetUser is handled like return code -3, so the user is
                     // sent to the profile data error state instead of getting an unhandled error.
-                    rtnCode = -3;
+                    rtnCode = (int)ContextUserStatus.Profile;
                     Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
                     Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
                 }
@@ -79,7 +80,7 @@ namespace MFA.WebControls.FoundationClasses
                 bool pwdExpCheckDone = false;
                 switch (rtnCode)
                 {
-                    case 1:     // Password
+                    case (int)ContextUserStatus.OK:     // Password
                         Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
 
                         // Registered and unregistered users both continue to
@@ -105,7 +106,7 @@ namespace MFA.WebControls.FoundationClasses
                                         // User password is going to expire. To skip the check
                                         Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
                                         Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
-                                        goto case -6;
+                                        goto case (int)ContextUserStatus.PasswordExpired;
                                     }
 
                                     ((StateMachine)o).Next(new Success());
@@ -124,7 +125,7 @@ namespace MFA.WebControls.FoundationClasses
                                 // User password is going to expire. To skip the check
                                 Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
                                 Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
-                                goto case -6;
+                                goto case (int)ContextUserStatus.PasswordExpired;
                             }
 
                             ((StateMachine)o).Next(new Browser_SecondFactor_Check());
@@ -141,7 +142,7 @@ namespace MFA.WebControls.FoundationClasses
                                     // User password is going to expire. To skip the check
                                     Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
                                     Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
-                                    goto case -6;
+                                    goto case (int)ContextUserStatus.PasswordExpired;
                                 }
 
                                 ((StateMachine)o).Next(new Browser_SecondFactor_Check());
@@ -152,23 +153,23 @@ namespace MFA.WebControls.FoundationClasses
                         break;
                     // A group mismatch counts as a failed attempt. The -3, -4 and -5 outcomes
                     // below keep the current count.
-                    case -2:    // Group
+                    case (int)ContextUserStatus.InvalidGroup:    // Group
                         ((StateMachine)o).Next(new Incorrect_Group(Attempts + 1));
                         break;
-                    case -3:    // Proflie Data Error
+                    case (int)ContextUserStatus.Profile:    // Proflie Data Error
                         ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                         break;
-                    case -4:    // Disabled account
+                    case (int)ContextUserStatus.Disabled:    // Disabled account
                         ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                         break;
-                    case -5:    // Locked account
+                    case (int)ContextUserStatus.Locked:    // Locked account
                         ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                         break;
                     // This case is reached from GetUser's return code or by goto from the expiry
                     // checks in case 1. With a new password it changes the password and then
                     // re-checks with the new one. Without a new password it goes back to case 1
                     // using the typed password.
-                    case -6:    // Account expired / expiring
+                    case (int)ContextUserStatus.PasswordExpired:    // Account expired / expiring
                         if ((args.Texts.Length >= 3) && (args.Texts[2].Trim() != string.Empty))
                         {
                             // Verify old password first
@@ -188,11 +189,11 @@ namespace MFA.WebControls.FoundationClasses
                                 // Case 1 repeats validation with the new password. pwdExpCheckDone
                                 // is true, so its expiry checks are skipped and the flow moves on
                                 // to Success or the second-factor check.
-                                goto case 1;    // retry
+                                goto case (int)ContextUserStatus.OK;    // retry
                             }
                         }
                         else
-                            goto case 1;    // retry
+                            goto case (int)ContextUserStatus.OK;    // retry
                         // Reached only when a new password was given but ChangePassword returned a
                         // message. The attempt is counted as a failure.
                         goto default;
