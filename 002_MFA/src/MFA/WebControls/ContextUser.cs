@@ -390,8 +390,8 @@ namespace MFA.WebControls {
                         GetProfileProperties();
                         profileLoaded = true;
                     } catch (Exception ex) {
-                        MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: GetProfileProperties() exception:" + ex.Message, MFA.Utilities.Logging.LOGERROR, 1, 1);
-                        MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: GetProfileProperties() exception:" + ex.Message, MFA.Utilities.Logging.LOGDEBUG, 1, 1);
+                        MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: GetProfileProperties() exception:" + ex.Message, MFA.Utilities.Logging.LOGERROR, (int)MFA.Utilities.Logging.LogVerbosity.Basic, 1);
+                        MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: GetProfileProperties() exception:" + ex.Message, MFA.Utilities.Logging.LOGDEBUG, (int)MFA.Utilities.Logging.LogVerbosity.Basic, 1);
                         _status = ContextUserStatus.Profile;
                     }
 
@@ -404,7 +404,7 @@ namespace MFA.WebControls {
                             if (daysUntilPasswordExpiration == 0) {
                                 _status = ContextUserStatus.PasswordExpired;
                             } else if (daysUntilPasswordExpiration > 0) {
-                                MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: Password Expire Warning: " + daysUntilPasswordExpiration + " day(s)", MFA.Utilities.Logging.LOGDEBUG, 1, 1);
+                                MFA.Utilities.Logging.LogMsg("ContextUser.GetUser: Password Expire Warning: " + daysUntilPasswordExpiration + " day(s)", MFA.Utilities.Logging.LOGDEBUG, (int)MFA.Utilities.Logging.LogVerbosity.Basic, 1);
                             }
                         }
                     }
@@ -706,7 +706,7 @@ namespace MFA.WebControls {
             var currentContextPrincipal = _principal;
             var currentPrincipal = HttpContext.Current.User;
             try {
-                MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties", MFA.Utilities.Logging.LOGDEBUG, 4);
+                MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties", MFA.Utilities.Logging.LOGDEBUG, (int)MFA.Utilities.Logging.LogVerbosity.Complex);
 
                 HttpContext.Current.User = new GenericPrincipal(new GenericIdentity(_userID), new string[] { "dummy" });
 
@@ -930,7 +930,7 @@ namespace MFA.WebControls {
                 HttpContext.Current.User = currentPrincipal;
                 _principal = currentContextPrincipal;
 
-                MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties: Exception - " + e.Message, MFA.Utilities.Logging.LOGERROR, 1);
+                MFA.Utilities.Logging.LogMsg("MFA.WebControls.ContextUser.GetProfileProperties: Exception - " + e.Message, MFA.Utilities.Logging.LOGERROR, (int)MFA.Utilities.Logging.LogVerbosity.Basic);
                 _isRegistered = false;
                 throw;
             }

@@ -63,7 +63,7 @@ namespace NorsaNo.Foundation
                 }
                 catch (Exception exp)
                 {
-                    Logging.LogMsg("Warning: could not save debug xml - " + exp.ToString(), Logging.LOGDEBUG, 1, 1, "", null, "");
+                    Logging.LogMsg("Warning: could not save debug xml - " + exp.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, 1, "", null, "");
                 }
             }
             return FinalUser(user, xdoc);

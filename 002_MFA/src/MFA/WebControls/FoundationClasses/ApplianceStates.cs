@@ -26,7 +26,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4, -1, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Complex, -1, "", null, CurrentContext.CurrentUser.UserID);
                 Logging.LogExtendedMsg(26200, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Start writing iOS Device ID to database", Logging.LogProviderMFC, "MFC Extended Logging", null);
                 //Log device info into profile DB
                 CurrentContext.CurrentUser.iOSDevices +=  String.Format("{0}|{1}|{2}~",  DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss"), HttpContext.Current.Session["iOSDeviceID"], HttpContext.Current.Session["iOSFriendlyName"]); 
@@ -41,7 +41,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(26201, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, String.Concat("Writing iOSDevice ID, Exception: ", ex.Message), Logging.LogProviderMFC, "MFC Extended Logging", null);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26201, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 26201, "", null, CurrentContext.CurrentUser.UserID);
                 // Rethrow keeps the original stack trace so the caller's handling still sees the
                 // failure after it has been logged.
                 throw;

@@ -359,7 +359,7 @@ namespace MFA.WebControls.FoundationClasses
                 // Both the extended log and the error log get the message before the exception
                 // propagates.
                 Logging.LogExtendedMsg(24101, Logging.LOGERROR, args.User.UserID, _stateName + " - Exception error: " + e.Message);
-                Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 24101, "", null, args.User.UserID);
+                Logging.LogMsg(e.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 24101, "", null, args.User.UserID);
                 throw (e);
             }
         }

@@ -367,7 +367,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(24001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 24001, string.Empty, null, args.User.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 24001, string.Empty, null, args.User.UserID);
                 throw ex;
             }
         }

@@ -68,7 +68,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(22512, Logging.LOGERR, CurrentContext.CurrentUser.UserID, ex.Message, Logging.LogProviderMFC);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 22512, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 22512, "", null, CurrentContext.CurrentUser.UserID);
                 throw (ex);
             }
         }

@@ -131,7 +131,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(23511, Logging.LOGERR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23511, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23511, "", null, CurrentContext.CurrentUser.UserID);
                 throw (ex);
             }
         }

@@ -31,7 +31,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4, -1, string.Empty, null, string.Empty);
+                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Complex, -1, string.Empty, null, string.Empty);
 
                 State toState = null;
 
@@ -81,7 +81,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(23701, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23101, string.Empty, null, string.Empty);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23101, string.Empty, null, string.Empty);
                 throw ex;
             }
         }

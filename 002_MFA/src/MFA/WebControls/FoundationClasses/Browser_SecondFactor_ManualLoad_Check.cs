@@ -198,7 +198,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg(23401, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23201, string.Empty, null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23201, string.Empty, null, CurrentContext.CurrentUser.UserID);
                 // Rethrowing with "throw ex" resets the stack trace to this line.
                 throw ex;
             }

@@ -74,7 +74,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception e)
             {
                 Logging.LogExtendedMsg(25001, Logging.LOGERR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + e.Message, Logging.LogProviderMFC);
-                Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 25001, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(e.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 25001, "", null, CurrentContext.CurrentUser.UserID);
                 throw (e);
             }
         }

@@ -68,7 +68,7 @@ namespace MFA.WebControls.FoundationClasses
                     }
                     catch (Exception ex)
                     {
-                        Logging.LogMsg(_stateName + ".initalize: catch exception: " + ex.Message, Logging.LOGERROR, 1, 26011, "", null, CurrentContext.CurrentUser.UserID);
+                        Logging.LogMsg(_stateName + ".initalize: catch exception: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 26011, "", null, CurrentContext.CurrentUser.UserID);
                         Logging.LogExtendedMsg(26011, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "Exception: " + ex.Message); 
                     }
                     if (ticket != null)
@@ -113,7 +113,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception e)
             {
                 Logging.LogExtendedMsg(26021, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
-                Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 26021, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(e.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 26021, "", null, CurrentContext.CurrentUser.UserID);
                 throw (e);
             }
 

@@ -99,7 +99,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception e)
             {
                 Logging.LogExtendedMsg(27001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + e.Message);
-                Logging.LogMsg(e.Message, Logging.LOGERROR, 1, 27001, "", null, "");
+                Logging.LogMsg(e.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27001, "", null, "");
                 throw (e);
             }
         }

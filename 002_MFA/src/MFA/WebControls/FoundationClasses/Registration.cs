@@ -74,7 +74,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(27101, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27101);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27101);
                 // Rethrowing with "throw ex" resets the stack trace, so the logged message is the
                 // main record of where the failure happened.
                 throw ex;
@@ -140,7 +140,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(27201, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27201);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27201);
                 throw ex;
             }
         }
@@ -208,7 +208,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(27301, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27301);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27301);
                 throw ex;
             }
         }
@@ -285,7 +285,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(27401, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27401);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27401);
                 throw ex;
             }
         }
@@ -349,7 +349,7 @@ namespace MFA.WebControls.FoundationClasses
             {
                 Logging.LogExtendedMsg(26101, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
                 // This logs message id 27001, while the extended log above uses 26101.
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 27001, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 27001, "", null, CurrentContext.CurrentUser.UserID);
                 throw ex;
             }
         }
@@ -467,7 +467,7 @@ namespace MFA.WebControls.FoundationClasses
                 next = new Failure();
 
                 Logging.LogExtendedMsg(26301, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26301, "", null, CurrentContext.CurrentUser.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 26301, "", null, CurrentContext.CurrentUser.UserID);
                 throw ex;
             }
 
@@ -552,7 +552,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(26001, Logging.LOGERROR, args.User.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 26001, "", null, args.User.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 26001, "", null, args.User.UserID);
                 throw ex;
             }
         }

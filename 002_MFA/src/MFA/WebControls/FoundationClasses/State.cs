@@ -262,8 +262,8 @@ namespace MFA.WebControls.FoundationClasses
                 catch (Exception ex)
                 {
                     result = (int)ContextUserStatus.Profile;
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, args.Text);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, args.Text);
                 }
 
                 // Risk-analysis results set on the user during the lookup win over the lookup
@@ -337,7 +337,7 @@ namespace MFA.WebControls.FoundationClasses
                             ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                             break;
                         case (int)ContextUserStatus.PasswordExpired: // user password expired
-                            Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, 1, 1088, string.Empty, null, args.User.UserID);
+                            Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, 1088, string.Empty, null, args.User.UserID);
                             Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                             // An expired password does not block this step; it follows the success
                             // path, with the password presumably checked later.
@@ -364,7 +364,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, args.User.UserID);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, string.Empty, null, args.User.UserID);
                 // throw ex resets the stack trace to this line; the original trace is only in the
                 // log written just above.
                 throw ex;
@@ -396,8 +396,8 @@ namespace MFA.WebControls.FoundationClasses
                     catch (Exception ex)
                     {
                         result = (int)ContextUserStatus.Profile;
-                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
-                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
+                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, string.Empty);
+                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, string.Empty);
                     }
 
                     if ((args.User.FinalState != null) && (args.User.FinalState.State == ContextUserFinalState.Hardstopping))
@@ -437,7 +437,7 @@ namespace MFA.WebControls.FoundationClasses
                                                     // check authenticated content - user password expire
                                                     if (args.User.PasswordExpired() > 0)
                                                     {
-                                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
                                                         Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                                         ((StateMachine)o).Next(new UserPasswordExpire(1));
                                                         break;
@@ -464,7 +464,7 @@ namespace MFA.WebControls.FoundationClasses
                                         // check authenticated content - user password expire
                                         if (args.User.PasswordExpired() > 0)
                                         {
-                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
                                             Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
@@ -489,7 +489,7 @@ namespace MFA.WebControls.FoundationClasses
                                         // check authenticated content - user password expire
                                         if (args.User.PasswordExpired() > 0)
                                         {
-                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
                                             Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
@@ -514,7 +514,7 @@ namespace MFA.WebControls.FoundationClasses
                                 ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                                 break;
                             case (int)ContextUserStatus.PasswordExpired: // user password expired
-                                Logging.LogMsg("User password expired.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                Logging.LogMsg("User password expired.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
                                 Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 ((StateMachine)o).Next(new UserPasswordExpire(1));
                                 break;
@@ -539,7 +539,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception ex)
             {
                 Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, string.Empty);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, string.Empty, null, string.Empty);
                 // Plain throw keeps the original stack trace.
                 throw;
             }

@@ -64,8 +64,8 @@ namespace MFA.WebControls.FoundationClasses
                     // An exception from GetUser is handled like return code -3, so the user is
                     // sent to the profile data error state instead of getting an unhandled error.
                     rtnCode = (int)ContextUserStatus.Profile;
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, "", null, args.Texts[0]);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, "", null, args.Texts[0]);
                 }
 
 
@@ -104,7 +104,7 @@ namespace MFA.WebControls.FoundationClasses
                                     if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                     {
                                         // User password is going to expire. To skip the check
-                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
                                         Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                         goto case (int)ContextUserStatus.PasswordExpired;
                                     }
@@ -123,7 +123,7 @@ namespace MFA.WebControls.FoundationClasses
                             if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                             {
                                 // User password is going to expire. To skip the check
-                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
                                 Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                 goto case (int)ContextUserStatus.PasswordExpired;
                             }
@@ -140,7 +140,7 @@ namespace MFA.WebControls.FoundationClasses
                                 if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                 {
                                     // User password is going to expire. To skip the check
-                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired);
+                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
                                     Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
                                     goto case (int)ContextUserStatus.PasswordExpired;
                                 }
@@ -173,7 +173,7 @@ namespace MFA.WebControls.FoundationClasses
                         if ((args.Texts.Length >= 3) && (args.Texts[2].Trim() != string.Empty))
                         {
                             // Verify old password first
-                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, "", null, args.Texts[0]);
+                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, "", null, args.Texts[0]);
 
                             // An empty return string is the only result treated as success. Any
                             // other text is kept in rtnPwdResetMsg and passed on to
@@ -214,7 +214,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception SaEx)
             {
                 Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, "", null, args.User.UserID);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, "", null, args.User.UserID);
                 throw SaEx;
             }
         }
@@ -320,7 +320,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception SaEx)
             {
                 Logging.LogExtendedMsg(22001, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 22001);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 22001);
                 throw SaEx;
             }
         }
@@ -439,7 +439,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception SaEx)
             {
                 Logging.LogExtendedMsg(_eventId + 1, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, _eventId + 1);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, _eventId + 1);
                 throw SaEx;
             }
         }
@@ -880,7 +880,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4);
+                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Complex);
                 Logging.LogExtendedMsg(23000, Logging.LOGDEBUG, CurrentContext.CurrentUser.UserID, "FunctionalTokens: " + CurrentContext.Machine.FunctionalTokens.ToString());
                 switch (CurrentContext.Machine.FunctionalTokens)
                 {
@@ -910,7 +910,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (Exception SaEx)
             {
                 Logging.LogExtendedMsg(23001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + ".Initialize exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 23001);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23001);
                 throw SaEx;
             }
         }

@@ -242,7 +242,7 @@ namespace MFA.WebControls.FoundationClasses
             catch (System.Exception ex)
             {
                 Logging.LogExtendedMsg(29021, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + " - Exception error: " + ex.Message);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 29021);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 29021);
                 throw ex;
             }
         }
