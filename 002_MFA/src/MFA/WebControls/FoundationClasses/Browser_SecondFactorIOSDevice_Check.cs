@@ -31,14 +31,14 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4, -1, string.Empty, null, string.Empty);
+                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Complex, -1, string.Empty, null, string.Empty);
 
                 State toState = null;
 
                 // Test whether an iOS device id was saved previously in the session
                 if (HttpContext.Current.Session["iOSDeviceID"] != null && CurrentContext.CurrentUser.iOSDevices.Contains(HttpContext.Current.Session["iOSDeviceID"].ToString() + "|"))
                 {
-                    Logging.LogExtendedMsg(23700, 4, CurrentContext.CurrentUser.UserID, "iOS device ID is found: " + HttpContext.Current.Session["iOSDeviceID"].ToString(), 3, "MFC Extended Logging");
+                    Logging.LogExtendedMsg(23700, Logging.LOGDEBUG, CurrentContext.CurrentUser.UserID, "iOS device ID is found: " + HttpContext.Current.Session["iOSDeviceID"].ToString(), Logging.LogProviderMFC, "MFC Extended Logging");
 
                     // iOS device was registered before
                     if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_ENROLLMENT
@@ -62,14 +62,13 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 else
                 {
-                    Logging.LogExtendedMsg(23710, 3, CurrentContext.CurrentUser.UserID, "iOS device ID is not found", 3, "MFC Extended Logging");
+                    Logging.LogExtendedMsg(23710, Logging.LOGINFO, CurrentContext.CurrentUser.UserID, "iOS device ID is not found", Logging.LogProviderMFC, "MFC Extended Logging");
                     // Certificate-only modes reject an unknown device outright; the rest fall back
                     // to the cookie check.
                     if (ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_COOKIE || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_SSO
                         || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.CERTIFICATE_STRONGONLY || ApplianceEnvironment.Workflow.GUIMode == MFAEnums.GUIMode.ENTERPRISE_WAAD)
                     {
-                        int errorCode = (int)Errors.UV_ERR_INVALID_USERNAME_PASSWORD_X509;
-                        toState = new SecurityViolation_X509(_id, errorCode, string.Empty);
+                        toState = new SecurityViolation_X509(_id, (int)Errors.UV_ERR_INVALID_USERNAME_PASSWORD_X509, string.Empty);
                     }
                     else
                     {
@@ -81,8 +80,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg(23701, 1, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, 3, "MFC Extended Logging");
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, 23101, string.Empty, null, string.Empty);
+                Logging.LogExtendedMsg(23701, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, this._stateName + " - Exception error: " + ex.Message, Logging.LogProviderMFC, "MFC Extended Logging");
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23101, string.Empty, null, string.Empty);
                 throw ex;
             }
         }

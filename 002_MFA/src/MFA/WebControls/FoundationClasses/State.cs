@@ -35,9 +35,9 @@ namespace MFA.WebControls.FoundationClasses
         public bool IsActiveXInstalled { get; private set; }
         public int Result { get; private set; }
         public string Message { get; private set; }
-        public ResultArgs(bool flag, int result, string message = "")
+        public ResultArgs(bool isActiveXInstalled, int result, string message = "")
         {
-            IsActiveXInstalled = flag;
+            IsActiveXInstalled = isActiveXInstalled;
             Result = result;
             Message = message;
         }
@@ -130,9 +130,9 @@ namespace MFA.WebControls.FoundationClasses
     public class ContextUserEventArgs : EventArgs
     {
         public IContextUser User { get; private set; }
-        public ContextUserEventArgs(IContextUser u)
+        public ContextUserEventArgs(IContextUser user)
         {
-            User = u;
+            User = user;
         }
     }
 
@@ -150,13 +150,13 @@ namespace MFA.WebControls.FoundationClasses
 
         public string Message { get; protected set; }
 
-        protected void OnOneTimePasswordEvent(IContextUser u)
+        protected void OnOneTimePasswordEvent(IContextUser user)
         {
             // Raised only when a handler is attached; the user object is passed as sender as well
             // as in the args.
             if (OneTimePasswordEvent != null)
             {
-                OneTimePasswordEvent(u, new ContextUserEventArgs(u));
+                OneTimePasswordEvent(user, new ContextUserEventArgs(user));
             }
         }
 
@@ -261,9 +261,9 @@ namespace MFA.WebControls.FoundationClasses
                 }
                 catch (Exception ex)
                 {
-                    result = -3;
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, args.Text);
+                    result = (int)ContextUserStatus.Profile;
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, args.Text);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, args.Text);
                 }
 
                 // Risk-analysis results set on the user during the lookup win over the lookup
@@ -284,8 +284,8 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     switch (result)
                     {
-                        case 1: // success
-                            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], 3, "MFC Extended Logging", null);
+                        case (int)ContextUserStatus.OK: // success
+                            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                             if (args.User.MFARegistered == true)
                             {
                                 // Kiosk mode with an MFA or IDP product signs in with the user
@@ -324,24 +324,24 @@ namespace MFA.WebControls.FoundationClasses
                                 ((StateMachine)o).Next(new Browser_SecondFactor_Check());
                             }
                             break;
-                        case -2: // incorrect user group
+                        case (int)ContextUserStatus.InvalidGroup: // incorrect user group
                             ((StateMachine)o).Next(new Incorrect_Group(Attempts));
                             break;
-                        case -3: // data error
+                        case (int)ContextUserStatus.Profile: // data error
                             ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                             break;
-                        case -4: // account disabled
+                        case (int)ContextUserStatus.Disabled: // account disabled
                             ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                             break;
-                        case -5: // account locked
+                        case (int)ContextUserStatus.Locked: // account locked
                             ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                             break;
-                        case -6: // user password expired
-                            Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, 1, 1088, string.Empty, null, args.User.UserID);
-                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password expired.", 3, "MFC Extended Logging", null);
+                        case (int)ContextUserStatus.PasswordExpired: // user password expired
+                            Logging.LogMsg("user must change at next password", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, 1088, string.Empty, null, args.User.UserID);
+                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                             // An expired password does not block this step; it follows the success
                             // path, with the password presumably checked later.
-                            goto case 1;//treat password expired at user entry state as success. 
+                            goto case (int)ContextUserStatus.OK;//treat password expired at user entry state as success. 
                         default: // error
                             // Example: with MaxAttempt 3, attempts 1 and 2 give Incorrect_User
                             // with 2 and 3; at 3 the user is stopped with a security violation.
@@ -363,8 +363,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, 3, "MFC Extended Logging", null);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, args.User.UserID);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, string.Empty, null, args.User.UserID);
                 // throw ex resets the stack trace to this line; the original trace is only in the
                 // log written just above.
                 throw ex;
@@ -395,9 +395,9 @@ namespace MFA.WebControls.FoundationClasses
                     }
                     catch (Exception ex)
                     {
-                        result = -3;
-                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
-                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, string.Empty, null, string.Empty);
+                        result = (int)ContextUserStatus.Profile;
+                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, string.Empty);
+                        Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, string.Empty, null, string.Empty);
                     }
 
                     if ((args.User.FinalState != null) && (args.User.FinalState.State == ContextUserFinalState.Hardstopping))
@@ -412,8 +412,8 @@ namespace MFA.WebControls.FoundationClasses
                     {
                         switch (result)
                         {
-                            case 1: // success
-                                Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], 3, "MFC Extended Logging", null);
+                            case (int)ContextUserStatus.OK: // success
+                                Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"], Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 if (args.User.MFARegistered == true)
                                 {
                                     if (CurrentContext.Machine.IsKiosk)
@@ -437,8 +437,8 @@ namespace MFA.WebControls.FoundationClasses
                                                     // check authenticated content - user password expire
                                                     if (args.User.PasswordExpired() > 0)
                                                     {
-                                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                                         ((StateMachine)o).Next(new UserPasswordExpire(1));
                                                         break;
                                                     }
@@ -464,8 +464,8 @@ namespace MFA.WebControls.FoundationClasses
                                         // check authenticated content - user password expire
                                         if (args.User.PasswordExpired() > 0)
                                         {
-                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
                                         }
@@ -489,8 +489,8 @@ namespace MFA.WebControls.FoundationClasses
                                         // check authenticated content - user password expire
                                         if (args.User.PasswordExpired() > 0)
                                         {
-                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password is going to expire.", 3, "MFC Extended Logging", null);
+                                            Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                            Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                             ((StateMachine)o).Next(new UserPasswordExpire(1));
                                             break;
                                         }
@@ -501,21 +501,21 @@ namespace MFA.WebControls.FoundationClasses
                                 // A password that fails validation on any path falls through here
                                 // and counts as a failed attempt.
                                 goto default;
-                            case -2: // incorrect user group
+                            case (int)ContextUserStatus.InvalidGroup: // incorrect user group
                                 ((StateMachine)o).Next(new Incorrect_Group(Attempts + 1));
                                 break;
-                            case -3: // data error
+                            case (int)ContextUserStatus.Profile: // data error
                                 ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                                 break;
-                            case -4: // account disabled
+                            case (int)ContextUserStatus.Disabled: // account disabled
                                 ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                                 break;
-                            case -5: // account locked
+                            case (int)ContextUserStatus.Locked: // account locked
                                 ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                                 break;
-                            case -6: // user password expired
-                                Logging.LogMsg("User password expired.", Logging.LOGDEBUG, 1, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
-                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, 2, args.User.UserID, "User password expired.", 3, "MFC Extended Logging", null);
+                            case (int)ContextUserStatus.PasswordExpired: // user password expired
+                                Logging.LogMsg("User password expired.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, string.Empty, null, string.Empty);
+                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password expired.", Logging.LogProviderMFC, "MFC Extended Logging", null);
                                 ((StateMachine)o).Next(new UserPasswordExpire(1));
                                 break;
                             default: // error
@@ -538,8 +538,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception ex)
             {
-                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, 3, "MFC Extended Logging", null);
-                Logging.LogMsg(ex.Message, Logging.LOGERROR, 1, (int)MFAELogCategory.Exception, string.Empty, null, string.Empty);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + ex.StackTrace, Logging.LogProviderMFC, "MFC Extended Logging", null);
+                Logging.LogMsg(ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, string.Empty, null, string.Empty);
                 // Plain throw keeps the original stack trace.
                 throw;
             }
@@ -558,7 +558,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Init_Logon";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_Start, 2, string.Empty, "Land on login page", 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_Start, Logging.LOGWARN, string.Empty, "Land on login page", Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 
@@ -638,7 +638,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_User";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectUser, 2, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectUser, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
 
         }
         #endregion
@@ -653,7 +653,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_UserPassword";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_PasswordOnlyVerificationFailed, 2, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_PasswordOnlyVerificationFailed, Logging.LOGWARN, userInput, ConfigurationManager.AppSettings["msgGetUserFailed"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
 
         }
         #endregion
@@ -669,7 +669,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "IncorrecT_Group";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectGroup, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserIncorrectGroup"] + " - attempts: " + (i - 1), 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_IncorrectGroup, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgGetUserIncorrectGroup"] + " - attempts: " + (i - 1), Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
     }
@@ -685,7 +685,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // Disabled, locked and data-error states log i as it is, not i - 1 like the other
             // incorrect states.
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADDisabled, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgDisabledAcct"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADDisabled, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgDisabledAcct"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
     }
@@ -699,7 +699,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Locked_Account";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADLocked, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgLockedAcct"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_ADLocked, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgLockedAcct"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 
@@ -714,7 +714,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "ProfileDataErr";
 
-            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_DataError, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgProfileDataError"] + " - attempts: " + i, 3, "MFC Extended Logging", null);
+            Logging.LogExtendedMsg((int)MFAELogCategory.Auth_DataError, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgProfileDataError"] + " - attempts: " + i, Logging.LogProviderMFC, "MFC Extended Logging", null);
         }
         #endregion
 

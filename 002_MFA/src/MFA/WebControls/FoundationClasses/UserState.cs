@@ -14,6 +14,7 @@ using MFA.WebControls;
 using MFA.WebControls.FoundationClasses;
 using MFA.Utilities;
 using NorsaNo.Environment;
+using NorsaNo.Foundation.Enumeration;
 
 using MFA.NorsaNo;
 
@@ -34,7 +35,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "UserPasswordExpire"; 
 
-            Logging.LogExtendedMsg(21110, 2, CurrentContext.CurrentUser.UserID, "User password expires or is going to expire. - attempts: " + i.ToString());
+            Logging.LogExtendedMsg(21110, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, "User password expires or is going to expire. - attempts: " + i.ToString());
         }
 
         #endregion
@@ -62,9 +63,9 @@ namespace MFA.WebControls.FoundationClasses
                 {
                     // An exception from GetUser is handled like return code -3, so the user is
                     // sent to the profile data error state instead of getting an unhandled error.
-                    rtnCode = -3;
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
-                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, 1, 1, "", null, args.Texts[0]);
+                    rtnCode = (int)ContextUserStatus.Profile;
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption: " + ex.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, "", null, args.Texts[0]);
+                    Logging.LogMsg("UserEntryState.OnTextEntry, get user exeption stack trace: " + ex.StackTrace, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 1, "", null, args.Texts[0]);
                 }
 
 
@@ -79,8 +80,8 @@ namespace MFA.WebControls.FoundationClasses
                 bool pwdExpCheckDone = false;
                 switch (rtnCode)
                 {
-                    case 1:     // Password
-                        Logging.LogExtendedMsg(21010, 3, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
+                    case (int)ContextUserStatus.OK:     // Password
+                        Logging.LogExtendedMsg((int)MFAELogCategory.Auth_UserVerificationComplete, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgGetUserSuccess"]);
 
                         // Registered and unregistered users both continue to
                         // Browser_SecondFactor_Check after a valid password. They differ only in
@@ -103,9 +104,9 @@ namespace MFA.WebControls.FoundationClasses
                                     if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                     {
                                         // User password is going to expire. To skip the check
-                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                        Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
-                                        goto case -6;
+                                        Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
+                                        Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
+                                        goto case (int)ContextUserStatus.PasswordExpired;
                                     }
 
                                     ((StateMachine)o).Next(new Success());
@@ -122,9 +123,9 @@ namespace MFA.WebControls.FoundationClasses
                             if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                             {
                                 // User password is going to expire. To skip the check
-                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
-                                goto case -6;
+                                Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
+                                Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
+                                goto case (int)ContextUserStatus.PasswordExpired;
                             }
 
                             ((StateMachine)o).Next(new Browser_SecondFactor_Check());
@@ -139,9 +140,9 @@ namespace MFA.WebControls.FoundationClasses
                                 if ((!pwdExpCheckDone) && (args.Texts.Length >= 3) && (!string.IsNullOrEmpty(args.Texts[2].Trim())) && (args.User.PasswordExpired() > 0))
                                 {
                                     // User password is going to expire. To skip the check
-                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, 1, 21060);
-                                    Logging.LogExtendedMsg(21060, 2, args.User.UserID, "User password is going to expire.");
-                                    goto case -6;
+                                    Logging.LogMsg("User password is going to expire.", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired);
+                                    Logging.LogExtendedMsg((int)MFAELogCategory.UserPasswordExpired, Logging.LOGWARN, args.User.UserID, "User password is going to expire.");
+                                    goto case (int)ContextUserStatus.PasswordExpired;
                                 }
 
                                 ((StateMachine)o).Next(new Browser_SecondFactor_Check());
@@ -152,27 +153,27 @@ namespace MFA.WebControls.FoundationClasses
                         break;
                     // A group mismatch counts as a failed attempt. The -3, -4 and -5 outcomes
                     // below keep the current count.
-                    case -2:    // Group
+                    case (int)ContextUserStatus.InvalidGroup:    // Group
                         ((StateMachine)o).Next(new Incorrect_Group(Attempts + 1));
                         break;
-                    case -3:    // Proflie Data Error
+                    case (int)ContextUserStatus.Profile:    // Proflie Data Error
                         ((StateMachine)o).Next(new Incorrect_Profile_DataErr(Attempts));
                         break;
-                    case -4:    // Disabled account
+                    case (int)ContextUserStatus.Disabled:    // Disabled account
                         ((StateMachine)o).Next(new Incorrect_Disabled_Account(Attempts));
                         break;
-                    case -5:    // Locked account
+                    case (int)ContextUserStatus.Locked:    // Locked account
                         ((StateMachine)o).Next(new Incorrect_Locked_Account(Attempts));
                         break;
                     // This case is reached from GetUser's return code or by goto from the expiry
                     // checks in case 1. With a new password it changes the password and then
                     // re-checks with the new one. Without a new password it goes back to case 1
                     // using the typed password.
-                    case -6:    // Account expired / expiring
+                    case (int)ContextUserStatus.PasswordExpired:    // Account expired / expiring
                         if ((args.Texts.Length >= 3) && (args.Texts[2].Trim() != string.Empty))
                         {
                             // Verify old password first
-                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, 1, 21060, "", null, args.Texts[0]);
+                            Logging.LogMsg("User password expired. To change the password", Logging.LOGDEBUG, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.UserPasswordExpired, "", null, args.Texts[0]);
 
                             // An empty return string is the only result treated as success. Any
                             // other text is kept in rtnPwdResetMsg and passed on to
@@ -188,11 +189,11 @@ namespace MFA.WebControls.FoundationClasses
                                 // Case 1 repeats validation with the new password. pwdExpCheckDone
                                 // is true, so its expiry checks are skipped and the flow moves on
                                 // to Success or the second-factor check.
-                                goto case 1;    // retry
+                                goto case (int)ContextUserStatus.OK;    // retry
                             }
                         }
                         else
-                            goto case 1;    // retry
+                            goto case (int)ContextUserStatus.OK;    // retry
                         // Reached only when a new password was given but ChangePassword returned a
                         // message. The attempt is counted as a failure.
                         goto default;
@@ -212,8 +213,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(21001, 1, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 21001, "", null, args.User.UserID);
+                Logging.LogExtendedMsg((int)MFAELogCategory.Exception, Logging.LOGERROR, args.User.UserID, "UerEntryState.OnTextEntry exception: " + SaEx.StackTrace);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, (int)MFAELogCategory.Exception, "", null, args.User.UserID);
                 throw SaEx;
             }
         }
@@ -244,7 +245,7 @@ namespace MFA.WebControls.FoundationClasses
 
             // i is already the next attempt number, so i - 1 is the number of failures logged so
             // far.
-            Logging.LogExtendedMsg(21120, 2, 
+            Logging.LogExtendedMsg(21120, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 "Change password failed" + " - attempts: " + (i - 1).ToString() + ", " + errMsg);
             _errMsg = errMsg;
@@ -305,7 +306,7 @@ namespace MFA.WebControls.FoundationClasses
                 // until MaxAttempt is reached, and a MaxAttempt of zero or less means no limit.
                 if (args.User.ValidateUser(args.Text))
                 {
-                    Logging.LogExtendedMsg(22000, 3, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
+                    Logging.LogExtendedMsg(22000, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
                     ((StateMachine)o).Next(new Register_User());                
                 }
                 else if (args.MaxAttempt <= 0 || _attempts < args.MaxAttempt)
@@ -318,8 +319,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(22001, 1, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 22001);
+                Logging.LogExtendedMsg(22001, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 22001);
                 throw SaEx;
             }
         }
@@ -349,7 +350,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Init_Password";
 
-            Logging.LogExtendedMsg(22010, 2, 
+            Logging.LogExtendedMsg(22010, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -423,7 +424,7 @@ namespace MFA.WebControls.FoundationClasses
 
                 if (args.User.ValidateUser(args.Text))
                 {
-                    Logging.LogExtendedMsg(_eventId, 3, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
+                    Logging.LogExtendedMsg(_eventId, Logging.LOGINFO, args.User.UserID, ConfigurationManager.AppSettings["msgValidateUserSuccess"]);
 
                     VerificationSuccess(o);
                 }
@@ -437,8 +438,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(_eventId + 1, 1, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, _eventId + 1);
+                Logging.LogExtendedMsg(_eventId + 1, Logging.LOGERROR, args.User.UserID, _stateName + ".OnTextEntry exception: " + SaEx.Message);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, _eventId + 1);
                 throw SaEx;
             }
         }
@@ -502,7 +503,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Kiosk_Check_Password";
 
-            Logging.LogExtendedMsg(22110, 2, 
+            Logging.LogExtendedMsg(22110, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -566,7 +567,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Cookie_Check_Password";
 
-            Logging.LogExtendedMsg(22210, 2, 
+            Logging.LogExtendedMsg(22210, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -636,7 +637,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_X509_Check_Password";
 
-            Logging.LogExtendedMsg(22310, 2, 
+            Logging.LogExtendedMsg(22310, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -717,7 +718,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_Standard_Check_Password";
 
-            Logging.LogExtendedMsg(22910, 2, 
+            Logging.LogExtendedMsg(22910, Logging.LOGWARN, 
                 CurrentContext.CurrentUser.UserID, 
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -781,7 +782,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_ZombieCookie_Check_Password";
 
-            Logging.LogExtendedMsg(22510, 2,
+            Logging.LogExtendedMsg(22510, Logging.LOGWARN,
                 CurrentContext.CurrentUser.UserID,
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -847,7 +848,7 @@ namespace MFA.WebControls.FoundationClasses
         {
             _stateName = "Incorrect_FingerPrint_Check_Password";
 
-            Logging.LogExtendedMsg(22610, 2,
+            Logging.LogExtendedMsg(22610, Logging.LOGWARN,
                 CurrentContext.CurrentUser.UserID,
                 ConfigurationManager.AppSettings["msgValidateUserFailed"] + " - attempts: " + (i - 1).ToString());
         }
@@ -879,8 +880,8 @@ namespace MFA.WebControls.FoundationClasses
         {
             try
             {
-                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, 4);
-                Logging.LogExtendedMsg(23000, 4, CurrentContext.CurrentUser.UserID, "FunctionalTokens: " + CurrentContext.Machine.FunctionalTokens.ToString());
+                Logging.LogMsg(_stateName + ".Initialize: switch CurrentContext.Machine.FunctionalTokens = " + CurrentContext.Machine.FunctionalTokens.ToString(), Logging.LOGDEBUG, (int)Logging.LogVerbosity.Complex);
+                Logging.LogExtendedMsg(23000, Logging.LOGDEBUG, CurrentContext.CurrentUser.UserID, "FunctionalTokens: " + CurrentContext.Machine.FunctionalTokens.ToString());
                 switch (CurrentContext.Machine.FunctionalTokens)
                 {
                     // X509_Files and AuthenticateAsIs both go to the X509 fallback check.
@@ -908,8 +909,8 @@ namespace MFA.WebControls.FoundationClasses
             }
             catch (Exception SaEx)
             {
-                Logging.LogExtendedMsg(23001, 1, CurrentContext.CurrentUser.UserID, _stateName + ".Initialize exception: " + SaEx.Message);
-                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, 1, 23001);
+                Logging.LogExtendedMsg(23001, Logging.LOGERROR, CurrentContext.CurrentUser.UserID, _stateName + ".Initialize exception: " + SaEx.Message);
+                Logging.LogMsg(SaEx.Message, Logging.LOGERROR, (int)Logging.LogVerbosity.Basic, 23001);
                 throw SaEx;
             }
         }
@@ -944,7 +945,7 @@ namespace MFA.WebControls.FoundationClasses
             if (!CurrentContext.Machine.IsKiosk && !objUserContext.HasExpiredCertificate && ApplianceEnvironment.Workflow.ProductType != MFAEnums.ProductType.Delete &&
                 ApplianceEnvironment.Workflow.CertCountAllowed >= 0 && objUserContext.CertCount >= ApplianceEnvironment.Workflow.CertCountAllowed)
             {
-                Logging.LogExtendedMsg(27610, 2, objUserContext.UserID, Tools.ReadAppSettings("msgCertCountMax", ""));
+                Logging.LogExtendedMsg(27610, Logging.LOGWARN, objUserContext.UserID, Tools.ReadAppSettings("msgCertCountMax", ""));
                 hitCertMax = true;
             }
 
@@ -962,7 +963,7 @@ namespace MFA.WebControls.FoundationClasses
             if (!CurrentContext.Machine.IsKiosk && ApplianceEnvironment.Workflow.ProductType == MFAEnums.ProductType.Delete &&
                 ApplianceEnvironment.Workflow.MobileCountAllowed >= 0 && CurrentContext.CurrentUser.MobileCount >= ApplianceEnvironment.Workflow.MobileCountAllowed)
             {
-                Logging.LogExtendedMsg(27620, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
+                Logging.LogExtendedMsg(27620, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
                 hitMaxMobileCookie = true;
             }
 
@@ -979,7 +980,7 @@ namespace MFA.WebControls.FoundationClasses
 
             if (!CurrentContext.Machine.IsKiosk && ApplianceEnvironment.Workflow.MobileCountAllowed >= 0 && CurrentContext.CurrentUser.MobileCount >= ApplianceEnvironment.Workflow.MobileCountAllowed)
             {
-                Logging.LogExtendedMsg(27620, 2, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
+                Logging.LogExtendedMsg(27620, Logging.LOGWARN, CurrentContext.CurrentUser.UserID, ConfigurationManager.AppSettings["msgCertCountMax"]);
                 hitMaxMobileCookie = true;
             }
 
